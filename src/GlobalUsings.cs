@@ -1,0 +1,10 @@
+global using MongoDB.Driver;
+global using TorroZo.Collections;
+global using TorroZo.Common.ExtensionMethods;
+global using TorroZo.Common.Global;
+global using TorroZo.Data.Repositories.Interface;
+global using TorroZo.Restme;
+global using TorroZo.Restme.MongoDb;
+global using TorroZo.Restme.MongoDb.DataRepository;
+global using TorroZo.Restme.MongoDb.DB;
+global using DbObjectId = TorroZo.Restme.MongoDb.RestmeObjectId;

@@ -1,0 +1,4 @@
+namespace TorroZo.Data.Repositories.Interface;
+
+/// <summary>Marks a repository of the data layer.</summary>
+public interface IOEliteDataRepository;
