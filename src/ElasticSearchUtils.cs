@@ -1,6 +1,7 @@
 using System.Net.Security;
 using Elasticsearch.Net;
 using Nest;
+using Newtonsoft.Json.Linq;
 using TorroZo.Common;
 
 namespace TorroZo.Data.Repositories
@@ -414,8 +415,13 @@ namespace TorroZo.Data.Repositories
                 if (string.IsNullOrEmpty(responseBody))
                     return null;
 
-                OeCore.LogError("ElasticSearch SQL response parsing not fully implemented - requires JSON deserialization");
-                return null;
+                // The SQL endpoint answers with column descriptions and rows of values in the
+                // same order; each row becomes a T by column name.
+                var response = JObject.Parse(responseBody);
+                var columns = response["columns"]?.Select(c => (string)c["name"]).ToList() ?? new List<string>();
+                return (response["rows"] as JArray ?? new JArray())
+                    .Select(row => new JObject(columns.Zip(row, (name, value) => new JProperty(name, value))).ToObject<T>())
+                    .ToList();
             }
             catch (Exception ex)
             {

@@ -4,8 +4,8 @@ using global::MongoDB.Bson;
 using global::MongoDB.Bson.Serialization;
 using global::MongoDB.Bson.Serialization.Conventions;
 using global::MongoDB.Bson.Serialization.Serializers;
-using System;
-using System.Reflection;
+using global::System;
+using global::System.Reflection;
 
 /// <summary>
 /// Custom MongoDB serialization convention to handle RestmeDb attributes

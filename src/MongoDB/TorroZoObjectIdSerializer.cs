@@ -3,7 +3,7 @@ namespace TorroZo.Data.Repositories.MongoDB;
 using global::MongoDB.Bson;
 using global::MongoDB.Bson.Serialization;
 using global::MongoDB.Bson.Serialization.Serializers;
-using System;
+using global::System;
 
 /// <summary>
 /// Custom serializer for RestmeObjectId that provides flexible MongoDB ObjectId serialization

@@ -11,21 +11,25 @@ namespace TorroZo.Data.Repositories.Tests;
 /// </summary>
 public static class TestDatabase
 {
-    private static readonly Lazy<string> Url = new(StartServer);
+    private static readonly Lazy<string> Url = new(() =>
+        Environment.GetEnvironmentVariable("TORROZO_MONGO_URL") is { Length: > 0 } configured
+            ? configured
+            : $"mongodb://127.0.0.1:{StandIn.Start("mongod", "MONGOD_PORT")}/?directConnection=true");
 
     /// <summary>An OeCore on a database of its own.</summary>
     public static OeCore NewCore() => new(Url.Value, "test_" + Guid.NewGuid().ToString("N")[..12]);
+}
 
-    private static string StartServer()
+/// <summary>Starts a stand-in server of stubs/ on a free loopback port for the life of the test run.</summary>
+public static class StandIn
+{
+    public static int Start(string name, string portVariable)
     {
-        var configured = Environment.GetEnvironmentVariable("TORROZO_MONGO_URL");
-        if (!string.IsNullOrWhiteSpace(configured))
-            return configured;
         var port = FreePort();
-        var script = Path.Combine(RepositoryRoot(), "stubs", "mongod", "server.mjs");
+        var script = Path.Combine(RepositoryRoot(), "stubs", name, "server.mjs");
         var server = Process.Start(new ProcessStartInfo("node", $"\"{script}\"")
         {
-            Environment = { ["MONGOD_PORT"] = port.ToString() }
+            Environment = { [portVariable] = port.ToString() }
         })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill(true);
         var deadline = DateTime.UtcNow.AddSeconds(30);
@@ -35,14 +39,14 @@ public static class TestDatabase
             {
                 using var client = new TcpClient();
                 client.Connect(IPAddress.Loopback, port);
-                return $"mongodb://127.0.0.1:{port}/?directConnection=true";
+                return port;
             }
             catch (SocketException)
             {
                 Thread.Sleep(200);
             }
         }
-        throw new InvalidOperationException("The MongoDB stand-in in stubs/mongod did not start; run npm ci there first.");
+        throw new InvalidOperationException($"The stand-in in stubs/{name} did not start; run npm ci there first.");
     }
 
     private static int FreePort()
@@ -57,8 +61,8 @@ public static class TestDatabase
     private static string RepositoryRoot([CallerFilePath] string sourceFile = "")
     {
         var dir = new DirectoryInfo(Path.GetDirectoryName(sourceFile)!);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "mongod")))
+        while (dir != null && !global::System.IO.Directory.Exists(Path.Combine(dir.FullName, "stubs")))
             dir = dir.Parent;
-        return dir?.FullName ?? throw new DirectoryNotFoundException("stubs/mongod not found above the test folder.");
+        return dir?.FullName ?? throw new DirectoryNotFoundException("stubs/ not found above the test folder.");
     }
 }

@@ -25,6 +25,7 @@ public partial class OeCore
         ConventionRegistry.Register("RestmeDb", new ConventionPack { new RestmeDbAttributeConvention() }, _ => true);
         TorroZoObjectIdSerializerProvider.RegisterSerializer();
         BsonSerializer.RegisterIdGenerator(typeof(RestmeObjectId), new RestmeObjectIdGenerator());
+        BsonTypeMapper.RegisterCustomTypeMapper(typeof(RestmeObjectId), new TorroZo.Data.Bson.RestmeObjectIdTypeMapper());
         BsonSerializer.RegisterSerializer(new GuidSerializer(GuidRepresentation.Standard));
     }
 
@@ -48,12 +49,13 @@ public partial class OeCore
     /// <summary>Where LogError and LogInformation write; nothing until a host sets it.</summary>
     public static ILogger Logger { get; set; } = NullLogger.Instance;
 
-    public string MongoUrl { get; }
-    public string MongoDatabaseName { get; }
+    /// <summary>Settable so a host (or a test) can point the default instance elsewhere before its repositories are built.</summary>
+    public string MongoUrl { get; set; }
+    public string MongoDatabaseName { get; set; }
     public bool ElasticSearchEnabled => ElasticSearchUri.Length > 0;
-    public string ElasticSearchUri { get; }
-    public string ElasticSearchAuthUser { get; }
-    public string ElasticSearchAuthSecret { get; }
+    public string ElasticSearchUri { get; set; }
+    public string ElasticSearchAuthUser { get; set; }
+    public string ElasticSearchAuthSecret { get; set; }
 
     public static void LogError(string message) => Logger.LogError("{Message}", message);
 

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using TorroZo.Collections;
 using TorroZo.Restme.MongoDb.CoreLibs;
@@ -137,6 +138,10 @@ public class MongoQuery<T>(IMongoCollection<T> collection) : IMongoQuery<T>
 
     public Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false)
     {
+        // An upserted entity without an id gets a new one, as InsertOneAsync gives it.
+        if (upsert && collection.DocumentSerializer is IBsonIdProvider ids
+                   && ids.GetDocumentId(entity, out var id, out _, out var generator) && generator?.IsEmpty(id) == true)
+            ids.SetDocumentId(entity, generator.GenerateId(collection, entity));
         var byId = new BsonDocumentFilterDefinition<T>(new BsonDocument("_id", entity.ToBsonDocument()["_id"]));
         var options = new ReplaceOptions { IsUpsert = upsert };
         return _session == null

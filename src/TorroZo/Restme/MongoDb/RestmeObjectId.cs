@@ -44,4 +44,9 @@ public readonly struct RestmeObjectId : IEquatable<RestmeObjectId>
     public static bool operator !=(RestmeObjectId left, RestmeObjectId right) => !left.Equals(right);
 
     public static implicit operator RestmeObjectId(string? value) => new(value ?? "");
+
+    public static explicit operator string(RestmeObjectId id) => id.Value ?? "";
+
+    /// <summary>The id as stored: an ObjectId (a string when it is not one, null when empty).</summary>
+    public BsonValue ToBson() => IsEmpty ? BsonNull.Value : ObjectId.TryParse(Value, out var objectId) ? objectId : new BsonString(Value);
 }

@@ -45,7 +45,10 @@ public partial class DbCentre : IDisposable
             return name;
         var typeName = type.Name;
         var arity = typeName.IndexOf('`');
-        return (arity < 0 ? typeName : typeName[..arity]).ToLowerInvariant();
+        if (arity < 0)
+            return typeName.ToLowerInvariant();
+        // A generic entity is stored per type argument: Tag<BrandData> in tag_branddata.
+        return string.Join('_', type.GetGenericArguments().Select(a => a.Name).Prepend(typeName[..arity])).ToLowerInvariant();
     }
 
     private IMongoQuery<T> Query<T>() => new MongoQuery<T>(GetCollection<T>());
