@@ -156,7 +156,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
             // GetByIdsAsync returns documents in no set order, so they are sorted by their
             // position in the stored ancestor array, root first, and placed ahead of the category
             // itself. Ancestors that no longer exist are simply absent from the breadcrumb.
-            result.InsertRange(0, ancestors.OrderBy(a => System.Array.IndexOf(category.Ancestors, a.Id)));
+            result.InsertRange(0, ancestors.OrderBy(a => global::System.Array.IndexOf(category.Ancestors, a.Id)));
         }
 
         return result;

@@ -58,7 +58,7 @@ public partial class ProductPerformanceQueryBuilder
         pipeline.Add(new BsonDocument("$lookup", new BsonDocument
         {
             { "from", "products" },
-            { "localField", "ProductId" },
+            { "localField", "productId" },
             { "foreignField", "_id" },
             { "as", "product" }
         }));
@@ -106,7 +106,7 @@ public partial class ProductPerformanceQueryBuilder
         // Owner merchant filter (from product)
         if (query.OwnerMerchantId.IsNotNullOrEmpty())
         {
-            matchFilters.Add("product.OwnerMerchantId", query.OwnerMerchantId.Value.ToBson());
+            matchFilters.Add("product.ownerMerchantId", query.OwnerMerchantId.Value.ToBson());
         }
 
         // Sales channel filter (check in performance channels)
@@ -114,51 +114,51 @@ public partial class ProductPerformanceQueryBuilder
         {
             // Matches when the channel id exists as a key under SalesChannelPerformances; the id
             // is cast to string to form the field path.
-            matchFilters.Add($"SalesChannelPerformances.{(string)query.SalesChannelId.Value}", new BsonDocument("$exists", true));
+            matchFilters.Add($"salesChannelPerformances.{(string)query.SalesChannelId.Value}", new BsonDocument("$exists", true));
         }
 
         // Status filter (from product)
         if (query.Statuses?.Any() == true)
         {
             var statusValues = query.Statuses.Select(s => (int)s).ToArray();
-            matchFilters.Add("product.Status", new BsonDocument("$in", new BsonArray(statusValues)));
+            matchFilters.Add("product.status", new BsonDocument("$in", new BsonArray(statusValues)));
         }
 
         // Website filter (for site-specific queries)
         if (query is SiteProductQuery siteQuery && siteQuery.WebsiteId.IsNotNullOrEmpty())
         {
-            matchFilters.Add($"WebsitePerformances.{(string)siteQuery.WebsiteId.Value}", new BsonDocument("$exists", true));
+            matchFilters.Add($"websitePerformances.{(string)siteQuery.WebsiteId.Value}", new BsonDocument("$exists", true));
         }
 
         // Product IDs filter
         if (query.ProductIds?.Length > 0)
         {
-            matchFilters.Add("ProductId", new BsonDocument("$in", new BsonArray(query.ProductIds)));
+            matchFilters.Add("productId", new BsonDocument("$in", new BsonArray(query.ProductIds)));
         }
 
         // Category filter (from product)
         if (query.CategoryIds?.Length > 0)
         {
-            matchFilters.Add("product.ProductCategoryId", new BsonDocument("$in", new BsonArray(query.CategoryIds)));
+            matchFilters.Add("product.productCategoryId", new BsonDocument("$in", new BsonArray(query.CategoryIds)));
         }
 
         // Date range filters (from product)
         if (query.CreatedOnUtcFrom.HasValue)
         {
-            matchFilters.Add("product.CreatedOnUtc", new BsonDocument("$gte", query.CreatedOnUtcFrom.Value));
+            matchFilters.Add("product.createdOnUtc", new BsonDocument("$gte", query.CreatedOnUtcFrom.Value));
         }
 
         if (query.CreatedOnUtcTo.HasValue)
         {
             // A lower bound added above shares this document, so both bounds become one range:
             // From 1 Jan and To 31 Jan give {$gte: 1 Jan, $lte: 31 Jan}.
-            if (matchFilters.Contains("product.CreatedOnUtc"))
+            if (matchFilters.Contains("product.createdOnUtc"))
             {
-                matchFilters["product.CreatedOnUtc"]["$lte"] = query.CreatedOnUtcTo.Value;
+                matchFilters["product.createdOnUtc"]["$lte"] = query.CreatedOnUtcTo.Value;
             }
             else
             {
-                matchFilters.Add("product.CreatedOnUtc", new BsonDocument("$lte", query.CreatedOnUtcTo.Value));
+                matchFilters.Add("product.createdOnUtc", new BsonDocument("$lte", query.CreatedOnUtcTo.Value));
             }
         }
 
@@ -176,7 +176,7 @@ public partial class ProductPerformanceQueryBuilder
             }
             // Either bound alone is allowed; with both, From 10 and To 50 give {$gte: 10, $lte:
             // 50}.
-            matchFilters.Add("product.StockUnitPrice", priceFilter);
+            matchFilters.Add("product.stockUnitPrice", priceFilter);
         }
     }
 
@@ -244,7 +244,7 @@ public partial class ProductPerformanceQueryBuilder
         
         if (string.IsNullOrEmpty(sortExpression))
         {
-            sortDoc.Add("ProductId", -1);
+            sortDoc.Add("productId", -1);
             return sortDoc;
         }
         
@@ -272,26 +272,26 @@ public partial class ProductPerformanceQueryBuilder
             switch (trimmedField.ToLowerInvariant())
             {
                 case "productid":
-                    sortDoc["ProductId"] = order;
+                    sortDoc["productId"] = order;
                     break;
                 case "salescount":
                     // Sales count doesn't exist in join, so prioritize by ProductId
-                    sortDoc["ProductId"] = order;
+                    sortDoc["productId"] = order;
                     break;
                 case "createdonutc":
                     // Fields under product. only exist after the $lookup and $unwind stages, so
                     // this document is valid only in the joined pipeline.
-                    sortDoc["product.CreatedOnUtc"] = order;
+                    sortDoc["product.createdOnUtc"] = order;
                     break;
                 case "updatedonutc":
-                    sortDoc["product.UpdatedOnUtc"] = order;
+                    sortDoc["product.updatedOnUtc"] = order;
                     break;
                 case "stockunitprice":
-                    sortDoc["product.StockUnitPrice"] = order;
+                    sortDoc["product.stockUnitPrice"] = order;
                     break;
                 default:
                     // Default to ProductId sorting
-                    sortDoc["ProductId"] = order;
+                    sortDoc["productId"] = order;
                     break;
             }
         }

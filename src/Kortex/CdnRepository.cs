@@ -19,7 +19,7 @@ public class CdnRepository : DataRepository, IOEliteDataRepository
     {
         var filter = new Dictionary<string, object>
         {
-            ["domain"] = new Dictionary<string, object> { ["$regex"] = domain == null ? null! : Regex.Escape(domain), ["$options"] = "i" },
+            ["domain"] = new Dictionary<string, object> { ["$regex"] = domain == null ? null! : "^" + Regex.Escape(domain) + "$", ["$options"] = "i" },
             ["status"] = (int)EntityStatus.Active
         };
         return await DbCentre.KortexCdnConfigurations.Query(filter).FirstOrDefaultAsync();

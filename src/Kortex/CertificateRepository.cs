@@ -38,7 +38,7 @@ public class CertificateRepository : DataRepository, IOEliteDataRepository
     {
         var filter = new Dictionary<string, object>
         {
-            ["status"] = 1
+            ["status"] = (int)EntityStatus.Active
         };
         return await DbCentre.KortexCertificates.Query(filter).ToListAsync();
     }
@@ -52,7 +52,7 @@ public class CertificateRepository : DataRepository, IOEliteDataRepository
         var filter = new Dictionary<string, object>
         {
             ["commonName"] = commonName,
-            ["status"] = 1
+            ["status"] = (int)EntityStatus.Active
         };
         return await DbCentre.KortexCertificates.Query(filter)
             .FirstOrDefaultAsync();
@@ -66,7 +66,7 @@ public class CertificateRepository : DataRepository, IOEliteDataRepository
     {
         var filter = new Dictionary<string, object>
         {
-            ["status"] = 1,
+            ["status"] = (int)EntityStatus.Active,
             ["validTo"] = new Dictionary<string, object> { ["$lte"] = thresholdDate }
         };
         return await DbCentre.KortexCertificates.Query(filter).ToListAsync();

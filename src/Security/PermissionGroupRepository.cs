@@ -109,14 +109,15 @@ public class PermissionGroupRepository : DataRepository
 
     public async Task<bool> DeleteAsync(DbObjectId id)
     {
+        // Read first so the entry under the group's code is evicted as well.
+        var existing = await DbCentre.PermissionGroups.Where(pg => pg.Id == id).FirstOrDefaultAsync();
         var col = DbCentre.GetCollection<PermissionGroup>();
         var result = await col.DeleteOneAsync(
             Builders<PermissionGroup>.Filter.Eq(pg => pg.Id, id));
         // The cache is touched only when a document was actually removed.
         if (result.DeletedCount > 0)
         {
-            await _cache.CachemeAsync($"{CacheKeyPrefix}{id}", null!, ttlSeconds: 1);
-            await _cache.CachemeAsync(CacheKeyAllActive, null!, ttlSeconds: 1);
+            await InvalidateCache(id, existing?.Code);
             return true;
         }
         return false;

@@ -271,9 +271,9 @@ public class PermissionRepository : DataRepository
     {
         var result = await DbCentre.GetCollection<Permission>()
             .ReplaceOneAsync(
-                MongoDB.Driver.Builders<Permission>.Filter.Eq(p => p.Id, permission.Id),
+                global::MongoDB.Driver.Builders<Permission>.Filter.Eq(p => p.Id, permission.Id),
                 permission,
-                new MongoDB.Driver.ReplaceOptions { IsUpsert = true });
+                new global::MongoDB.Driver.ReplaceOptions { IsUpsert = true });
 
         return permission;
     }

@@ -100,9 +100,9 @@ public class RolePermissionTemplateRepository(OeCore oeCore, IMemoryCache cache)
         // IsUpsert makes this an insert when no document has this Id, so Create and Upsert share
         // one path.
         await DbCentre.GetCollection<RolePermissionTemplate>(null).ReplaceOneAsync(
-            MongoDB.Driver.Builders<RolePermissionTemplate>.Filter.Eq(rt => rt.Id, template.Id),
+            global::MongoDB.Driver.Builders<RolePermissionTemplate>.Filter.Eq(rt => rt.Id, template.Id),
             template,
-            new MongoDB.Driver.ReplaceOptions { IsUpsert = true });
+            new global::MongoDB.Driver.ReplaceOptions { IsUpsert = true });
         return template;
     }
 

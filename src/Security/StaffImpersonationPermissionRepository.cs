@@ -104,12 +104,12 @@ namespace TorroZo.Data.Repositories.Security
             // Upsert keyed on Id: a matching document is replaced whole, otherwise one is
             // inserted. Every field of the passed object is written, so unset properties overwrite
             // stored values.
-            var filter = MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter.Eq(p => p.Id, permission.Id);
+            var filter = global::MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter.Eq(p => p.Id, permission.Id);
             await dbContext.GetCollection<StaffImpersonationPermission>()
                 .ReplaceOneAsync(
                     filter,
                     permission,
-                    new MongoDB.Driver.ReplaceOptions { IsUpsert = true });
+                    new global::MongoDB.Driver.ReplaceOptions { IsUpsert = true });
             
             return permission;
         }
@@ -215,7 +215,7 @@ namespace TorroZo.Data.Repositories.Security
         /// </summary>
         public async Task<StaffImpersonationPermission?> GetByIdAsync(DbObjectId permissionId)
         {
-            var filter = MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter.Eq(p => p.Id, permissionId);
+            var filter = global::MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter.Eq(p => p.Id, permissionId);
             var permission = await dbContext.GetCollection<StaffImpersonationPermission>()
                 .Find(filter)
                 .FirstOrDefaultAsync();
@@ -232,8 +232,8 @@ namespace TorroZo.Data.Repositories.Security
             StaffImpersonationAccessLevel? accessLevel = null,
             bool? isActive = null)
         {
-            var filters = new List<MongoDB.Driver.FilterDefinition<StaffImpersonationPermission>>();
-            var builder = MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter;
+            var filters = new List<global::MongoDB.Driver.FilterDefinition<StaffImpersonationPermission>>();
+            var builder = global::MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter;
             
             if (staffContactId.HasValue)
             {

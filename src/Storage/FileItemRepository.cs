@@ -45,7 +45,7 @@ public class FileItemRepository : DataRepository
         var items = await DbCentre.FileItems.Where(
                 fi => fi.OwnerMerchantId == query.OwnerMerchantId
             )
-            .Where(
+            .Where(query.StorageType == null, // without a storage type, files of every type
                 fi => (int?)fi.StorageType == (int?)query.StorageType
             )
             .Where(

@@ -94,7 +94,7 @@ public class CartItemRepository : DataRepository
         var filter = Builders<CartItem>.Filter.And(
             Builders<CartItem>.Filter.Eq(c => c.UserId, userId),
             Builders<CartItem>.Filter.Eq(c => c.MerchantId, merchantId),
-            Builders<CartItem>.Filter.Eq(c => c.CartType, cartType)
+            Builders<CartItem>.Filter.Eq(c => c.CartType, (int)cartType)
         );
         var result = await collection.DeleteManyAsync(filter);
         // An already empty cart also reports false.
@@ -108,7 +108,7 @@ public class CartItemRepository : DataRepository
         var filter = Builders<CartItem>.Filter.And(
             Builders<CartItem>.Filter.Eq(c => c.UserId, userId),
             Builders<CartItem>.Filter.Eq(c => c.MerchantId, merchantId),
-            Builders<CartItem>.Filter.Eq(c => c.CartType, cartType)
+            Builders<CartItem>.Filter.Eq(c => c.CartType, (int)cartType)
         );
         var count = await collection.CountDocumentsAsync(filter);
         // The count is cast from long to int.

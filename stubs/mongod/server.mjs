@@ -32,14 +32,16 @@ Context.prototype.getOperator = function (type, name) {
   }
   if (type === 'pipeline' && name === '$project') {
     let input; // the lazy stream is pulled one document at a time
-    return (coll, expr, options) => op(coll.map((d) => (input = d)), expr, options).map((out) => ordered(out, input));
+    return (coll, expr, options) => op(coll.map((d) => (input = d)), expr, options).map((out) => ordered(out, input, expr));
   }
   return op;
 };
-const ordered = (out, input) => {
+const ordered = (out, input, expr) => {
   const res = {};
-  for (const k of ['_id', ...Object.keys(input), ...Object.keys(out)]) if (k in out && !(k in res)) res[k] = out[k];
-  return res;
+  for (const k of ['_id', ...Object.keys(input), ...Object.keys(expr).map((f) => f.split('.')[0])]) {
+    if (k in out && !(k in res)) res[k] = out[k];
+  }
+  return Object.assign(res, out);
 };
 // mingo compares same-class objects by toString(); a Binary's default one is lossy utf8.
 const binToString = Binary.prototype.toString;
@@ -59,12 +61,19 @@ QueryEngine.distinct = (docs, field, filter = {}) =>
 UpdateEngine.applyUpdate = (doc, update, arrayFilters) => {
   if (Array.isArray(update)) return new Aggregator(update).run([clone(doc)])[0];
   if (!Object.keys(update).some((k) => k.startsWith('$'))) return { _id: doc._id, ...update };
-  const { $setOnInsert, ...ops } = update; // the handlers add $setOnInsert on upsert
+  const { $setOnInsert, ...ops } = update;
+  const filter = matchedBy.get(doc);
+  if (!filter && $setOnInsert) { // an upsert's new document; taken out so the handler won't add it flat
+    ops.$set = { ...ops.$set, ...$setOnInsert };
+    delete update.$setOnInsert;
+  }
   const out = clone(doc);
-  mingoUpdate(out, ops, arrayFilters, matchedBy.get(doc));
+  mingoUpdate(out, ops, arrayFilters, filter);
   return out;
 };
 AggregationEngine.executeLookup = (docs, spec, foreign) => new Aggregator([{ $lookup: { ...spec, from: foreign } }]).run(docs);
+const aggregate = handlers.get('aggregate'); // let it fetch the collections of a $lookup inside a $facet too
+aggregate.hasSpecialStages = (pipeline) => pipeline.some((s) => s.$lookup || s.$graphLookup || s.$unionWith || s.$facet);
 const clone = (v) =>
   Array.isArray(v) ? v.map(clone) : v?.constructor === Object ? Object.fromEntries(Object.entries(v).map(([k, x]) => [k, clone(x)])) : v;
 
@@ -101,6 +110,24 @@ storage.updateById = async (db, coll, id, doc) => {
   docs.set(key(id), doc);
   return true;
 };
+
+// --- insert: keeps a falsy _id (0, ""), and puts a generated one first.
+handlers.set('insert', { handle: async ({ database, command, documentSequences }) => {
+  const docs = documentSequences?.get('documents') ?? command.documents ?? [];
+  const writeErrors = [];
+  let n = 0;
+  await storage.createCollection(database, command.insert);
+  for (const [index, doc] of docs.entries()) {
+    try {
+      await storage.insertOne(database, command.insert, '_id' in doc ? doc : { _id: new ObjectId(), ...doc });
+      n++;
+    } catch (e) {
+      writeErrors.push({ index, code: e.code ?? 1, errmsg: e.message });
+      if (command.ordered !== false) break;
+    }
+  }
+  return writeErrors.length ? { ok: 1, n, writeErrors } : { ok: 1, n };
+} });
 
 // --- Index commands, straight on the storage's index list.
 const cursor = (ns, firstBatch) => ({ ok: 1, cursor: { id: Long.fromNumber(0), ns, firstBatch } });

@@ -43,7 +43,7 @@ namespace TorroZo.Data.Repositories.Biz.Inventory
             }
 
             // UpdatedOnUtc is refreshed on every save, and GetProductStockLevelsAsync sorts its
-            // first batch by this field, newest first.
+            // batches by this field, newest first.
             productStock.UpdatedOnUtc = DateTime.UtcNow;
 
             await DbCentre.ProductStock.ReplaceAsync(productStock, true);
@@ -95,6 +95,7 @@ namespace TorroZo.Data.Repositories.Biz.Inventory
                         s => !s.ProductVariantId.IsOneOf(query.ProductVariantIds))
                     .Where(query.OwnerMerchantId == DbObjectId.Empty,
                         s => s.OwnerMerchantId == query.OwnerMerchantId)
+                    .OrderBy(Column.Descending("UpdatedOnUtc"))
                     .Limit(query.Skip, query.QueryBatchSize)
                     .SelectAsync(s => new ProductStock()
                     {

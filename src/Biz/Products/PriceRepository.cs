@@ -78,6 +78,34 @@ public class PriceRepository : DataRepository
     }
 
     /// <summary>
+    /// Gets a page of the prices valid at the query's time (now when not given), optionally of one
+    /// product, variant or purpose; ordered as GetProductPricesAsync orders them
+    /// </summary>
+    public async Task<PriceCollection> GetPricesAsync(PriceQuery priceQuery)
+    {
+        var checkDate = priceQuery.ValidAtUtc ?? DateTime.UtcNow;
+
+        IMongoQuery<Price> query = DbCentre.Prices;
+        if (priceQuery.ProductId is { } productId)
+            query = query.Where(p => p.ProductId == productId);
+        if (priceQuery.ProductVariantId is { } productVariantId)
+            query = query.Where(p => p.ProductVariantId == productVariantId);
+        if (priceQuery.PricePurpose is { } pricePurpose)
+            query = query.Where(p => p.PricePurpose == pricePurpose);
+
+        // PageIndex is zero-based; a PageSize of 0 or less returns every valid price.
+        if (priceQuery.PageSize > 0)
+            query = query.Skip(priceQuery.PageIndex * priceQuery.PageSize).Take(priceQuery.PageSize);
+
+        return await query
+            .Where(p => p.ValidFromUtc == null || p.ValidFromUtc <= checkDate)
+            .Where(p => p.ValidUntilUtc == null || p.ValidUntilUtc >= checkDate)
+            .OrderBy(p => p.PricePurpose)
+            .ThenByDescending(p => p.CreatedOnUtc)
+            .FetchAsync<Price, PriceCollection>(priceQuery.ExpectTotalCount ?? false) ?? new PriceCollection();
+    }
+
+    /// <summary>
     /// Creates a new price
     /// </summary>
     public async Task<Price> CreatePriceAsync(Price price)

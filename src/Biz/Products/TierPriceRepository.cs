@@ -4,7 +4,7 @@ using TorroZo.Restme.MongoDb;
 
 namespace TorroZo.Data.Repositories.Biz.Products;
 
-public class TierPriceRepository : DataRepository
+public class TierPriceRepository : PriceRepository
 {
     public TierPriceRepository(OeCore oeCore) : base(oeCore)
     {

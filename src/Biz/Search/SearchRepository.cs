@@ -37,8 +37,8 @@ namespace TorroZo.Data.Repositories.Biz.Search
         public async Task<bool> UpdateSearchClickAsync(DbObjectId searchHistoryId, DbObjectId? clickedProductId)
         {
             var collection = DbCentre.GetCollection<SearchHistory>();
-            var filter = MongoDB.Driver.Builders<SearchHistory>.Filter.Eq(s => s.Id, searchHistoryId);
-            var update = MongoDB.Driver.Builders<SearchHistory>.Update
+            var filter = global::MongoDB.Driver.Builders<SearchHistory>.Filter.Eq(s => s.Id, searchHistoryId);
+            var update = global::MongoDB.Driver.Builders<SearchHistory>.Update
                 .Set(s => s.ResultClicked, true)
                 .Set(s => s.ClickedProductId, clickedProductId);
             
@@ -72,7 +72,7 @@ namespace TorroZo.Data.Repositories.Biz.Search
             {
                 new BsonDocument("$match", new BsonDocument
                 {
-                    { "ownerMerchantId", merchantId.ToString() },
+                    { "ownerMerchantId", merchantId.ToBson() },
                     { "searchedOnUtc", new BsonDocument("$gte", sinceDate) }
                 }),
                 new BsonDocument("$group", new BsonDocument
@@ -145,7 +145,7 @@ namespace TorroZo.Data.Repositories.Biz.Search
                 suggestion.UseCount = existing.UseCount;
                 
                 var collection = DbCentre.GetCollection<SearchSuggestion>();
-                var filter = MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.Id, suggestion.Id);
+                var filter = global::MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.Id, suggestion.Id);
                 // The find and the write are separate calls, so two concurrent upserts of a new
                 // suggestion can both insert.
                 await collection.ReplaceOneAsync(filter, suggestion);
@@ -166,8 +166,8 @@ namespace TorroZo.Data.Repositories.Biz.Search
         public async Task<bool> IncrementSuggestionUseAsync(DbObjectId suggestionId)
         {
             var collection = DbCentre.GetCollection<SearchSuggestion>();
-            var filter = MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.Id, suggestionId);
-            var update = MongoDB.Driver.Builders<SearchSuggestion>.Update
+            var filter = global::MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.Id, suggestionId);
+            var update = global::MongoDB.Driver.Builders<SearchSuggestion>.Update
                 .Inc(s => s.UseCount, 1)
                 .Set(s => s.UpdatedOnUtc, DateTime.UtcNow);
             
@@ -185,9 +185,9 @@ namespace TorroZo.Data.Repositories.Biz.Search
             var collection = DbCentre.GetCollection<SearchSuggestion>();
             // Requiring the merchant id as well keeps one merchant from deleting another
             // merchant's suggestion by id.
-            var filter = MongoDB.Driver.Builders<SearchSuggestion>.Filter.And(
-                MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.Id, suggestionId),
-                MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.OwnerMerchantId, merchantId)
+            var filter = global::MongoDB.Driver.Builders<SearchSuggestion>.Filter.And(
+                global::MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.Id, suggestionId),
+                global::MongoDB.Driver.Builders<SearchSuggestion>.Filter.Eq(s => s.OwnerMerchantId, merchantId)
             );
             
             var result = await collection.DeleteOneAsync(filter);
@@ -267,7 +267,7 @@ namespace TorroZo.Data.Repositories.Biz.Search
                 trendingSearch.Id = existing.Id;
                 
                 var collection = DbCentre.GetCollection<TrendingSearch>();
-                var filter = MongoDB.Driver.Builders<TrendingSearch>.Filter.Eq(t => t.Id, trendingSearch.Id);
+                var filter = global::MongoDB.Driver.Builders<TrendingSearch>.Filter.Eq(t => t.Id, trendingSearch.Id);
                 await collection.ReplaceOneAsync(filter, trendingSearch);
                 return trendingSearch;
             }
@@ -291,7 +291,7 @@ namespace TorroZo.Data.Repositories.Biz.Search
             {
                 new BsonDocument("$match", new BsonDocument
                 {
-                    { "ownerMerchantId", merchantId.ToString() },
+                    { "ownerMerchantId", merchantId.ToBson() },
                     { "searchedOnUtc", new BsonDocument
                         {
                             { "$gte", periodStart },

@@ -63,9 +63,9 @@ public class AuthCredentialsRepository : DataRepository
         // With the upsert, an unknown or new Id inserts a document instead of failing; the write
         // result is not checked.
         var result = await collection.ReplaceOneAsync(
-            filter: MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentials.Id),
+            filter: global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentials.Id),
             replacement: authCredentials,
-            new MongoDB.Driver.ReplaceOptions { IsUpsert = true }
+            new global::MongoDB.Driver.ReplaceOptions { IsUpsert = true }
         );
         return authCredentials;
     }
@@ -130,22 +130,22 @@ public class AuthCredentialsRepository : DataRepository
         
         // Clear expired email verification tokens
         await collection.UpdateManyAsync(
-            filter: MongoDB.Driver.Builders<AuthCredentials>.Filter.And(
-                MongoDB.Driver.Builders<AuthCredentials>.Filter.Ne(ac => ac.EmailVerificationToken, null),
-                MongoDB.Driver.Builders<AuthCredentials>.Filter.Lt(ac => ac.EmailVerificationExpiresUtc, now)
+            filter: global::MongoDB.Driver.Builders<AuthCredentials>.Filter.And(
+                global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Ne(ac => ac.EmailVerificationToken, null),
+                global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Lt(ac => ac.EmailVerificationExpiresUtc, now)
             ),
-            update: MongoDB.Driver.Builders<AuthCredentials>.Update
+            update: global::MongoDB.Driver.Builders<AuthCredentials>.Update
                 .Set(ac => ac.EmailVerificationToken, null)
                 .Set(ac => ac.EmailVerificationExpiresUtc, null)
         );
         
         // Clear expired password reset tokens
         await collection.UpdateManyAsync(
-            filter: MongoDB.Driver.Builders<AuthCredentials>.Filter.And(
-                MongoDB.Driver.Builders<AuthCredentials>.Filter.Ne(ac => ac.PasswordResetToken, null),
-                MongoDB.Driver.Builders<AuthCredentials>.Filter.Lt(ac => ac.PasswordResetExpiresUtc, now)
+            filter: global::MongoDB.Driver.Builders<AuthCredentials>.Filter.And(
+                global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Ne(ac => ac.PasswordResetToken, null),
+                global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Lt(ac => ac.PasswordResetExpiresUtc, now)
             ),
-            update: MongoDB.Driver.Builders<AuthCredentials>.Update
+            update: global::MongoDB.Driver.Builders<AuthCredentials>.Update
                 .Set(ac => ac.PasswordResetToken, null)
                 .Set(ac => ac.PasswordResetExpiresUtc, null)
         );
@@ -157,8 +157,8 @@ public class AuthCredentialsRepository : DataRepository
     public async Task<bool> UnlockAccountAsync(DbObjectId authCredentialsId)
     {
         var collection = DbCentre.GetCollection<AuthCredentials>();
-        var filter = MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
-        var update = MongoDB.Driver.Builders<AuthCredentials>.Update
+        var filter = global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
+        var update = global::MongoDB.Driver.Builders<AuthCredentials>.Update
             .Set(ac => ac.LockoutEndUtc, null)
             .Set(ac => ac.LockoutEnabled, false)
             .Set(ac => ac.AccessFailedCount, 0);
@@ -175,13 +175,13 @@ public class AuthCredentialsRepository : DataRepository
     public async Task<bool> RecordFailedLoginAttemptAsync(DbObjectId authCredentialsId, int currentFailedCount)
     {
         var collection = DbCentre.GetCollection<AuthCredentials>();
-        var filter = MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
+        var filter = global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
         
         // The count comes from the caller's earlier read, so two concurrent failures can both
         // write the same value; Inc would not rely on that read. With currentFailedCount 4 the
         // stored value becomes 5 and the lockout starts.
         var newFailedCount = currentFailedCount + 1;
-        var update = MongoDB.Driver.Builders<AuthCredentials>.Update
+        var update = global::MongoDB.Driver.Builders<AuthCredentials>.Update
             .Set(ac => ac.AccessFailedCount, newFailedCount);
             
         // Check if should lockout
@@ -205,10 +205,10 @@ public class AuthCredentialsRepository : DataRepository
     public async Task<bool> RecordSuccessfulLoginAsync(DbObjectId authCredentialsId)
     {
         var collection = DbCentre.GetCollection<AuthCredentials>();
-        var filter = MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
+        var filter = global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
         // A successful login also clears the failure count and any lockout, so it acts as an
         // implicit unlock.
-        var update = MongoDB.Driver.Builders<AuthCredentials>.Update
+        var update = global::MongoDB.Driver.Builders<AuthCredentials>.Update
             .Set(ac => ac.LastLoginUtc, DateTime.UtcNow)
             .Inc(ac => ac.LoginCount, 1)
             .Set(ac => ac.AccessFailedCount, 0)
@@ -227,7 +227,7 @@ public class AuthCredentialsRepository : DataRepository
     public async Task<bool> DeleteByContactIdAsync(DbObjectId contactId)
     {
         var collection = DbCentre.GetCollection<AuthCredentials>();
-        var filter = MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.ContactId, contactId);
+        var filter = global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.ContactId, contactId);
         
         // Only one document is removed, even if several share the contact id.
         var result = await collection.DeleteOneAsync(filter);

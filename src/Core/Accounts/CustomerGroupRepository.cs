@@ -53,8 +53,8 @@ namespace TorroZo.Data.Repositories.Core.Accounts
             // The upsert filters on Id alone, not on OwnerMerchantId, so a caller passing an
             // existing Id replaces that document whatever merchant it belonged to; merchant
             // scoping on writes rests with the caller.
-            var filter = MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.Eq(g => g.Id, group.Id);
-            var options = new MongoDB.Driver.ReplaceOptions { IsUpsert = true };
+            var filter = global::MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.Eq(g => g.Id, group.Id);
+            var options = new global::MongoDB.Driver.ReplaceOptions { IsUpsert = true };
             // With IsUpsert, a missing Id inserts and an existing one is fully replaced, so fields
             // absent from the passed group are dropped from the stored document.
             await collection.ReplaceOneAsync(filter, group, options);
@@ -67,9 +67,9 @@ namespace TorroZo.Data.Repositories.Core.Accounts
         public async Task<bool> DeleteAsync(DbObjectId groupId, DbObjectId merchantId)
         {
             var collection = DbCentre.GetCollection<Tag<CustomerGroupData>>(null);
-            var filter = MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.And(
-                MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.Eq(g => g.Id, groupId),
-                MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.Eq(g => g.OwnerMerchantId, merchantId)
+            var filter = global::MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.And(
+                global::MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.Eq(g => g.Id, groupId),
+                global::MongoDB.Driver.Builders<Tag<CustomerGroupData>>.Filter.Eq(g => g.OwnerMerchantId, merchantId)
             );
             var result = await collection.DeleteOneAsync(filter);
             // Returns false both when the group does not exist and when it belongs to another

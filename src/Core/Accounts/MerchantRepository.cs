@@ -127,6 +127,9 @@ public class MerchantRepository : DataRepository
         if (query.UpdatedOnUtcTo.HasValue)
             mongoQuery = mongoQuery.Where(m => m.UpdatedOnUtc.HasValue && m.UpdatedOnUtc <= query.UpdatedOnUtcTo.Value);
 
+        // The count takes every filter above, without the order and paging below.
+        var countQuery = mongoQuery;
+
         // Sorting
         var sortField = (query.Sort.IsNullOrEmpty() ? "name asc" : query.Sort).Split(' ')[0];
         // Any sort string containing "desc" anywhere is treated as descending, so "name desc" and
@@ -162,21 +165,6 @@ public class MerchantRepository : DataRepository
         var collection = new MerchantCollection();
         collection.AddRange(records);
 
-        // For count, rebuild query without pagination
-        var countQuery = DbCentre.Merchants;
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var searchTerm = query.Search.ToLower();
-            countQuery = countQuery.Where(m =>
-                    (m.Name != null && m.Name.ToLower().Contains(searchTerm)) ||
-                    (m.CompanyName != null && m.CompanyName.ToLower().Contains(searchTerm)) ||
-                    (m.Email != null && m.Email.ToLower().Contains(searchTerm)));
-        }
-
-        if (query.Status.HasValue)
-            countQuery = countQuery.Where(m => (int)m.Status == (int)query.Status.Value);
-
-        // The count is narrowed only by the search text and status filters.
         collection.TotalRecordsCount = (int)await countQuery.CountAsync();
         return collection;
     }

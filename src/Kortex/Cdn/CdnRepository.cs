@@ -22,7 +22,7 @@ public class CdnRepository(OeCore oeCore) : DataRepository(oeCore), IOEliteDataR
     {
         var collection = DbCentre.GetCollection<CdnConfiguration>();
         return await collection
-            .Find(MongoDB.Driver.Builders<CdnConfiguration>.Filter.Eq(c => c.Id, id))
+            .Find(global::MongoDB.Driver.Builders<CdnConfiguration>.Filter.Eq(c => c.Id, id))
             .FirstOrDefaultAsync();
     }
 
@@ -69,7 +69,7 @@ public class CdnRepository(OeCore oeCore) : DataRepository(oeCore), IOEliteDataR
             // Update existing configuration
             configuration.UpdatedAt = DateTime.UtcNow;
 
-            var filter = MongoDB.Driver.Builders<CdnConfiguration>.Filter.Eq(c => c.Id, configuration.Id);
+            var filter = global::MongoDB.Driver.Builders<CdnConfiguration>.Filter.Eq(c => c.Id, configuration.Id);
             // Replaces the whole stored document by Id, so fields left unset on the passed object
             // are overwritten; if no document has this Id, nothing is written and no error is
             // raised.

@@ -267,7 +267,7 @@ public class ConfigurationRepository : DataRepository, IOEliteDataRepository
     {
         var collection = DbCentre.GetCollection<ConfigurationSet>();
         
-        // Sets created through the public methods already carry an Id, so they take the replace
+        // Sets created through the public methods already carry an Id, so they take the upsert
         // branch below.
         if (configSet.Id.IsEmpty)
         {
@@ -279,10 +279,10 @@ public class ConfigurationRepository : DataRepository, IOEliteDataRepository
         else
         {
             configSet.UpdatedAt = DateTime.UtcNow;
-            var filter = MongoDB.Driver.Builders<ConfigurationSet>.Filter.Eq(c => c.Id, configSet.Id);
-            // ReplaceOneAsync is called without upsert, so a set whose Id is not already stored is
-            // not written by this branch.
-            await collection.ReplaceOneAsync(filter, configSet);
+            var filter = global::MongoDB.Driver.Builders<ConfigurationSet>.Filter.Eq(c => c.Id, configSet.Id);
+            // The upsert inserts a set whose Id is not stored yet (a new set from create or update)
+            // and replaces the stored one otherwise.
+            await collection.ReplaceOneAsync(filter, configSet, new ReplaceOptions { IsUpsert = true });
         }
         
         return configSet;

@@ -90,7 +90,7 @@ public class DnsRepository : DataRepository, IOEliteDataRepository
             // CreatedAt is left as it is on the object, and the whole document is replaced with
             // it.
             zone.UpdatedAt = DateTime.UtcNow;
-            var filter = MongoDB.Driver.Builders<Zone>.Filter.Eq(z => z.Id, zone.Id);
+            var filter = global::MongoDB.Driver.Builders<Zone>.Filter.Eq(z => z.Id, zone.Id);
             await collection.ReplaceOneAsync(filter, zone);
         }
 
@@ -112,7 +112,7 @@ public class DnsRepository : DataRepository, IOEliteDataRepository
         else
         {
             record.UpdatedAt = DateTime.UtcNow;
-            var filter = MongoDB.Driver.Builders<DnsRecord>.Filter.Eq(r => r.Id, record.Id);
+            var filter = global::MongoDB.Driver.Builders<DnsRecord>.Filter.Eq(r => r.Id, record.Id);
             await collection.ReplaceOneAsync(filter, record);
         }
 
@@ -126,7 +126,7 @@ public class DnsRepository : DataRepository, IOEliteDataRepository
     public async Task DeleteZoneAsync(DbObjectId zoneId)
     {
         var collection = DbCentre.GetCollection<Zone>();
-        var filter = MongoDB.Driver.Builders<Zone>.Filter.Eq(z => z.Id, zoneId);
+        var filter = global::MongoDB.Driver.Builders<Zone>.Filter.Eq(z => z.Id, zoneId);
         var zone = await collection.Find(filter).FirstOrDefaultAsync();
         if (zone is not null)
         {
@@ -143,7 +143,7 @@ public class DnsRepository : DataRepository, IOEliteDataRepository
     public async Task DeleteRecordAsync(DbObjectId recordId)
     {
         var collection = DbCentre.GetCollection<DnsRecord>();
-        var filter = MongoDB.Driver.Builders<DnsRecord>.Filter.Eq(r => r.Id, recordId);
+        var filter = global::MongoDB.Driver.Builders<DnsRecord>.Filter.Eq(r => r.Id, recordId);
         var record = await collection.Find(filter).FirstOrDefaultAsync();
         if (record is not null)
         {

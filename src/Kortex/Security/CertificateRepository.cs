@@ -59,14 +59,14 @@ namespace TorroZo.Data.Repositories.Kortex.Security
         }
 
         /// <summary>
-        /// Matches status 1 and a "validTo" at or before the threshold; a certificate that has no
+        /// Matches Active status and a "validTo" at or before the threshold; a certificate with no
         /// "validTo" field is not returned.
         /// </summary>
         public async Task<List<Certificate>> GetExpiringCertificatesAsync(DateTime thresholdDate)
         {
             var query = new Dictionary<string, object>
             {
-                { "status", 1 },
+                { "status", (int)EntityStatus.Active },
                 { "validTo", new Dictionary<string, object> { { "$lte", thresholdDate } } }
             };
 

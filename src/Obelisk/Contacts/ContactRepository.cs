@@ -169,7 +169,9 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
                     { "vcard_data", contact.VcardData },
                     { "modified_on_utc", contact.ModifiedOnUtc },
                     { "last_modified", contact.LastModified },
-                    { "etag", contact.Etag }
+                    { "etag", contact.Etag },
+                    { "is_deleted", contact.IsDeleted },
+                    { "deleted_on_utc", contact.DeletedOnUtc }
                 });
 
             // A match whose fields already hold these values counts as not modified and returns
@@ -197,9 +199,8 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
             contact.LastModified = DateTime.UtcNow;
             contact.Etag = Guid.NewGuid().ToString();
 
-            // UpdateAsync writes no is-deleted or deleted-on field, so only the timestamps and a
-            // fresh etag reach the database; the IsDeleted and DeletedOnUtc set above stay on this
-            // object. UpdateAsync also overwrites the etag set here with another new one.
+            // UpdateAsync writes the is-deleted and deleted-on fields with the others; it also
+            // overwrites the etag set here with another new one.
             return await UpdateAsync(contact, cancellationToken);
         }
         catch (Exception)

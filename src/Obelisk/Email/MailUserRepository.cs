@@ -294,10 +294,10 @@ public class MailUserRepository : DataRepository
 		salt ??= GenerateSalt();
 		// PBKDF2 with SHA-256 and 10000 iterations. Changing the iteration count, hash algorithm
 		// or salt encoding means existing stored hashes no longer verify.
-		var pbkdf2 = new System.Security.Cryptography.Rfc2898DeriveBytes(password,
-			System.Text.Encoding.UTF8.GetBytes(salt),
+		var pbkdf2 = new global::System.Security.Cryptography.Rfc2898DeriveBytes(password,
+			global::System.Text.Encoding.UTF8.GetBytes(salt),
 			10000,
-			System.Security.Cryptography.HashAlgorithmName.SHA256);
+			global::System.Security.Cryptography.HashAlgorithmName.SHA256);
 
 		// 32 derived bytes become a 44-character Base64 string, so a stored value is "salt:hash",
 		// about 69 characters.
@@ -335,7 +335,7 @@ public class MailUserRepository : DataRepository
 	private static string GenerateSalt()
 	{
 		var saltBytes = new byte[16];
-		using var rng = System.Security.Cryptography.RandomNumberGenerator.Create();
+		using var rng = global::System.Security.Cryptography.RandomNumberGenerator.Create();
 		rng.GetBytes(saltBytes);
 		return Convert.ToBase64String(saltBytes);
 	}

@@ -48,7 +48,7 @@ public class AuditLogRepository
 
     public async Task<List<SecurityAuditLog>> GetSecurityEventsBySeverityAsync(string severity, int limit = 100)
     {
-        return await _db.SecurityAuditLogs
+        return await _db.SecurityAuditLogs.Where(l => l.Severity == severity)
                         .OrderByDescending(l => l.Timestamp)
                         .Limit(limit)
                         .FetchAsync<SecurityAuditLog>();

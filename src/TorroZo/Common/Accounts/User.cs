@@ -1,0 +1,10 @@
+namespace TorroZo.Common.Accounts;
+
+/// <summary>A user of the older account model (long ids), read through dictionary filters.</summary>
+public class User
+{
+    public long Id { get; set; }
+    public string Email { get; set; } = "";
+    public long OwnerAccountId { get; set; }
+    public long AssociatedSalesChannelId { get; set; }
+}

@@ -1,0 +1,2 @@
+// Websites/BannerRepository imports this namespace but uses no type from it; it only has to exist.
+namespace TorroZo.Common.HelperClasses;

@@ -1,0 +1,2 @@
+// Websites/CartItemRepository imports this namespace but uses no type from it; it only has to exist.
+namespace TorroZo.Data.Repositories.Shared;
