@@ -27,10 +27,17 @@ public static class StandIn
     {
         var port = FreePort();
         var script = Path.Combine(RepositoryRoot(), "stubs", name, "server.mjs");
+        // The output is read and dropped, so the server never holds the test run's output open.
         var server = Process.Start(new ProcessStartInfo("node", $"\"{script}\"")
         {
-            Environment = { [portVariable] = port.ToString() }
+            Environment = { [portVariable] = port.ToString() },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
         })!;
+        server.OutputDataReceived += (_, _) => { };
+        server.ErrorDataReceived += (_, _) => { };
+        server.BeginOutputReadLine();
+        server.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill(true);
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (DateTime.UtcNow < deadline && !server.HasExited)

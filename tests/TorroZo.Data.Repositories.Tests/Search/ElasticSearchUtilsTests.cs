@@ -9,7 +9,10 @@ public class CachedUser
 /// <summary>ElasticSearchUtils against the Elasticsearch stand-in. One class: the tests share the default core's settings.</summary>
 public class ElasticSearchUtilsTests
 {
-    private static readonly Lazy<string> Url = new(() => $"http://127.0.0.1:{StandIn.Start("elasticsearch", "ELASTIC_PORT")}");
+    private static readonly Lazy<string> Url = new(() =>
+        Environment.GetEnvironmentVariable("TORROZO_ELASTIC_URL") is { Length: > 0 } configured
+            ? configured
+            : $"http://127.0.0.1:{StandIn.Start("elasticsearch", "ELASTIC_PORT")}");
 
     private static void UseSearch(string uri)
     {
