@@ -1,7 +1,2 @@
+// Biz/Search/SearchRepository imports this namespace but uses no type from it; it only has to exist.
 namespace DbLinq;
-
-/// <summary>
-/// Keeps the namespace DbLinq, which Biz/Search/SearchRepository.cs imports but uses nothing from
-/// (a leftover of an earlier LINQ provider).
-/// </summary>
-internal static class DbLinqNamespace;

@@ -18,9 +18,9 @@ public static class BsonValues
             case BsonValue bson:
                 return bson;
             case RestmeObjectId id:
-                return id.IsEmpty ? BsonNull.Value : IdValue(id.Value);
+                return id.ToBson();
             case string text:
-                return IsIdType(memberType) ? IdValue(text) : new BsonString(text);
+                return IsIdType(memberType) ? new RestmeObjectId(text).ToBson() : new BsonString(text);
             case Enum:
                 return Convert.GetTypeCode(value) is TypeCode.Int64 or TypeCode.UInt64 or TypeCode.UInt32
                     ? new BsonInt64(Convert.ToInt64(value))
@@ -39,6 +39,4 @@ public static class BsonValues
     }
 
     private static bool IsIdType(Type? type) => (Nullable.GetUnderlyingType(type ?? typeof(object)) ?? type) == typeof(RestmeObjectId);
-
-    private static BsonValue IdValue(string value) => ObjectId.TryParse(value, out var objectId) ? objectId : new BsonString(value);
 }
