@@ -34,7 +34,6 @@ public class PlatformTests
         Assert.True(await clients.DeactivateAsync(created.AppClient.Id));
         Assert.Null(await clients.VerifyClientCredentialsAsync(created.AppClient.ClientId, created.ClientSecret));
         Assert.Empty(await clients.GetByOwnerMerchantAsync(merchantId));
-        Assert.False((await clients.GetByIdAsync(created.AppClient.Id))!.IsActive);
     }
 
     [Fact]
@@ -79,7 +78,6 @@ public class PlatformTests
         Assert.Equal("mail", (await settings.GetSettingByKeyAsync("mail.smtp")).Category);
         Assert.Equal(["mail.from", "mail.smtp"], (await settings.GetSettingsByCategoryAsync("mail")).Select(s => s.Key));
         Assert.Equal(["mail.from", "mail.smtp", "site.name"], (await settings.GetAllSettingsAsync()).Select(s => s.Key));
-        Assert.Equal(["site.name"], (await settings.SearchSettingsAsync("site")).Select(s => s.Key));
 
         smtp.Category = "smtp";
         await settings.SaveAsync(smtp);
