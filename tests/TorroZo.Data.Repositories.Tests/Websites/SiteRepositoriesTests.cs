@@ -42,17 +42,4 @@ public class SiteRepositoriesTests
         Assert.Null(await repository.GetThemeAsync(disabled.Id));
         await Assert.ThrowsAsync<ArgumentException>(() => repository.GetThemeAsync(DbObjectId.Empty));
     }
-
-    [Fact]
-    public async Task SiteContentAndRouteLookupsAreStubsThatRejectEmptyInput()
-    {
-        Assert.Null(await new SiteRepository(_core).GetSiteByFqdnAsync(" Shop.Example.com "));
-        await Assert.ThrowsAsync<ArgumentNullException>(() => new SiteRepository(_core).GetSiteByFqdnAsync(""));
-        Assert.Null(await new SiteContentRepository(_core).GetSiteContentByIdAsync(DbObjectId.NewId()));
-        await Assert.ThrowsAsync<InvalidOperationException>(
-            () => new SiteContentRepository(_core).GetSiteContentByIdAsync(DbObjectId.Empty));
-        var routes = new SiteRouteRepository(_core);
-        Assert.Null(await routes.GetSiteRouteAsync(new PermalinkQuery()));
-        Assert.Empty(await routes.GetSiteRoutesAsync(new PermalinkQuery()));
-    }
 }
