@@ -41,6 +41,7 @@ public interface IMongoQuery<T>
 
     Task<List<T>> ToListAsync();
     Task<T?> FirstOrDefaultAsync();
+    /// <summary>Counts every match, whatever Skip and Take say.</summary>
     Task<long> CountAsync();
     Task<bool> AnyAsync();
 
