@@ -8,7 +8,7 @@ public class Rest(string baseUrl)
 {
     private static readonly HttpClient Http = new();
 
-    public string BaseUrl { get; } = baseUrl.TrimEnd('/');
+    private string BaseUrl { get; } = baseUrl.TrimEnd('/');
 
     /// <summary>Stores the stream's bytes under the path, replacing what was there.</summary>
     public async Task PostAsync(string path, Stream data)

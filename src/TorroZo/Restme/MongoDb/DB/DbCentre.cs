@@ -21,7 +21,7 @@ public partial class DbCentre : IDisposable
         Database = _client.GetDatabase(oeCore.MongoDatabaseName);
     }
 
-    public IMongoDatabase Database { get; }
+    private IMongoDatabase Database { get; }
 
     /// <summary>The collection of T: named by its collection attribute, else its lower-cased class name.</summary>
     public IMongoCollection<T> GetCollection<T>(string? name = null)
