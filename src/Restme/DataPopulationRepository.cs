@@ -200,15 +200,13 @@ public class DataPopulationRepository : DataRepository
 
 
     /// <summary>
-    /// Gets the collection name for a given entity type based on its class name
+    /// Gets the collection name for a given entity type: the one DbCentre stores it in
     /// </summary>
     private string GetCollectionName<T>() where T : BaseEntity
     {
-        var entityType = typeof(T);
-        var attribute  = entityType.GetCustomAttribute<DbCollectionAttribute>();
-        // An explicit DbCollectionAttribute name wins. Otherwise the class name is lower-cased
-        // without separators, e.g. CustomerOrder maps to "customerorder".
-        return attribute?.CollectionName ?? entityType.Name.ToLowerInvariant();
+        // A collection attribute's name wins. Otherwise the class name is lower-cased without
+        // separators, e.g. CustomerOrder maps to "customerorder", and Tag<BrandData> to "tag_branddata".
+        return DbCentre.CollectionName(typeof(T));
     }
 
     /// <summary>

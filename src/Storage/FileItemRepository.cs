@@ -24,7 +24,7 @@ public class FileItemRepository : DataRepository
         var id = await DbCentre.LegacyFileItems.Where(fi => fi.LegacyId == fileItemId)
             .Select(fi => fi.Id)
             .FetchAsync();
-        return id;
+        return id.Count > 0 ? id[0] : (DbObjectId?)null;
     }
 
     public async Task<FileItem> GetFileItemAsync(DbObjectId id)

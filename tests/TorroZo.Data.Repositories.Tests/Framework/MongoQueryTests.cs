@@ -46,9 +46,6 @@ public class MongoQueryTests
         Assert.Equal(["item1", "item3"], page.Select(p => p.Name));
         Assert.Equal(3, await active.CountAsync());
 
-        TestItem? byText = await Items.Query("name = @name and status = 10").Params(new { name = "item2" }).FetchAsync();
-        Assert.Equal(items[1].Id, byText!.Id);
-
         var ids = new List<DbObjectId> { items[0].Id, items[3].Id };
         Assert.Equal(2, await Items.Where(x => x.Id.IsOneOf(ids)).CountAsync());
         Assert.Equal(4, await Items.Where(ids.Count > 0, x => x.Id.IsOneOf(ids)).CountAsync());
@@ -85,20 +82,20 @@ public class MongoQueryTests
 public class OeCoreCacheTests
 {
     [Fact]
-    public async Task CacheHitsMissesAndInvalidation()
+    public async Task FindmeServesWhatCachemeStoredElseRunsTheFallback()
     {
         var core = new OeCore();
         var key = "cache-" + Guid.NewGuid();
         var calls = 0;
         Task<string> Load() => Task.FromResult("value" + ++calls);
 
+        // FindmeAsync leaves caching to the fallback, so an uncached key runs it each time.
         Assert.Equal("value1", await core.FindmeAsync(key, fallback: Load));
-        Assert.Equal("value1", await new OeCore().FindmeAsync(key, factory: Load));
-
-        await core.CachemeAsync(key, null, ttlSeconds: 1);
-        Assert.Equal("value2", await core.FindmeAsync(key, fallback: Load));
+        Assert.Equal("value2", await core.FindmeAsync(key, factory: Load));
 
         await core.CachemeAsync(key, "set", 60);
-        Assert.Equal("set", await core.FindmeAsync(key, factory: Load));
+        Assert.Equal("set", await new OeCore().FindmeAsync(key, fallback: Load));
+        await core.CachemeAsync(key, null, ttlSeconds: 1);
+        Assert.Equal("value3", await core.FindmeAsync(key, factory: Load));
     }
 }

@@ -1,5 +1,4 @@
 using MongoDB.Bson;
-using TorroZo.Restme.MongoDb.CoreLibs;
 using TorroZo.Restme.MongoDb.Utils;
 using TorroZo.Restme.Utils;
 
@@ -16,7 +15,7 @@ public class TestItem : BaseEntity
     public DateTime? ModifiedOnUtc { get; set; }
 }
 
-/// <summary>How dictionaries, sort strings and SQL-like strings become stored filters.</summary>
+/// <summary>How dictionaries and sort strings become stored filters.</summary>
 public class QueryTranslationTests
 {
     private static readonly string Owner = ObjectId.GenerateNewId().ToString();
@@ -44,25 +43,5 @@ public class QueryTranslationTests
         _ = OeCore.InstanceDefault;
         Assert.Equal(BsonDocument.Parse("{ sortOrder: 1, _id: -1, name: 1 }"), SortParser.Parse(typeof(TestItem), "sortorder asc, Id DESC, name"));
         Assert.Throws<FormatException>(() => SortParser.Parse(typeof(TestItem), "name sideways"));
-    }
-
-    [Fact]
-    public void SqlLikeStringsBindParametersCaseInsensitively()
-    {
-        _ = OeCore.InstanceDefault;
-        var filter = SqlFilterParser.Parse(typeof(TestItem),
-            "Name = @name and status = 10 and (SortOrder in (1, 2) or SortOrder >= @min) and OwnerMerchantId != @owner and name like 'a%'",
-            new { NAME = "x'y", Min = 5, owner = Owner });
-
-        Assert.Equal(BsonDocument.Parse(
-            $"{{ $and: [{{ name: \"x'y\" }}, {{ status: 10 }}, {{ $or: [{{ sortOrder: {{ $in: [1, 2] }} }}, {{ sortOrder: {{ $gte: 5 }} }}] }}, " +
-            $"{{ ownerMerchantId: {{ $ne: ObjectId('{Owner}') }} }}, {{ name: /^a.*$/i }}] }}"), filter);
-    }
-
-    [Fact]
-    public void SqlLikeStringsRefuseWhatTheyCannotRead()
-    {
-        Assert.Throws<NotSupportedException>(() => SqlFilterParser.Parse(typeof(TestItem), "Id in (select id from products)", null));
-        Assert.Throws<ArgumentException>(() => SqlFilterParser.Parse(typeof(TestItem), "Name = @missing", new { other = 1 }));
     }
 }

@@ -5,7 +5,6 @@ using TorroZo.Common.Platform;
 using TorroZo.Common.System;
 using TorroZo.Data.Repositories.Payments;
 using TorroZo.Data.Repositories.Platform;
-using TorroZo.Data.Repositories.Platform.HealthChecks;
 using TorroZo.Data.Repositories.System;
 
 namespace TorroZo.Data.Repositories.Tests.Platform;
@@ -47,10 +46,15 @@ public class PlatformTests
             new Product { Name = "old", Status = WorkflowStatus.Active, CreatedOnUtc = DateTime.UtcNow.AddDays(-40) },
             new Product { Name = "draft", Status = WorkflowStatus.Draft, CreatedOnUtc = DateTime.UtcNow }
         ]);
-        var health = new HealthCheckRepository(_core);
+        var health = new Repositories.Platform.HealthChecks.HealthCheckRepository(_core);
 
         Assert.True(await health.SelectQueryCheckAsync());
         Assert.Equal("new", Assert.Single(await health.ComplexQueryCheckAsync()).Name);
+
+        // The older health check runs the same queries through dictionaries and a sort string.
+        var older = new Repositories.Platform.HealthCheckRepository(_core);
+        Assert.True(await older.SelectQueryCheckAsync());
+        Assert.Equal("new", Assert.Single(await older.ComplexQueryCheckAsync()).Name);
     }
 
     [Fact]

@@ -1,5 +1,8 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using MongoDB.Bson;
+using TorroZo.Common.Biz.Customers;
+using TorroZo.Common.Directory;
+using TorroZo.Data.Repositories.Core.Accounts;
 using TorroZo.Data.Repositories.Restme;
 using TorroZo.Data.Repositories.Tests.Framework;
 
@@ -29,6 +32,10 @@ public class DataPopulationRepositoryTests
 
         var sorted = await Repository.ExecuteQueryAsync("testitem", "{ sortOrder: { $gte: 1 } }", "{ sortOrder: 1 }", 1);
         Assert.Equal("b", sorted.Single()["name"].AsString);
+
+        // A generic entity is read from the collection DbCentre stored it in.
+        var group = await new CustomerGroupRepository(_core).CreateAsync(new Tag<CustomerGroupData> { Name = "VIP" });
+        Assert.Equal("VIP", (await Repository.GetEntityByIdAsync<Tag<CustomerGroupData>>(group.Id.ToString()))!.Name);
     }
 
     [Fact]

@@ -61,6 +61,7 @@ public class StorageRepositoryTests
         Assert.Equal(id, await repository.GetFileItemIdAsync(42));
         Assert.Equal(id, (await repository.GetFileItemAsync(42L)).Id);
         Assert.Null(await repository.GetFileItemIdAsync(0));
+        Assert.Null(await repository.GetFileItemIdAsync(43));
     }
 
     [Fact]

@@ -18,7 +18,6 @@ public partial class OeCore
 {
     private static readonly Lazy<OeCore> DefaultInstance = new(() => new OeCore());
     private static readonly MemoryCache Cache = new(new MemoryCacheOptions());
-    private const int DefaultCacheTtlSeconds = 300;
 
     static OeCore()
     {
@@ -63,12 +62,12 @@ public partial class OeCore
 
     public static void LogInformation(string message) => Logger.LogInformation("{Message}", message);
 
-    /// <summary>Returns the cached value for the key, or runs the fallback and caches what it gives.</summary>
-    public Task<T> FindmeAsync<T>(string key, Func<Task<T>> fallback, int ttlSeconds = DefaultCacheTtlSeconds)
-        => FindOrCreateAsync(key, fallback, ttlSeconds);
-
-    public Task<T> FindmeAsync<T>(string key, Func<Task<T>> factory, int? ttlSeconds = null)
-        => FindOrCreateAsync(key, factory, ttlSeconds ?? DefaultCacheTtlSeconds);
+    /// <summary>
+    /// Returns the cached value for the key, else what the fallback gives; the fallback caches
+    /// what it should through CachemeAsync, with its own lifetime.
+    /// </summary>
+    public async Task<T> FindmeAsync<T>(string key, Func<Task<T>> fallback)
+        => Cache.TryGetValue(key, out var cached) && cached is T hit ? hit : await fallback();
 
     /// <summary>Caches a value under the key; a null value (or no time to live) removes the entry.</summary>
     public Task CachemeAsync(string key, object? value, int ttlSeconds)
@@ -80,21 +79,18 @@ public partial class OeCore
         return Task.CompletedTask;
     }
 
-    private static async Task<T> FindOrCreateAsync<T>(string key, Func<Task<T>> factory, int ttlSeconds)
-    {
-        if (Cache.TryGetValue(key, out var cached) && cached is T hit)
-            return hit;
-        var value = await factory();
-        if (value != null && ttlSeconds > 0)
-            Cache.Set(key, value, TimeSpan.FromSeconds(ttlSeconds));
-        return value;
-    }
-
     private static string? Setting(string name)
     {
         var value = Environment.GetEnvironmentVariable(name);
         return string.IsNullOrWhiteSpace(value) ? null : value;
     }
+}
+
+/// <summary>FindmeAsync for the callers that name its fallback a factory.</summary>
+public static class OeCoreCacheExtensions
+{
+    public static Task<T> FindmeAsync<T>(this OeCore core, string key, Func<Task<T>> factory)
+        => core.FindmeAsync(key, fallback: factory);
 }
 
 /// <summary>Gives an entity a new id when it is inserted without one.</summary>

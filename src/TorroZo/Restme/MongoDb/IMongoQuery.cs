@@ -5,8 +5,7 @@ namespace TorroZo.Restme.MongoDb;
 
 /// <summary>
 /// A query over one collection, built by chaining filters, order and paging, then run by one of
-/// the terminal methods. Filters come from expressions, dictionaries of stored names, or SQL-like
-/// strings with @parameters.
+/// the terminal methods. Filters come from expressions or dictionaries of stored names.
 /// </summary>
 public interface IMongoQuery<T>
 {
@@ -17,8 +16,6 @@ public interface IMongoQuery<T>
 
     IMongoQuery<T> Query(Expression<Func<T, bool>> filter);
     IMongoQuery<T> Query(Dictionary<string, object> filter);
-    IMongoQuery<T> Query(string filter);
-    IMongoQuery<T> Params(object parameters);
     IMongoQuery<T> WithTransaction(IClientSessionHandle session);
 
     IMongoQuery<T> OrderBy<TKey>(Expression<Func<T, TKey>> key);

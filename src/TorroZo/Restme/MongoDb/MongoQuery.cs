@@ -3,7 +3,6 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using TorroZo.Collections;
-using TorroZo.Restme.MongoDb.CoreLibs;
 using TorroZo.Restme.MongoDb.LinqToMongo;
 using TorroZo.Restme.MongoDb.Utils;
 using TorroZo.Restme.Utils;
@@ -17,9 +16,7 @@ namespace TorroZo.Restme.MongoDb;
 public class MongoQuery<T>(IMongoCollection<T> collection) : IMongoQuery<T>
 {
     private List<FilterDefinition<T>> _filters = [];
-    private List<string> _textFilters = [];
     private List<SortDefinition<T>> _sorts = [];
-    private object? _parameters;
     private int? _skip;
     private int? _limit;
     private IClientSessionHandle? _session;
@@ -33,10 +30,6 @@ public class MongoQuery<T>(IMongoCollection<T> collection) : IMongoQuery<T>
 
     public IMongoQuery<T> Query(Dictionary<string, object> filter)
         => With(q => q._filters.Add(new BsonDocumentFilterDefinition<T>(ElementNames.FilterDocument(typeof(T), filter))));
-
-    public IMongoQuery<T> Query(string filter) => With(q => q._textFilters.Add(filter));
-
-    public IMongoQuery<T> Params(object parameters) => With(q => q._parameters = parameters);
 
     public IMongoQuery<T> WithTransaction(IClientSessionHandle session) => With(q => q._session = session);
 
@@ -151,15 +144,11 @@ public class MongoQuery<T>(IMongoCollection<T> collection) : IMongoQuery<T>
 
     private FilterDefinition<T> Filter()
     {
-        var filters = _filters
-            .Concat(_textFilters.Select(text => (FilterDefinition<T>)new BsonDocumentFilterDefinition<T>(
-                SqlFilterParser.Parse(typeof(T), text, _parameters))))
-            .ToList();
-        return filters.Count switch
+        return _filters.Count switch
         {
             0 => Builders<T>.Filter.Empty,
-            1 => filters[0],
-            _ => Builders<T>.Filter.And(filters)
+            1 => _filters[0],
+            _ => Builders<T>.Filter.And(_filters)
         };
     }
 
@@ -179,7 +168,6 @@ public class MongoQuery<T>(IMongoCollection<T> collection) : IMongoQuery<T>
     {
         var copy = (MongoQuery<T>)MemberwiseClone();
         copy._filters = [.. _filters];
-        copy._textFilters = [.. _textFilters];
         copy._sorts = [.. _sorts];
         change(copy);
         return copy;
