@@ -226,7 +226,9 @@ namespace TorroZo.Data.Repositories
                 var query = new
                 {
                     query = sqlQuery,
-                    fetch_size = 1 // We only need the first match
+                    // The first match is enough unless the rows are validated: then a page of
+                    // ElasticSearch's default size, so the first row that passes can be found
+                    fetch_size = additionalValidation == null ? 1 : 1000
                 };
 
                 // Execute SQL query using ElasticSearch's SQL API

@@ -52,6 +52,11 @@ namespace TorroZo.Data.Repositories.Kortex
             // guaranteed unique.
             configuration.Version = Guid.NewGuid().ToString("N").Substring(0, 8);
 
+            if (configuration.Id.IsEmpty)
+            {
+                configuration.Id = RestmeObjectId.NewId();
+            }
+
             var collection = DbCentre.GetCollection<NeuronConfiguration>();
             // Upsert inserts the document when no record has this Id, so the same method both
             // creates and updates.

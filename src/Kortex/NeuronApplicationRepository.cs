@@ -57,8 +57,12 @@ public class NeuronApplicationRepository : DataRepository, IOEliteDataRepository
         }
     }    public async Task<NeuronApplication> SaveNeuronAsync(NeuronApplication neuron)
     {
-        // With upsert on, a new application is inserted and an existing one is replaced whole, so
-        // fields left unset on the passed object are lost.
+        // With upsert on, a new application is inserted (with a fresh Id) and an existing one is
+        // replaced whole, so fields left unset on the passed object are lost.
+        if (neuron.Id.IsEmpty)
+        {
+            neuron.Id = RestmeObjectId.NewId();
+        }
         await this.DbCentre
             .GetCollection<NeuronApplication>()
             .ReplaceOneAsync(n => n.Id == neuron.Id, neuron, new ReplaceOptions { IsUpsert = true });

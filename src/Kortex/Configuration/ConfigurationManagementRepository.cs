@@ -69,6 +69,11 @@ public class ConfigurationManagementRepository : DataRepository, IOEliteDataRepo
         // can be compared for change detection but not ordered.
         configuration.Version = Guid.NewGuid().ToString("N")[..8]; // Generate version string
 
+        if (configuration.Id.IsEmpty)
+        {
+            configuration.Id = DbObjectId.NewId();
+        }
+
         var collection = DbCentre.GetCollection<NeuronConfiguration>();
         // The upsert inserts when no document has this Id and replaces the whole document
         // otherwise.

@@ -65,7 +65,11 @@ public class NeuronApplicationRepository : DataRepository, IOEliteDataRepository
     public async Task<NeuronApplication?> SaveNeuronAsync(NeuronApplication neuron)
     {
         // Whether Id matches or not, one document ends up stored, so the same call both creates
-        // and updates.
+        // and updates; a new application gets a fresh Id.
+        if (neuron.Id.IsEmpty)
+        {
+            neuron.Id = DbObjectId.NewId();
+        }
         await DbCentre.GetCollection<NeuronApplication>()
                              .ReplaceOneAsync(n => n.Id == neuron.Id, neuron,
                                               new ReplaceOptions { IsUpsert = true });

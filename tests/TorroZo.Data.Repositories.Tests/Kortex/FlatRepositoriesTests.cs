@@ -50,8 +50,8 @@ public class FlatRepositoriesTests
     public async Task NeuronConfigurationIsVersionedOnSaveAndDeactivated()
     {
         var repository = new ConfigurationManagementRepository(_core);
-        var saved = await repository.SaveConfigurationAsync(new NeuronConfiguration { Id = DbObjectId.NewId(), NeuronId = "billing", Environment = "prod", IsActive = true });
-        await repository.SaveConfigurationAsync(new NeuronConfiguration { Id = DbObjectId.NewId(), NeuronId = "billing", Environment = "dev", IsActive = true });
+        var saved = await repository.SaveConfigurationAsync(new NeuronConfiguration { NeuronId = "billing", Environment = "prod", IsActive = true });
+        await repository.SaveConfigurationAsync(new NeuronConfiguration { NeuronId = "billing", Environment = "dev", IsActive = true });
 
         Assert.Equal(saved.Version, await repository.GetLatestVersionAsync("billing", "prod"));
         Assert.Equal(2, (await repository.GetConfigurationsByNeuronAsync("billing")).Count);
@@ -103,8 +103,8 @@ public class FlatRepositoriesTests
     public async Task NeuronActiveApplicationIsFoundByClientAndStampedOnAccess()
     {
         var repository = new NeuronApplicationRepository(_core);
-        await repository.SaveNeuronAsync(new NeuronApplication { Id = DbObjectId.NewId(), NeuronId = "billing", ClientId = "c1", IsActive = true });
-        await repository.SaveNeuronAsync(new NeuronApplication { Id = DbObjectId.NewId(), NeuronId = "old", ClientId = "c2" });
+        await repository.SaveNeuronAsync(new NeuronApplication { NeuronId = "billing", ClientId = "c1", IsActive = true });
+        await repository.SaveNeuronAsync(new NeuronApplication { NeuronId = "old", ClientId = "c2" });
 
         Assert.Equal("billing", (await repository.GetNeuronByClientIdAsync("c1"))!.NeuronId);
         Assert.Null(await repository.GetNeuronByClientIdAsync("c2"));

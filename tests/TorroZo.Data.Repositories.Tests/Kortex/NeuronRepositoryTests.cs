@@ -13,9 +13,9 @@ public class NeuronRepositoryTests
         var repository = new ConfigurationManagementRepository(_core);
         var saved = await repository.SaveConfigurationAsync(new NeuronConfiguration
         {
-            Id = DbObjectId.NewId(), NeuronId = "billing", Environment = "prod", IsActive = true
+            NeuronId = "billing", Environment = "prod", IsActive = true
         });
-        await repository.SaveConfigurationAsync(new NeuronConfiguration { Id = DbObjectId.NewId(), NeuronId = "billing", Environment = "dev", IsActive = true });
+        await repository.SaveConfigurationAsync(new NeuronConfiguration { NeuronId = "billing", Environment = "dev", IsActive = true });
 
         Assert.Equal(8, saved.Version.Length);
         Assert.Equal(saved.Version, await repository.GetLatestVersionAsync("billing", "prod"));
@@ -31,8 +31,8 @@ public class NeuronRepositoryTests
     public async Task ActiveApplicationIsFoundByNeuronOrClientAndStampedOnAccess()
     {
         var repository = new NeuronApplicationRepository(_core);
-        await repository.SaveNeuronAsync(new NeuronApplication { Id = DbObjectId.NewId(), NeuronId = "billing", ClientId = "c1", IsActive = true });
-        await repository.SaveNeuronAsync(new NeuronApplication { Id = DbObjectId.NewId(), NeuronId = "old", ClientId = "c2" });
+        await repository.SaveNeuronAsync(new NeuronApplication { NeuronId = "billing", ClientId = "c1", IsActive = true });
+        await repository.SaveNeuronAsync(new NeuronApplication { NeuronId = "old", ClientId = "c2" });
 
         Assert.Equal("billing", (await repository.GetNeuronByClientIdAsync("c1"))!.NeuronId);
         Assert.Null(await repository.GetNeuronAsync("old"));

@@ -44,6 +44,11 @@ public class ElasticSearchUtilsTests
         Assert.Equal("Bob", again.Name);
         Assert.Equal(["u2"], calls);
 
+        // Validation reads past the first row: the first row that passes wins.
+        var valid = await ElasticSearchUtils.FindmeAsync<CachedUser>($"SELECT * FROM \"{index}\" ORDER BY id",
+            additionalValidation: user => Task.FromResult(user.Name == "Bob"), indexName: index);
+        Assert.Equal("u2", valid.Id);
+
         UseSearch("");
         var unconfigured = await ElasticSearchUtils.FindmeAsync("SELECT 1", refreshAction: Refresh(new CachedUser { Id = "u3" }, calls));
         Assert.Equal("u3", unconfigured.Id);
