@@ -38,8 +38,8 @@ public partial class ProductPerformanceQueryBuilder
 
     /// <summary>
     /// Returns true, and so takes the joined path, whenever OwnerMerchantId is missing, or when
-    /// statuses, categories or product IDs are given; the simple path is used only with an owner
-    /// merchant and none of those lists.
+    /// statuses, categories, product IDs or a product field's range (created date, stock unit
+    /// price) are given; the simple path is used only with an owner merchant and none of those.
     /// </summary>
     private bool RequiresAggregation(ProductQuery query)
     {
@@ -47,7 +47,9 @@ public partial class ProductPerformanceQueryBuilder
         return !query.OwnerMerchantId.IsNotNullOrEmpty() || 
                query.Statuses?.Any() == true || 
                query.CategoryIds?.Length > 0 ||
-               query.ProductIds?.Length > 0;
+               query.ProductIds?.Length > 0 ||
+               query.CreatedOnUtcFrom.HasValue || query.CreatedOnUtcTo.HasValue ||
+               query.StockUnitPriceFrom.HasValue || query.StockUnitPriceTo.HasValue;
     }
 
     private async Task<ProductPerformanceCollection> ExecuteWithAggregationAsync(ProductQuery query)

@@ -78,8 +78,8 @@ public class PriceRepository : DataRepository
     }
 
     /// <summary>
-    /// Gets a page of the prices valid at the query's time (now when not given), optionally of one
-    /// product, variant or purpose; ordered as GetProductPricesAsync orders them
+    /// Gets every price valid at the query's time (now when not given), optionally of one product,
+    /// variant or purpose; ordered as GetProductPricesAsync orders them
     /// </summary>
     public async Task<PriceCollection> GetPricesAsync(PriceQuery priceQuery)
     {
@@ -92,10 +92,6 @@ public class PriceRepository : DataRepository
             query = query.Where(p => p.ProductVariantId == productVariantId);
         if (priceQuery.PricePurpose is { } pricePurpose)
             query = query.Where(p => p.PricePurpose == pricePurpose);
-
-        // PageIndex is zero-based; a PageSize of 0 or less returns every valid price.
-        if (priceQuery.PageSize > 0)
-            query = query.Skip(priceQuery.PageIndex * priceQuery.PageSize).Take(priceQuery.PageSize);
 
         return await query
             .Where(p => p.ValidFromUtc == null || p.ValidFromUtc <= checkDate)

@@ -45,7 +45,12 @@ public class ProductsTests
         Assert.Equal(tier.Id, tiers.Single().Id);
         Assert.Equal([tier.Id, standard.Id], (await prices.GetProductPricesAsync(product)).Select(p => p.Id));
         Assert.Equal(standard.Id, (await prices.GetCurrentPriceAsync(product, pricePurpose: PricePurpose.Sale)).Id);
-        Assert.Equal(3, (await prices.GetPricesAsync(new PriceQuery { PageSize = 0 })).Count);
+        Assert.Equal(3, (await prices.GetPricesAsync(new PriceQuery())).Count);
+
+        // A tier price behind a page's worth of newer standard prices is still found.
+        foreach (var _ in Enumerable.Range(0, 20))
+            await prices.CreatePriceAsync(new Price { ProductId = product });
+        Assert.Equal(tier.Id, (await new TierPriceRepository(_core).GetTierPricesAsync(new PriceQuery { ProductId = product })).Single().Id);
     }
 
     [Fact]
@@ -102,5 +107,8 @@ public class ProductsTests
         Assert.Equal(cheap.Id, (await performances.GetProductPerformancesAsync(new ProductQuery { ProductIds = [cheap.Id, dear.Id], SalesChannelId = channel })).Single().ProductId);
         Assert.Equal(dear.Id, (await performances.GetProductPerformancesAsync(new SiteProductQuery { ProductIds = [cheap.Id, dear.Id], WebsiteId = site })).Single().ProductId);
         Assert.Equal(dear.Id, (await performances.GetProductPerformancesAsync(new ProductQuery { OwnerMerchantId = _merchant, CategoryIds = [category], StockUnitPriceFrom = 10, StockUnitPriceTo = 60 })).Single().ProductId);
+        // An owner with a product field's range still joins the products.
+        Assert.Equal(dear.Id, (await performances.GetProductPerformancesAsync(new ProductQuery { OwnerMerchantId = _merchant, StockUnitPriceFrom = 30 })).Single().ProductId);
+        Assert.Empty(await performances.GetProductPerformancesAsync(new ProductQuery { OwnerMerchantId = _merchant, CreatedOnUtcFrom = DateTime.UtcNow.AddDays(1) }));
     }
 }
