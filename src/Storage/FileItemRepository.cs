@@ -99,8 +99,8 @@ public class FileItemRepository : DataRepository
     {
         if(fileItem == null) return null;
         fileItem.LastTimeModifiedUtc = DateTime.UtcNow;
-        // Without non-empty data only the modified time changes, and that change stays on the
-        // passed object; no database write happens here.
+        // Without non-empty data only the modified time changes; the record is written back
+        // either way.
         if(data?.Length > 0)
         {
             var targetStorageServer = GetStorageServer(fileItem.StorageType);
@@ -113,6 +113,7 @@ public class FileItemRepository : DataRepository
             }
         }
 
+        await DbCentre.FileItems.ReplaceAsync(fileItem);
         return fileItem;
     }
 

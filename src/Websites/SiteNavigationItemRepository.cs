@@ -14,8 +14,7 @@ public class SiteNavigationItemRepository : DataRepository
 
 
     /// <summary>
-    /// Both checks must pass before any read. The fetch itself does not filter by domain owner, so
-    /// every stored item is returned.
+    /// Both checks must pass before any read. Only the domain owner's items are returned.
     /// </summary>
     public async Task<CategoryCollection<SiteNavigationData>> GetSiteNavigationItemsAsync(CategoryQuery query)
     {
@@ -32,6 +31,7 @@ public class SiteNavigationItemRepository : DataRepository
         // Items come back sorted by the three display orders in turn, so a tie on one level falls
         // to the next.
         var result = await DbCentre.SiteNavigations
+            .Where(x => x.OwnerMerchantId == query.FilterBy.DomainOwnerId)
             .OrderBy(x => x.DisplayOrder1)
             .ThenBy(x => x.DisplayOrder2)
             .ThenBy(x => x.DisplayOrder3)

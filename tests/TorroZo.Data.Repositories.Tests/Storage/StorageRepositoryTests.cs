@@ -45,6 +45,7 @@ public class StorageRepositoryTests
 
         var updated = await repository.UpdateFileItemAsync(report, Bytes("%PDF-1.7 longer"));
         Assert.Equal(15, updated.FileSize);
+        Assert.Equal(15, (await repository.GetFileItemAsync(report.Id)).FileSize);
         Assert.Equal("%PDF-1.7 longer", Encoding.UTF8.GetString((await _core.BizDataStorage.GetAsync(report.DirectAccessPath!))!));
     }
 

@@ -12,11 +12,12 @@ public class SiteRepositoriesTests
     [Fact]
     public async Task NavigationIsListedByItsThreeDisplayOrders()
     {
+        var owner = DbObjectId.NewId();
         var items = new[] { (2, 0, 0, "b"), (1, 2, 0, "a2"), (1, 1, 5, "a1y"), (1, 1, 3, "a1x") }
-            .Select(o => new SiteNavigation { DisplayOrder1 = o.Item1, DisplayOrder2 = o.Item2, DisplayOrder3 = o.Item3, Purpose = o.Item4 })
+            .Select(o => new SiteNavigation { OwnerMerchantId = owner, DisplayOrder1 = o.Item1, DisplayOrder2 = o.Item2, DisplayOrder3 = o.Item3, Purpose = o.Item4 })
             .ToList();
-        await Db.GetCollection<SiteNavigation>().InsertManyAsync(items);
-        var query = new CategoryQuery { FilterBy = { DomainOwnerId = DbObjectId.NewId() } };
+        await Db.GetCollection<SiteNavigation>().InsertManyAsync([.. items, new SiteNavigation { OwnerMerchantId = DbObjectId.NewId(), Purpose = "theirs" }]);
+        var query = new CategoryQuery { FilterBy = { DomainOwnerId = owner } };
 
         var navigation = await new SiteNavigationItemRepository(_core).GetSiteNavigationItemsAsync(query);
         Assert.Equal(["a1x", "a1y", "a2", "b"], navigation.Select(c => c.Purpose));
