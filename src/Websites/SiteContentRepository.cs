@@ -13,7 +13,7 @@ public class SiteContentRepository : DataRepository
 
 
     /// <summary>
-    /// Throws for a null or empty id; any other id yields a null result, as no lookup is made.
+    /// Throws for a null or empty id; otherwise the content with that id, or null.
     /// </summary>
     public async Task<SiteContent> GetSiteContentByIdAsync(DbObjectId contentId)
     {
@@ -22,6 +22,6 @@ public class SiteContentRepository : DataRepository
             throw new InvalidOperationException("Invalid site content id");
         }
 
-        return null;
+        return await DbCentre.WebsiteContents.Where(c => c.Id == contentId).FirstOrDefaultAsync();
     }
 }

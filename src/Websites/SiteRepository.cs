@@ -14,13 +14,12 @@ public class SiteRepository : DataRepository
 
     public async Task<Website> GetSiteByFqdnAsync(string fqdn)
     {
-        // Null or empty fails fast; a valid name is lowercased and trimmed, yet the method still
-        // returns null.
+        // Null or empty fails fast; a valid name is lowercased and trimmed, as stored names are.
         if (fqdn.IsNullOrEmpty())
         {
             throw new ArgumentNullException("fqdn");
         }
         fqdn = fqdn.ToLower().Trim();
-        return null;
+        return await DbCentre.Websites.Where(w => w.DefaultDomainName == fqdn).FirstOrDefaultAsync();
     }
 }

@@ -19,8 +19,10 @@ public class SiteRouteRepository : DataRepository
     /// <returns></returns>
     public async Task<Permalink> GetSiteRouteAsync(PermalinkQuery query)
     {
-        // No query is run; callers always receive null.
-        return null;
+        // Both fields are always part of the filter, even when UrlExpression is empty.
+        return await DbCentre.Permalinks
+            .Where(p => p.SiteId == query.SiteId && p.UrlExpression == query.UrlExpression)
+            .FirstOrDefaultAsync();
     }
 
 
@@ -31,7 +33,22 @@ public class SiteRouteRepository : DataRepository
     /// <returns></returns>
     public async Task<PermalinkCollection> GetSiteRoutesAsync(PermalinkQuery query)
     {
-        // Never null: callers always get an empty collection, whatever the query.
-        return new PermalinkCollection();
+        // The site id is always filtered on; the URL expression and product only when given.
+        var routes = DbCentre.Permalinks.Where(p => p.SiteId == query.SiteId);
+        if (StringExtensions.IsNotNullOrEmpty(query.UrlExpression))
+            routes = routes.Where(p => p.UrlExpression == query.UrlExpression);
+        if (query.ProductId.IsNotNullOrEmpty())
+            routes = routes.Where(p => p.ProductId == query.ProductId);
+        // The default puts the highest Id first.
+        var sorts = StringExtensions.IsNotNullOrEmpty(query.Sort) ? query.Sort : "Id desc";
+        var permalinks = await routes
+            .Sort(sorts)
+            .Skip(query.PageIndex * query.PageSize)
+            .Limit(query.PageSize)
+            .ToListAsync();
+
+        var collection = new PermalinkCollection();
+        collection.AddRange(permalinks);
+        return collection;
     }
 }

@@ -43,4 +43,35 @@ public class SiteRepositoriesTests
         Assert.Null(await repository.GetThemeAsync(disabled.Id));
         await Assert.ThrowsAsync<ArgumentException>(() => repository.GetThemeAsync(DbObjectId.Empty));
     }
+
+    [Fact]
+    public async Task SiteIsFoundByItsDomainWhateverItsCaseAndPadding()
+    {
+        var shop = new Website { DefaultDomainName = "shop.example.com" };
+        await Db.GetCollection<Website>().InsertManyAsync([shop, new Website { DefaultDomainName = "other.example.com" }]);
+
+        Assert.Equal(shop.Id, (await new SiteRepository(_core).GetSiteByFqdnAsync(" Shop.Example.com ")).Id);
+    }
+
+    [Fact]
+    public async Task ContentIsFoundByItsId()
+    {
+        var contents = new[] { new SiteContent(), new SiteContent() };
+        await Db.GetCollection<SiteContent>().InsertManyAsync(contents);
+
+        Assert.Equal(contents[1].Id, (await new SiteContentRepository(_core).GetSiteContentByIdAsync(contents[1].Id)).Id);
+    }
+
+    [Fact]
+    public async Task ARouteIsFoundByUrlAndTheRoutesOfOneSiteAreListedNewestFirst()
+    {
+        var site = DbObjectId.NewId();
+        var routes = new[] { (site, "/a"), (site, "/b"), (DbObjectId.NewId(), "/a") }
+            .Select(r => new Permalink { SiteId = r.Item1, UrlExpression = r.Item2 }).ToList();
+        await Db.GetCollection<Permalink>().InsertManyAsync(routes);
+        var repository = new SiteRouteRepository(_core);
+
+        Assert.Equal(routes[0].Id, (await repository.GetSiteRouteAsync(new PermalinkQuery { SiteId = site, UrlExpression = "/a" })).Id);
+        Assert.Equal(["/b", "/a"], (await repository.GetSiteRoutesAsync(new PermalinkQuery { SiteId = site })).Select(r => r.UrlExpression));
+    }
 }

@@ -10,6 +10,9 @@ public partial class DbCentre
     public IMongoQuery<CartItem> CartItems => Query<CartItem>();
     public IMongoQuery<WebsiteTheme> SiteThemes => Query<WebsiteTheme>();
     public IMongoQuery<SiteNavigation> SiteNavigations => Query<SiteNavigation>();
+    public IMongoQuery<Website> Websites => Query<Website>();
+    public IMongoQuery<SiteContent> WebsiteContents => Query<SiteContent>();
+    public IMongoQuery<Permalink> Permalinks => Query<Permalink>();
 
     public IMongoQuery<global::TorroZo.Common.Sites.Site> Sites => Query<global::TorroZo.Common.Sites.Site>();
     public IMongoQuery<global::TorroZo.Common.Sites.SiteContent> SiteContents => Query<global::TorroZo.Common.Sites.SiteContent>();
