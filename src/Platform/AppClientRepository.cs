@@ -35,10 +35,10 @@ public class AppClientRepository(OeCore oeCore) : DataRepository(oeCore)
 
         // Only a successful check updates the last-used time; failed attempts write nothing.
         client.LastUsedOnUtc = DateTime.UtcNow;
-        // Replaces the whole document, so any change made to this client between the read and this
-        // write is overwritten.
+        // Only the last-used time is written, so a change made to this client between the read and
+        // this write, such as a deactivation, is kept.
         await DbCentre.GetCollection<AppClient>()
-            .ReplaceOneAsync(c => c.Id == client.Id, client);
+            .UpdateOneAsync(c => c.Id == client.Id, Builders<AppClient>.Update.Set(c => c.LastUsedOnUtc, client.LastUsedOnUtc));
 
         return client;
     }
@@ -133,7 +133,8 @@ public class AppClientRepository(OeCore oeCore) : DataRepository(oeCore)
         appClient.UpdatedOnUtc = DateTime.UtcNow;
 
         await DbCentre.GetCollection<AppClient>()
-            .ReplaceOneAsync(c => c.Id == appClient.Id, appClient);
+            .UpdateOneAsync(c => c.Id == appClient.Id, Builders<AppClient>.Update
+                .Set(c => c.IsActive, false).Set(c => c.UpdatedOnUtc, appClient.UpdatedOnUtc));
         return true;
     }
 

@@ -177,24 +177,22 @@ public class AuthCredentialsRepository : DataRepository
         var collection = DbCentre.GetCollection<AuthCredentials>();
         var filter = global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentialsId);
         
-        // The count comes from the caller's earlier read, so two concurrent failures can both
-        // write the same value; Inc would not rely on that read. With currentFailedCount 4 the
-        // stored value becomes 5 and the lockout starts.
-        var newFailedCount = currentFailedCount + 1;
+        // The stored count is raised by one in the database, whatever count the caller read, so
+        // concurrent failures each count. With a stored count of 4 it becomes 5 and the lockout starts.
         var update = global::MongoDB.Driver.Builders<AuthCredentials>.Update
-            .Set(ac => ac.AccessFailedCount, newFailedCount);
-            
-        // Check if should lockout
-        if (newFailedCount >= 5) // MaxFailedLoginAttempts
-        {
-            // Lockout ends thirty minutes after the failure that crossed the threshold, and each
-            // later failure at or above five pushes the end further out.
-            update = update
-                .Set(ac => ac.LockoutEndUtc, DateTime.UtcNow.AddMinutes(30)) // LockoutDurationMinutes
-                .Set(ac => ac.LockoutEnabled, true);
-        }
-        
+            .Inc(ac => ac.AccessFailedCount, 1);
         var result = await collection.UpdateOneAsync(filter, update);
+            
+        // Check if should lockout: the stored count decides
+        var lockoutFilter = global::MongoDB.Driver.Builders<AuthCredentials>.Filter.And(filter,
+            global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Gte(ac => ac.AccessFailedCount, 5)); // MaxFailedLoginAttempts
+        // Lockout ends thirty minutes after the failure that crossed the threshold, and each
+        // later failure at or above five pushes the end further out.
+        update = global::MongoDB.Driver.Builders<AuthCredentials>.Update
+            .Set(ac => ac.LockoutEndUtc, DateTime.UtcNow.AddMinutes(30)) // LockoutDurationMinutes
+            .Set(ac => ac.LockoutEnabled, true);
+        await collection.UpdateOneAsync(lockoutFilter, update);
+        
         // ModifiedCount is zero when no document has that id, so false means nothing was written.
         return result.ModifiedCount > 0;
     }

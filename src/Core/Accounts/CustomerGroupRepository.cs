@@ -87,6 +87,8 @@ namespace TorroZo.Data.Repositories.Core.Accounts
             // only on Name.
             if (!string.IsNullOrEmpty(searchTerm))
                 query = query.Where(g => g.Name.Contains(searchTerm) || (g.Description != null && g.Description.Contains(searchTerm)));
+            if (isActive.HasValue)
+                query = isActive.Value ? query.Where(g => g.Status == ObjectStatus.Active) : query.Where(g => g.Status != ObjectStatus.Active);
             switch (sortBy)
             {
                 case "Name":
@@ -111,11 +113,13 @@ namespace TorroZo.Data.Repositories.Core.Accounts
         /// </summary>
         public async Task<long> CountAsync(DbObjectId merchantId, string? searchTerm = null, bool? isActive = null)
         {
-            // Uses the same merchant and term filters as SearchAsync so a count matches the
-            // unpaged search result; isActive is accepted but not applied in either method.
+            // Uses the same merchant, term and active-state filters as SearchAsync so a count
+            // matches the unpaged search result.
             var query = DbCentre.CustomerGroups.Where(g => g.OwnerMerchantId == merchantId);
             if (!string.IsNullOrEmpty(searchTerm))
                 query = query.Where(g => g.Name.Contains(searchTerm) || (g.Description != null && g.Description.Contains(searchTerm)));
+            if (isActive.HasValue)
+                query = isActive.Value ? query.Where(g => g.Status == ObjectStatus.Active) : query.Where(g => g.Status != ObjectStatus.Active);
             return await query.CountAsync();
         }
 

@@ -81,15 +81,16 @@ public class SocialIdentityRepository(OeCore oeCore) : DataRepository(oeCore)
     }
 
     /// <summary>
-    /// Matches on contact and provider whatever IsActive is, and UpdateOneAsync changes at most one
-    /// document, so with several matches only the first found is deactivated.
+    /// Matches the active link of the contact and provider, so an older inactive link for the same
+    /// provider is not the one hit.
     /// </summary>
     public async Task<bool> DeactivateByContactAndProviderAsync(DbObjectId contactId, SocialProvider provider)
     {
         var collection = DbCentre.GetCollection<SocialIdentity>();
         var filter = Builders<SocialIdentity>.Filter.And(
             Builders<SocialIdentity>.Filter.Eq(si => si.ContactId, contactId),
-            Builders<SocialIdentity>.Filter.Eq(si => si.Provider, provider)
+            Builders<SocialIdentity>.Filter.Eq(si => si.Provider, provider),
+            Builders<SocialIdentity>.Filter.Eq(si => si.IsActive, true)
         );
         var update = Builders<SocialIdentity>.Update.Set(si => si.IsActive, false);
 

@@ -124,7 +124,7 @@ namespace TorroZo.Data.Repositories.Core.Infrastructure
             }
             catch (Exception)
             {
-                return new List<ProxyConfiguration>();
+                throw;
             }
         }
     }

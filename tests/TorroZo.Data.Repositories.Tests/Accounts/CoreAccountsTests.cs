@@ -78,10 +78,14 @@ public class CoreAccountsTests
         Assert.Equal(vip.Id, (await groups.GetByNameAsync("VIP", _merchantId)).Id);
         Assert.Equal(["VIP", "Trade"], (await groups.SearchAsync(_merchantId, ascending: false)).Select(g => g.Name));
         Assert.Equal(1, await groups.CountAsync(_merchantId, "buyers"));
+        await groups.CreateAsync(new Tag<CustomerGroupData> { OwnerMerchantId = _merchantId, Name = "Old", Status = ObjectStatus.Inactive });
+        Assert.Equal(["Trade", "VIP"], (await groups.SearchAsync(_merchantId, isActive: true)).Select(g => g.Name));
+        Assert.Equal(["Old"], (await groups.SearchAsync(_merchantId, isActive: false)).Select(g => g.Name));
+        Assert.Equal(2, await groups.CountAsync(_merchantId, isActive: true));
 
         Assert.False(await groups.DeleteAsync(vip.Id, DbObjectId.NewId()));
         Assert.True(await groups.DeleteAsync(vip.Id, _merchantId));
-        Assert.Equal(["Trade"], (await groups.GetByMerchantAsync(_merchantId)).Select(g => g.Name));
+        Assert.Equal(["Trade", "Old"], (await groups.GetByMerchantAsync(_merchantId)).Select(g => g.Name));
     }
 
     [Fact]
@@ -101,11 +105,13 @@ public class CoreAccountsTests
         var contactId = DbObjectId.NewId();
         var saved = await credentials.CreateAsync(new AuthCredentials
         {
-            ContactId = contactId, PasswordResetToken = "reset-hash", PasswordResetExpiresUtc = DateTime.UtcNow.AddHours(1),
+            ContactId = contactId, AccessFailedCount = 3, PasswordResetToken = "reset-hash", PasswordResetExpiresUtc = DateTime.UtcNow.AddHours(1),
             EmailVerificationToken = "old-hash", EmailVerificationExpiresUtc = DateTime.UtcNow.AddHours(-1)
         });
 
-        Assert.True(await credentials.RecordFailedLoginAttemptAsync(saved.Id, 4));
+        // Two failures processed with the same earlier read of 3 both count.
+        Assert.True(await credentials.RecordFailedLoginAttemptAsync(saved.Id, 3));
+        Assert.True(await credentials.RecordFailedLoginAttemptAsync(saved.Id, 3));
         var locked = await credentials.GetByContactIdAsync(contactId);
         Assert.True(locked.LockoutEnabled && locked.AccessFailedCount == 5 && locked.LockoutEndUtc > DateTime.UtcNow);
 
@@ -140,6 +146,11 @@ public class CoreAccountsTests
         await identities.UpdateTokensAsync(google.Id, "access", null, DateTime.UtcNow.AddMinutes(-1));
         Assert.Equal("access", Assert.Single(await identities.GetExpiredTokensAsync()).AccessToken);
 
+        Assert.True(await identities.DeactivateByContactAndProviderAsync(contactId, SocialProvider.Google));
+        Assert.Null(await identities.GetByContactAndProviderAsync(contactId, SocialProvider.Google));
+
+        // A newer link beside the older inactive one is the one deactivated.
+        await identities.CreateAsync(new SocialIdentity { ContactId = contactId, Provider = SocialProvider.Google, ProviderUserId = "g-2" });
         Assert.True(await identities.DeactivateByContactAndProviderAsync(contactId, SocialProvider.Google));
         Assert.Null(await identities.GetByContactAndProviderAsync(contactId, SocialProvider.Google));
     }

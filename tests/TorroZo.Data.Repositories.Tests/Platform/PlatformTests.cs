@@ -33,6 +33,15 @@ public class PlatformTests
         Assert.True(await clients.DeactivateAsync(created.AppClient.Id));
         Assert.Null(await clients.VerifyClientCredentialsAsync(created.AppClient.ClientId, created.ClientSecret));
         Assert.Empty(await clients.GetByOwnerMerchantAsync(merchantId));
+
+        // A deactivation beside credential checks in flight stays in place.
+        for (var round = 0; round < 20; round++)
+        {
+            var client = await clients.CreateAppClientAsync(new CreateAppClientRequest { Name = "Race", ClientType = AppClientType.ThirdParty });
+            await Task.WhenAll(clients.VerifyClientCredentialsAsync(client.AppClient.ClientId, client.ClientSecret),
+                clients.DeactivateAsync(client.AppClient.Id), clients.VerifyClientCredentialsAsync(client.AppClient.ClientId, client.ClientSecret));
+            Assert.False((await clients.GetByIdAsync(client.AppClient.Id))!.IsActive);
+        }
     }
 
     [Fact]
