@@ -157,10 +157,10 @@ namespace TorroZo.Data.Repositories
             if (await IndexExistsAsync(indexName))
                 return true;
 
-            // The existence check and the create are separate calls, so a create that fails for
-            // any reason makes the caller see false.
+            // The existence check and the create are separate calls, so a create rejected because
+            // another caller created the index meanwhile is followed by a second existence check.
             OeCore.LogInformation($"Index '{indexName}' does not exist, creating it...");
-            return await CreateIndexAsync(indexName, type);
+            return await CreateIndexAsync(indexName, type) || await IndexExistsAsync(indexName);
         }
 
         // Method to clear the cached client (useful for testing or reconfiguration)

@@ -191,9 +191,9 @@ public class EmailMessageRepository : DataRepository
 
     public async Task<int> DeleteAsync(List<DbObjectId> messageIds, DbObjectId accountId)
     {
-        // First, get the messages to check their current folder
+        // First, get the messages to check their current folder; soft-deleted ones are skipped
         var messages = await DbCentre.EmailMessages
-            .Where(m => messageIds.Contains(m.Id) && m.AccountId == accountId)
+            .Where(m => messageIds.Contains(m.Id) && m.AccountId == accountId && m.DeletedAt == null)
             .ToListAsync();
 
         var collection = DbCentre.GetCollection<EmailMessage>();

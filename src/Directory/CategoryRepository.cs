@@ -232,8 +232,12 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
         }
 
         var ctr = this.DbCentre.GetCollection<Category<T>>();
-        // The replace matches on id only, while the earlier lookup also checked the owner.
-        var filter = Builders<Category<T>>.Filter.Eq(c => c.Id, category.Id);
+        // The replace matches on id and owner, as the earlier lookup does, so another merchant's
+        // category is never overwritten.
+        var filter = Builders<Category<T>>.Filter.And(
+            Builders<Category<T>>.Filter.Eq(c => c.Id, category.Id),
+            Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, category.OwnerMerchantId ?? DbObjectId.Empty)
+        );
         // Without upsert, replacing an id that does not exist writes nothing.
         var options = new ReplaceOptions { IsUpsert = false };
 

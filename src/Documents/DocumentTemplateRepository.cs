@@ -24,7 +24,7 @@ public class DocumentTemplateRepository : DataRepository
     }
 
     /// <summary>
-    /// Shared write path for create, update and usage tracking; an empty id gets a fresh one so a
+    /// Shared write path for create and update; an empty id gets a fresh one so a
     /// template built without CreateAsync still saves as a new document.
     /// </summary>
     private async Task<DocumentTemplate> SaveAsync(DocumentTemplate template)
@@ -130,17 +130,13 @@ public class DocumentTemplateRepository : DataRepository
     }
 
     /// <summary>
-    /// Reads, increments and writes back the whole document, so two concurrent calls on the same
-    /// template can both read the same count and one increment is lost.
+    /// Increments the count in one atomic update, so concurrent calls on the same template each
+    /// count and no other field is written back.
     /// </summary>
     public async Task IncrementUsageAsync(DbObjectId templateId)
     {
-        var template = await GetByIdAsync(templateId);
-        if (template != null)
-        {
-            template.UsageCount++;
-            template.LastUsedUtc = DateTime.UtcNow;
-            await SaveAsync(template);
-        }
+        await DbCentre.GetCollection<DocumentTemplate>().UpdateOneAsync(
+            Builders<DocumentTemplate>.Filter.Eq(t => t.Id, templateId),
+            Builders<DocumentTemplate>.Update.Inc(t => t.UsageCount, 1).Set(t => t.LastUsedUtc, DateTime.UtcNow));
     }
 }

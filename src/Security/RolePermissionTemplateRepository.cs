@@ -83,15 +83,21 @@ public class RolePermissionTemplateRepository(OeCore oeCore, IMemoryCache cache)
     public async Task<bool> UpdatePermissionsAsync(PlatformRole role, List<DbObjectId> permissionIds, DbObjectId? modifiedBy = null)
     {
         // The template comes from the cache, so these edits change the cached object itself until
-        // InvalidateCache below removes the entry.
+        // InvalidateCache below removes the entry, which it does even when the save fails.
         var template = await GetByRoleAsync(role);
         if (template is null) return false;
 
         template.PermissionIds = permissionIds;
         template.ModifiedOnUtc = DateTime.UtcNow;
         template.ModifiedBy = modifiedBy;
-        await SaveAsync(template);
-        InvalidateCache(role);
+        try
+        {
+            await SaveAsync(template);
+        }
+        finally
+        {
+            InvalidateCache(role);
+        }
         return true;
     }
 

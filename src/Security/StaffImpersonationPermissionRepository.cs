@@ -183,19 +183,25 @@ namespace TorroZo.Data.Repositories.Security
         /// </summary>
         public async Task<bool> RevokePermissionAsync(DbObjectId staffContactId, DbObjectId targetMerchantId)
         {
-            // Revocation finds only a currently active, in-window permission. For a pair whose
-            // only record has expired or has not started, this returns false and the record keeps
-            // IsActive true.
-            var permission = await GetPermissionAsync(staffContactId, targetMerchantId);
-            if (permission == null)
+            // Revocation finds every active record of the pair, whatever its window, so a
+            // permission that has not started yet cannot allow impersonation once it opens.
+            var permissions = await dbContext.StaffImpersonationPermissions
+                .Where(p => p.StaffContactId == staffContactId
+                    && p.TargetMerchantId == targetMerchantId
+                    && p.IsActive)
+                .ToListAsync();
+            if (permissions.Count == 0)
             {
                 return false;
             }
             
             // Deactivate instead of delete (soft delete)
-            permission.IsActive = false;
-            permission.ModifiedOnUtc = DateTime.UtcNow;
-            await UpdateAsync(permission);
+            foreach (var permission in permissions)
+            {
+                permission.IsActive = false;
+                permission.ModifiedOnUtc = DateTime.UtcNow;
+                await UpdateAsync(permission);
+            }
             
             return true;
         }

@@ -93,6 +93,11 @@ public class DirectoryRepositoryTests
         Assert.Equal([other.Id, child.Id], (await repository.GetByIdAsync(leaf.Id, Merchant))!.Ancestors);
         Assert.Empty(await repository.GetDescendantsAsync(root.Id, Merchant));
 
+        // An update under another owner, or none, leaves the merchant's category as it is.
+        await repository.UpdateAsync(new Category<Shelf> { Id = root.Id, OwnerMerchantId = DbObjectId.NewId(), Purpose = "stolen" });
+        await repository.UpdateAsync(new Category<Shelf> { Id = root.Id, Purpose = "stolen" });
+        Assert.Equal("menu", (await repository.GetByIdAsync(root.Id, Merchant))!.Purpose);
+
         Assert.True(await repository.DeleteAsync(leaf.Id, Merchant));
         Assert.False(await repository.DeleteAsync(leaf.Id, Merchant));
     }

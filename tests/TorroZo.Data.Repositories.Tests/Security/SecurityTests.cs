@@ -72,6 +72,9 @@ public class SecurityTests
 
         Assert.True(await impersonation.RevokePermissionAsync(staff, _merchantId));
         Assert.Null(await impersonation.GetPermissionAsync(staff, _merchantId));
+        // A grant whose window has not opened yet is revoked too.
+        Assert.True(await impersonation.RevokePermissionAsync(other, _merchantId));
+        Assert.Empty(await impersonation.GetAllWithFilteringAsync(targetMerchantId: _merchantId, isActive: true));
 
         var updated = await impersonation.UpdatePermissionAsync(granted.Id, isActive: true, validUntilUtc: DateTime.UtcNow.AddHours(1));
         Assert.NotNull(updated!.ValidUntilUtc);
