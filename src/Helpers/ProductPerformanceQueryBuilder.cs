@@ -78,12 +78,10 @@ public partial class ProductPerformanceQueryBuilder
             pipeline.Add(new BsonDocument("$match", matchFilters));
         }
 
-        // Add sorting
-        if (!string.IsNullOrEmpty(query.Sort))
-        {
-            var sortDoc = ParseSortExpression(query.Sort);
-            pipeline.Add(new BsonDocument("$sort", sortDoc));
-        }
+        // Add sorting; with no sort text ParseSortExpression sorts by ProductId descending, as the
+        // simple path does, so the pages below cut one ordered list.
+        var sortDoc = ParseSortExpression(query.Sort);
+        pipeline.Add(new BsonDocument("$sort", sortDoc));
 
         // Add pagination
         if (query.PageSize > 0)

@@ -80,6 +80,7 @@ public class ProductPerformanceRepository : DataRepository
             catch (Exception exception)
             {
                 OeCore.LogError(exception.Message, exception);
+                throw;
             }
         }
 
@@ -95,11 +96,6 @@ public class ProductPerformanceRepository : DataRepository
 
         using var db = new DbCentre(OeCore);
         var jsonFilters = new List<string>();
-        if (query.CategoryIds?.Any() ?? false)
-        {
-            jsonFilters.Add("CategoryId in (" + string.Join(",", query.CategoryIds) + ")");
-        }
-
         if (query is SiteProductQuery siteProductQuery)
         {
             if (siteProductQuery.SiteId > 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using TorroZo.Common.Customers;
 using TorroZo.Common.Products;
@@ -64,7 +65,7 @@ public class ProductRepository : DataRepository
         if (query.NameKeywords.IsNotNullOrEmpty())
         {
             filters["name"] = new Dictionary<string, object>
-                { { "$regex", query.NameKeywords }, { "$options", "i" } };
+                { { "$regex", Regex.Escape(query.NameKeywords) }, { "$options", "i" } };
         }
 
         if (query.AccountId > 0)
@@ -137,8 +138,8 @@ public class ProductRepository : DataRepository
         Dictionary<string, object> filters = new Dictionary<string, object>
         {
             { "status", (int)EntityStatus.Active },
-            { "productStatus", new Dictionary<string, object> { { "$in", new object[] { 10, new Dictionary<string, object> { { "$exists", false } } } } } },
-            { "productVariantStatus", new Dictionary<string, object> { { "$in", new object[] { 10, new Dictionary<string, object> { { "$exists", false } } } } } },
+            { "productStatus", new Dictionary<string, object> { { "$in", new object[] { 10, null } } } },
+            { "productVariantStatus", new Dictionary<string, object> { { "$in", new object[] { 10, null } } } },
             { "productId", productAttributeValueQuery.ProductId }
         };
         using var db = new DbCentre(OeCore);

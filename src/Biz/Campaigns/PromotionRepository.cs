@@ -224,10 +224,9 @@ public class PromotionRepository : DataRepository
             .Where(u => u.PromotionId == promotionId)
             .ToListAsync();
 
-        // The averages below divide by the promotion's CurrentUses counter, not by the number of
-        // usage records summed here, so they only agree while every usage went through
-        // RecordUsageAsync and its counter step succeeded. Example: 3 usages totalling 30 in
-        // discounts with CurrentUses at 4 gives an average of 7.5, not 10.
+        // The averages below divide by the number of usage records summed here, not by the
+        // promotion's CurrentUses counter, which can differ from it. Example: 3 usages totalling
+        // 30 in discounts give an average of 10, whatever CurrentUses holds.
         var totalDiscount = usages.Sum(u => u.DiscountAmount);
         var totalOrderValue = usages.Sum(u => u.OrderTotal);
         var uniqueCustomers = usages.Select(u => u.CustomerId).Distinct().Count();
@@ -242,8 +241,8 @@ public class PromotionRepository : DataRepository
             UniqueCustomers = uniqueCustomers,
             TotalDiscountGiven = totalDiscount,
             TotalOrderValue = totalOrderValue,
-            AverageDiscountAmount = promotion.CurrentUses > 0 ? totalDiscount / promotion.CurrentUses : 0,
-            AverageOrderValue = promotion.CurrentUses > 0 ? totalOrderValue / promotion.CurrentUses : 0
+            AverageDiscountAmount = usages.Count > 0 ? totalDiscount / usages.Count : 0,
+            AverageOrderValue = usages.Count > 0 ? totalOrderValue / usages.Count : 0
         };
     }
 

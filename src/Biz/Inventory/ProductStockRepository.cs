@@ -43,7 +43,8 @@ namespace TorroZo.Data.Repositories.Biz.Inventory
             }
 
             // UpdatedOnUtc is refreshed on every save, and GetProductStockLevelsAsync sorts its
-            // batches by this field, newest first.
+            // batches by this field, newest first, and then by Id, so records saved in the same
+            // millisecond keep one order across batches.
             productStock.UpdatedOnUtc = DateTime.UtcNow;
 
             await DbCentre.ProductStock.ReplaceAsync(productStock, true);
@@ -64,8 +65,9 @@ namespace TorroZo.Data.Repositories.Biz.Inventory
                             m.OwnerMerchantId == query.OwnerMerchantId)
                 .Where(query.ProductIds.IsEmpty(), s => s.ProductId.IsOneOf(query.ProductIds))
                 .Where(query.ProductVariantIds.IsEmpty(),
-                    s => !s.ProductVariantId.IsOneOf(query.ProductVariantIds))
+                    s => s.ProductVariantId.IsOneOf(query.ProductVariantIds))
                 .OrderBy(Column.Descending("UpdatedOnUtc"))
+                .OrderBy(Column.Descending("Id"))
                 .Limit(0, query.QueryBatchSize)
                 .SelectAsync(s => new ProductStock()
                 {
@@ -92,10 +94,11 @@ namespace TorroZo.Data.Repositories.Biz.Inventory
                 var nextBatch = await DbCentre.ProductStock
                     .Where(query.ProductIds.IsEmpty(), s => s.ProductId.IsOneOf(query.ProductIds))
                     .Where(query.ProductVariantIds.IsEmpty(),
-                        s => !s.ProductVariantId.IsOneOf(query.ProductVariantIds))
+                        s => s.ProductVariantId.IsOneOf(query.ProductVariantIds))
                     .Where(query.OwnerMerchantId == DbObjectId.Empty,
                         s => s.OwnerMerchantId == query.OwnerMerchantId)
                     .OrderBy(Column.Descending("UpdatedOnUtc"))
+                    .OrderBy(Column.Descending("Id"))
                     .Limit(query.Skip, query.QueryBatchSize)
                     .SelectAsync(s => new ProductStock()
                     {

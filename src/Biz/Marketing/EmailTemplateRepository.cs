@@ -148,16 +148,11 @@ public class EmailTemplateRepository
     /// </summary>
     public async Task IncrementUsageAsync(DbObjectId id, DbObjectId merchantId)
     {
-        // Read-modify-replace rather than an atomic increment, so two concurrent calls can read
-        // the same count and one increment is lost. A missing template, or one owned by another
-        // merchant, does nothing and raises no error.
-        var template = await GetByIdAsync(id, merchantId);
-        if (template != null)
-        {
-            template.UsageCount++;
-            template.LastUsedUtc = DateTime.UtcNow;
-            await _dbCentre.EmailTemplates.ReplaceAsync(template);
-        }
+        // One atomic increment, so concurrent calls each count and edits to other fields are kept.
+        // A missing template, or one owned by another merchant, does nothing and raises no error.
+        await _dbCentre.GetCollection<EmailTemplate>().UpdateOneAsync(
+            t => t.Id == id && t.OwnerMerchantId == merchantId,
+            Builders<EmailTemplate>.Update.Inc(t => t.UsageCount, 1).Set(t => t.LastUsedUtc, DateTime.UtcNow));
     }
 
     /// <summary>

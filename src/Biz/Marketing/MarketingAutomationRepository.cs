@@ -73,12 +73,12 @@ public class MarketingAutomationRepository : DataRepository
 
     public async Task<MarketingAutomation?> UpdateAsync(MarketingAutomation automation)
     {
-        // Only UpdatedOnUtc is refreshed; CreatedOnUtc is written as the caller holds it.
+        // Only UpdatedOnUtc is refreshed; CreatedOnUtc is written as the caller holds it. Not an
+        // upsert: an id that no longer exists gives null and writes nothing.
         automation.UpdatedOnUtc = DateTime.UtcNow;
 
-        await DbCentre.MarketingAutomations.ReplaceAsync(automation,
-            true);
-        return automation;
+        var result = await DbCentre.MarketingAutomations.ReplaceAsync(automation);
+        return result.MatchedCount > 0 ? automation : null;
     }
 
     public async Task<bool> DeleteAsync(DbObjectId id, DbObjectId merchantId)

@@ -28,12 +28,10 @@ namespace TorroZo.Data.Repositories.Biz.Products
             }
             catch (Exception exception)
             {
-                // Any failure is logged and swallowed, so callers get an empty collection rather
-                // than an exception.
+                // Any failure is logged and passed on to the caller.
                 OeCore.LogError(exception.Message, exception);
+                throw;
             }
-
-            return new ProductPerformanceCollection();
         }
     }
 }

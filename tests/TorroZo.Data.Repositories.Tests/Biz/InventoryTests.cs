@@ -33,13 +33,13 @@ public class InventoryTests
     {
         var stock = new ProductStockRepository(_core);
         var products = Enumerable.Range(0, 5).Select(_ => DbObjectId.NewId()).ToList();
-        var excludedVariant = DbObjectId.NewId();
-        foreach (var product in products)
-            await stock.SaveAsync(new ProductStock { OwnerMerchantId = _merchant, ProductId = product, ProductVariantId = DbObjectId.NewId(), Available = 1 });
-        await stock.SaveAsync(new ProductStock { OwnerMerchantId = _merchant, ProductId = products[0], ProductVariantId = excludedVariant });
+        var variants = products.Select(_ => DbObjectId.NewId()).ToList();
+        foreach (var (product, variant) in products.Zip(variants))
+            await stock.SaveAsync(new ProductStock { OwnerMerchantId = _merchant, ProductId = product, ProductVariantId = variant, Available = 1 });
+        await stock.SaveAsync(new ProductStock { OwnerMerchantId = _merchant, ProductId = products[0], ProductVariantId = DbObjectId.NewId() });
         await stock.SaveAsync(new ProductStock { OwnerMerchantId = DbObjectId.NewId(), ProductId = products[0] });
 
-        var query = new ProductStockQuery { OwnerMerchantId = _merchant, QueryBatchSize = 2, ProductVariantIds = [excludedVariant] };
+        var query = new ProductStockQuery { OwnerMerchantId = _merchant, QueryBatchSize = 2, ProductVariantIds = variants };
         var levels = await stock.GetProductStockLevelsAsync(query);
         Assert.Equal(products.OrderBy(p => p.Value), levels!.Select(l => l.ProductId).OrderBy(p => p.Value));
         Assert.Equal(5, levels.Select(l => l.Id).Distinct().Count());

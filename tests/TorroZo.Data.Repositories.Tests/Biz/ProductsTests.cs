@@ -3,6 +3,7 @@ using TorroZo.Common.Biz.Products;
 using TorroZo.Common.Directory;
 using TorroZo.Common.Websites;
 using TorroZo.Data.Repositories.Biz.Products;
+using TorroZo.Data.Repositories.Helpers;
 
 namespace TorroZo.Data.Repositories.Tests.Biz;
 
@@ -110,5 +111,11 @@ public class ProductsTests
         // An owner with a product field's range still joins the products.
         Assert.Equal(dear.Id, (await performances.GetProductPerformancesAsync(new ProductQuery { OwnerMerchantId = _merchant, StockUnitPriceFrom = 30 })).Single().ProductId);
         Assert.Empty(await performances.GetProductPerformancesAsync(new ProductQuery { OwnerMerchantId = _merchant, CreatedOnUtcFrom = DateTime.UtcNow.AddDays(1) }));
+
+        // With no sort text the joined path pages one list ordered by ProductId, newest first.
+        var db = new DbCentre(_core);
+        var builder = db.ProductPerformances.CreateProductPerformanceQuery(db.GetCollection<ProductPerformance>());
+        Assert.Equal([other.Id, dear.Id], (await builder.ExecuteAsync(new ProductQuery { PageSize = 2 })).Select(p => p.ProductId));
+        Assert.Equal([cheap.Id], (await builder.ExecuteAsync(new ProductQuery { PageIndex = 1, PageSize = 2 })).Select(p => p.ProductId));
     }
 }
