@@ -50,7 +50,7 @@ public class MailUserRepository : DataRepository
 		}
 		catch (Exception)
 		{
-			return null;
+			throw;
 		}
 	}
 
@@ -68,7 +68,7 @@ public class MailUserRepository : DataRepository
 		}
 		catch (Exception)
 		{
-			return null;
+			throw;
 		}
 	}
 
@@ -202,15 +202,23 @@ public class MailUserRepository : DataRepository
 			}
 			else
 			{
-				// The count comes from the document read above, so two failures recorded at the
-				// same time can both write the same count.
-				var failedAttempts = user.FailedLoginAttempts + 1;
-				updateData["failed_login_attempts"] = failedAttempts;
+				// The count is raised in the database and read back, so failures recorded at the
+				// same time each add one.
+				var counted = await DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>().FindOneAndUpdateAsync(
+					u => u.Id == user.Id,
+					Builders<TorroZo.Common.Obelisk.Email.MailUser>.Update.Inc(u => u.FailedLoginAttempts, 1),
+					new FindOneAndUpdateOptions<TorroZo.Common.Obelisk.Email.MailUser> { ReturnDocument = ReturnDocument.After },
+					cancellationToken);
+				var failedAttempts = counted.FailedLoginAttempts;
 
 				// Lock account after 5 failed attempts for 30 minutes
 				if (failedAttempts >= 5)
 				{
 					updateData["account_locked_until"] = DateTime.UtcNow.AddMinutes(30);
+				}
+				else
+				{
+					return true;
 				}
 			}
 
@@ -261,9 +269,8 @@ public class MailUserRepository : DataRepository
 		}
 		catch (Exception)
 		{
-			// A lookup error already becomes null in GetByUsernameAsync, so a database failure
-			// reports that the name is free.
-			return false;
+			// A lookup error reaches the caller rather than reporting that the name is free.
+			throw;
 		}
 	}
 
@@ -279,7 +286,7 @@ public class MailUserRepository : DataRepository
 		}
 		catch (Exception)
 		{
-			return false;
+			throw;
 		}
 	}
 

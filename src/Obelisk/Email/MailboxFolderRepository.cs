@@ -214,9 +214,8 @@ public class MailboxFolderRepository(OeCore oeCore) : DataRepository(oeCore)
         }
         catch (Exception)
         {
-            // A failed query reports that no folder exists, which could let a caller create a
-            // duplicate.
-            return false;
+            // A failed query reaches the caller rather than reporting that no folder exists.
+            throw;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using MongoDB.Bson;
 using TorroZo;
 using TorroZo.Common.Global;
 using TorroZo.Common.Obelisk.Email;
@@ -11,8 +12,8 @@ using TorroZo.Restme.MongoDb;
 namespace TorroZo.Data.Repositories.Obelisk.Email;
 
 /// <summary>
-/// Repository for mailboxes and their storage usage; reads return null, empty or zero on failure
-/// rather than throwing.
+/// Repository for mailboxes and their storage usage; reads other than ExistsAsync return null,
+/// empty or zero on failure rather than throwing.
 /// </summary>
 public class MailboxRepository(OeCore oeCore) : DataRepository(oeCore)
 {
@@ -173,8 +174,8 @@ public class MailboxRepository(OeCore oeCore) : DataRepository(oeCore)
         }
         catch (Exception)
         {
-            // A failed lookup reports that the address is free.
-            return false;
+            // A failed lookup reaches the caller rather than reporting that the address is free.
+            throw;
         }
     }
 
@@ -235,15 +236,21 @@ public class MailboxRepository(OeCore oeCore) : DataRepository(oeCore)
     {
         try
         {
-            // Reads and then writes the total, so two concurrent increments can overwrite each
-            // other and lose one change.
             var mailbox = await GetByIdAsync(mailboxId, cancellationToken);
             if (mailbox == null)
                 return false;
 
-            // Clamped at zero; for example 500 used minus 800 gives 0, not -300.
-            var newUsage = Math.Max(0, mailbox.UsedSize + sizeChange);
-            return await UpdateUsageAsync(mailboxId, newUsage, cancellationToken);
+            // The change is added to the stored total in the database, so concurrent increments
+            // all count. Clamped at zero; for example 500 used minus 800 gives 0, not -300.
+            var addUsage = new BsonDocument("$set", new BsonDocument
+            {
+                { "used_size", new BsonDocument("$max", new BsonArray { 0L, new BsonDocument("$add", new BsonArray { "$used_size", sizeChange }) }) },
+                { "updated_at", DateTime.UtcNow }
+            });
+            var result = await DbCentre.GetCollection<Mailbox>()
+                .UpdateOneAsync(m => m.Id.ToString() == mailboxId, Builders<Mailbox>.Update.Pipeline(new[] { addUsage }), cancellationToken: cancellationToken);
+
+            return result.ModifiedCount > 0;
         }
         catch (Exception)
         {

@@ -32,6 +32,12 @@ public class EmailTests
         Assert.Equal(0, user.FailedLoginAttempts);
         Assert.Null(user.AccountLockedUntil);
         Assert.True(MailUserRepository.VerifyPassword("n3w", user.PasswordHash));
+
+        // Failures recorded at the same time each count, so five of them lock the account.
+        await Task.WhenAll(Enumerable.Range(0, 5).Select(_ => users.UpdateLoginInfoAsync(id, loginSuccessful: false)));
+        user = await users.GetByIdAsync(id);
+        Assert.Equal(5, user.FailedLoginAttempts);
+        Assert.NotNull(user.AccountLockedUntil);
     }
 
     [Fact]
@@ -68,5 +74,9 @@ public class EmailTests
         Assert.True(await mailboxes.UpdateUsageAsync(mailboxId, 500));
         Assert.True(await mailboxes.IncrementUsageAsync(mailboxId, -800));
         Assert.Equal(0, (await mailboxes.GetByIdAsync(mailboxId)).UsedSize);
+
+        // Increments made at the same time all count.
+        await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => mailboxes.IncrementUsageAsync(mailboxId, 100)));
+        Assert.Equal(1000, (await mailboxes.GetByIdAsync(mailboxId)).UsedSize);
     }
 }
