@@ -44,6 +44,10 @@ public class MarketingAutomationRepository : DataRepository
                                                               a.OwnerMerchantId == merchantId
                                                               &&
                                                               (status == null || (int)a.Status == (int)status)
+                                                              &&
+                                                              (automationType == null || (int)a.Type == (int)automationType)
+                                                              &&
+                                                              (tags == null || tags.Length == 0 || (a.Tags != null && a.Tags.Any(t => tags.Contains(t))))
             ).
             Skip(page * pageSize).Limit(pageSize).
             ToListAsync();
@@ -54,11 +58,15 @@ public class MarketingAutomationRepository : DataRepository
         AutomationType? automationType = null,
         string[]? tags = null)
     {
-        // Applies the same merchant and status filter as GetPagedAsync, so the count matches the
-        // paged results.
+        // Applies the same merchant, status, type and tag filters as GetPagedAsync, so the count
+        // matches the paged results. A tagged automation matches when it has any of the tags.
         return await DbCentre.MarketingAutomations.Where(a => a.OwnerMerchantId == merchantId
                                                               &&
                                                               (status == null || (int)a.Status == (int)status)
+                                                              &&
+                                                              (automationType == null || (int)a.Type == (int)automationType)
+                                                              &&
+                                                              (tags == null || tags.Length == 0 || (a.Tags != null && a.Tags.Any(t => tags.Contains(t))))
             ).
             CountAsync();
     }

@@ -82,6 +82,9 @@ public class MarketingTests
         Assert.Equal(active.Id, (await automations.GetActiveAutomationsAsync(_merchant)).Single().Id);
         Assert.Single(await automations.GetPagedAsync(_merchant, 1, 1));
         Assert.Equal(1, await automations.GetCountAsync(_merchant, AutomationStatus.PAUSED));
+        var scheduled = await automations.CreateAsync(new MarketingAutomation { OwnerMerchantId = _merchant, Type = AutomationType.SCHEDULED, Tags = ["spring"] }, _user);
+        Assert.Equal(scheduled.Id, (await automations.GetPagedAsync(_merchant, 0, 10, automationType: AutomationType.SCHEDULED)).Single().Id);
+        Assert.Equal(1, await automations.GetCountAsync(_merchant, tags: ["spring", "summer"]));
 
         var social = new SocialMediaRepository(new DbCentre(_core));
         var post = await social.CreatePostAsync(new SocialMediaPost { OwnerMerchantId = _merchant, Platforms = [SocialPlatform.Instagram], CampaignId = "spring" });

@@ -24,7 +24,7 @@ public class ProductStockQuery
     /// <summary>Empty reads every product.</summary>
     public List<DbObjectId> ProductIds { get; set; } = [];
 
-    /// <summary>Variants to leave out; empty leaves none out.</summary>
+    /// <summary>Empty reads every variant.</summary>
     public List<DbObjectId> ProductVariantIds { get; set; } = [];
 
     public int QueryBatchSize { get; set; } = 500;

@@ -6,6 +6,8 @@ namespace TorroZo.Common.Biz.Marketing;
 public class MarketingAutomation : MerchantOwnedEntity
 {
     public AutomationStatus Status { get; set; }
+    public AutomationType Type { get; set; }
+    public List<string>? Tags { get; set; }
 }
 
 public enum AutomationStatus
