@@ -82,9 +82,7 @@ public class DataPopulationRepository : DataRepository
             var collection = DbCentre.GetCollection<T>(collectionName);
             
             var filter = CreateIdFilter<T>(entityId);
-            var entity = await collection.Find(filter).FirstOrDefaultAsync();
-            
-            return entity;
+            return await collection.Find(filter).FirstOrDefaultAsync();
         }
         catch (Exception ex)
         {
@@ -140,8 +138,7 @@ public class DataPopulationRepository : DataRepository
             var properIds = ConvertIdsToPropertyType<T>(entityIds);
             var filter = Builders<T>.Filter.In(e => e.Id, properIds);
             
-            var entities = await collection.Find(filter).ToListAsync();
-            return entities;
+            return await collection.Find(filter).ToListAsync();
         }
         catch (Exception ex)
         {
