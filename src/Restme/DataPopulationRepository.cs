@@ -164,22 +164,22 @@ public class DataPopulationRepository : DataRepository
 
             // This builds the fluent find without running it. Sort and Limit only shape the query
             // until ToListAsync runs it.
-            var findOptions = collection.Find(filter);
+            var find = collection.Find(filter);
 
             // Add sorting if provided
             if (!string.IsNullOrWhiteSpace(sortJson))
             {
                 var sortDocument = new BsonDocumentSortDefinition<BsonDocument>(BsonDocument.Parse(sortJson));
-                findOptions = findOptions.Sort(sortDocument);
+                find = find.Sort(sortDocument);
             }
 
             // Add limit if specified
             if (limit > 0)
             {
-                findOptions = findOptions.Limit(limit);
+                find = find.Limit(limit);
             }
 
-            var results = await findOptions.ToListAsync();
+            var results = await find.ToListAsync();
 
             _logger.LogDebug("Executed query on collection {CollectionName}: {Query}, Sort: {Sort}, Limit: {Limit}, Results: {Count}",
                 collectionName, queryJson, sortJson ?? "none", limit, results.Count);
@@ -310,22 +310,22 @@ public class DataPopulationRepository : DataRepository
             // Use the BsonDocument directly as a filter (converted to filter definition)
             var filter = new BsonDocumentFilterDefinition<BsonDocument>(queryDocument);
             
-            var findOptions = collection.Find(filter);
+            var find = collection.Find(filter);
             
             // Add sorting if provided
             if (!string.IsNullOrWhiteSpace(sortJson))
             {
                 var sortDocument = new BsonDocumentSortDefinition<BsonDocument>(BsonDocument.Parse(sortJson));
-                findOptions = findOptions.Sort(sortDocument);
+                find = find.Sort(sortDocument);
             }
             
             // Add limit if specified
             if (limit > 0)
             {
-                findOptions = findOptions.Limit(limit);
+                find = find.Limit(limit);
             }
             
-            var results = await findOptions.ToListAsync();
+            var results = await find.ToListAsync();
             
             // ToJson serialises the filter only for logging, and that work is done whether or not
             // debug logging is on.
