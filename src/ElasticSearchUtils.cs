@@ -299,10 +299,9 @@ namespace TorroZo.Data.Repositories
                     // pass, the result is null and the refresh action is not run.
                     foreach (var result in results)
                     {
-                        var refreshedData = result;
-                        if (await additionalValidation(refreshedData))
+                        if (await additionalValidation(result))
                         {
-                            return refreshedData;
+                            return result;
                         }
                     }
 
