@@ -132,9 +132,9 @@ public class MongoQuery<T>(IMongoCollection<T> collection) : IMongoQuery<T>
     public Task<ReplaceOneResult> ReplaceAsync(T entity, bool upsert = false)
     {
         // An upserted entity without an id gets a new one, as InsertOneAsync gives it.
-        if (upsert && collection.DocumentSerializer is IBsonIdProvider ids
-                   && ids.GetDocumentId(entity, out var id, out _, out var generator) && generator?.IsEmpty(id) == true)
-            ids.SetDocumentId(entity, generator.GenerateId(collection, entity));
+        if (upsert && collection.DocumentSerializer is IBsonIdProvider idProvider
+                   && idProvider.GetDocumentId(entity, out var id, out _, out var generator) && generator?.IsEmpty(id) == true)
+            idProvider.SetDocumentId(entity, generator.GenerateId(collection, entity));
         var byId = new BsonDocumentFilterDefinition<T>(new BsonDocument("_id", entity.ToBsonDocument()["_id"]));
         var options = new ReplaceOptions { IsUpsert = upsert };
         return _session == null
