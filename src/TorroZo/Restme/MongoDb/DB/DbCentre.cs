@@ -44,11 +44,11 @@ public partial class DbCentre : IDisposable
         if (!string.IsNullOrEmpty(name))
             return name;
         var typeName = type.Name;
-        var arity = typeName.IndexOf('`');
-        if (arity < 0)
+        var backtick = typeName.IndexOf('`');
+        if (backtick < 0)
             return typeName.ToLowerInvariant();
         // A generic entity is stored per type argument: Tag<BrandData> in tag_branddata.
-        return string.Join('_', type.GetGenericArguments().Select(a => a.Name).Prepend(typeName[..arity])).ToLowerInvariant();
+        return string.Join('_', type.GetGenericArguments().Select(a => a.Name).Prepend(typeName[..backtick])).ToLowerInvariant();
     }
 
     private IMongoQuery<T> Query<T>() => new MongoQuery<T>(GetCollection<T>());
