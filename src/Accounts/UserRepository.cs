@@ -43,8 +43,7 @@ public class UserRepository: DataRepository
             searchQuery["associatedSalesChannelId"] = salesChannelId;
         }
 
-        var user = await DbCentre.Users.Query(searchQuery).FirstOrDefaultAsync();
-        return user;
+        return await DbCentre.Users.Query(searchQuery).FirstOrDefaultAsync();
     }
 
     #endregion

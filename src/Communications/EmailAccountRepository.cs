@@ -64,11 +64,9 @@ public class EmailAccountRepository : DataRepository
     /// </summary>
     public async Task<EmailAccount?> GetByIdAsync(DbObjectId accountId, DbObjectId merchantId)
     {
-        var account = await DbCentre.EmailAccounts
+        return await DbCentre.EmailAccounts
             .Where(a => a.Id == accountId && a.OwnerMerchantId == merchantId && a.DeletedAt == null)
             .FetchAsync();
-
-        return account;
     }
 
     /// <summary>
@@ -76,11 +74,9 @@ public class EmailAccountRepository : DataRepository
     /// </summary>
     public async Task<EmailAccount?> GetByEmailAsync(string email, DbObjectId merchantId)
     {
-        var account = await DbCentre.EmailAccounts
+        return await DbCentre.EmailAccounts
             .Where(a => a.Email == email && a.OwnerMerchantId == merchantId && a.DeletedAt == null)
             .FetchAsync();
-
-        return account;
     }
 
     /// <summary>

@@ -27,14 +27,12 @@ namespace TorroZo.Data.Repositories.Security
             var now = DateTime.UtcNow;
             
             // Query using IMongoQuery interface
-            var permissions = await dbContext.StaffImpersonationPermissions
+            return await dbContext.StaffImpersonationPermissions
                 .Where(p => p.StaffContactId == staffContactId
                     && p.IsActive
                     && (p.ValidFromUtc == null || p.ValidFromUtc <= now)
                     && (p.ValidUntilUtc == null || p.ValidUntilUtc > now))
                 .ToListAsync();
-            
-            return permissions;
         }
 
         /// <summary>
@@ -45,14 +43,12 @@ namespace TorroZo.Data.Repositories.Security
             var now = DateTime.UtcNow;
             
             // Query using IMongoQuery interface
-            var permissions = await dbContext.StaffImpersonationPermissions
+            return await dbContext.StaffImpersonationPermissions
                 .Where(p => p.TargetMerchantId == targetMerchantId
                     && p.IsActive
                     && (p.ValidFromUtc == null || p.ValidFromUtc <= now)
                     && (p.ValidUntilUtc == null || p.ValidUntilUtc > now))
                 .ToListAsync();
-            
-            return permissions;
         }
 
         /// <summary>
@@ -66,15 +62,13 @@ namespace TorroZo.Data.Repositories.Security
             var now = DateTime.UtcNow;
             
             // Query using IMongoQuery interface
-            var permission = await dbContext.StaffImpersonationPermissions
+            return await dbContext.StaffImpersonationPermissions
                 .Where(p => p.StaffContactId == staffContactId
                     && p.TargetMerchantId == targetMerchantId
                     && p.IsActive
                     && (p.ValidFromUtc == null || p.ValidFromUtc <= now)
                     && (p.ValidUntilUtc == null || p.ValidUntilUtc > now))
                 .FirstOrDefaultAsync();
-            
-            return permission;
         }
 
         /// <summary>
@@ -222,11 +216,9 @@ namespace TorroZo.Data.Repositories.Security
         public async Task<StaffImpersonationPermission?> GetByIdAsync(DbObjectId permissionId)
         {
             var filter = global::MongoDB.Driver.Builders<StaffImpersonationPermission>.Filter.Eq(p => p.Id, permissionId);
-            var permission = await dbContext.GetCollection<StaffImpersonationPermission>()
+            return await dbContext.GetCollection<StaffImpersonationPermission>()
                 .Find(filter)
                 .FirstOrDefaultAsync();
-            
-            return permission;
         }
 
         /// <summary>
@@ -267,12 +259,10 @@ namespace TorroZo.Data.Repositories.Security
                 ? builder.And(filters) 
                 : builder.Empty;
             
-            var permissions = await dbContext.GetCollection<StaffImpersonationPermission>()
+            return await dbContext.GetCollection<StaffImpersonationPermission>()
                 .Find(filter)
                 .SortByDescending(p => p.CreatedOnUtc)
                 .ToListAsync();
-            
-            return permissions;
         }
 
         /// <summary>

@@ -30,10 +30,9 @@ namespace TorroZo.Data.Repositories.Core.Accounts
         /// </summary>
         public async Task<Tag<CustomerGroupData>> GetByIdAsync(DbObjectId groupId, DbObjectId merchantId)
         {
-            var group = await DbCentre.CustomerGroups
+            return await DbCentre.CustomerGroups
                 .Where(g => g.Id == groupId && g.OwnerMerchantId == merchantId)
                 .FetchAsync();
-            return group;
         }
 
         /// <summary>
@@ -138,10 +137,9 @@ namespace TorroZo.Data.Repositories.Core.Accounts
         public async Task<Tag<CustomerGroupData>> GetByNameAsync(string name, DbObjectId merchantId)
         {
             // Name matching is exact, so a differently cased name is not found.
-            var group = await DbCentre.CustomerGroups
+            return await DbCentre.CustomerGroups
                 .Where(g => g.Name == name && g.OwnerMerchantId == merchantId)
                 .FetchAsync();
-            return group;
         }
 
     }

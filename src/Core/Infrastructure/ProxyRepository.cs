@@ -119,8 +119,7 @@ namespace TorroZo.Data.Repositories.Core.Infrastructure
                     }
                 };
 
-                var configs = await DbCentre.KortexProxyConfigurations.Query(filter).ToListAsync();
-                return configs;
+                return await DbCentre.KortexProxyConfigurations.Query(filter).ToListAsync();
             }
             catch (Exception)
             {

@@ -19,18 +19,16 @@ public class LegacyUserRepository : DataRepository
     {
         // Returns null when no user has this exact email; the comparison is case-sensitive as
         // written.
-        var user = await DbCentre.GetCollection<LegacyUser>()
+        return await DbCentre.GetCollection<LegacyUser>()
                                  .Find(u => u.Email == email)
                                  .FirstOrDefaultAsync();
-        return user;
     }
 
     public async Task<LegacyUser> GetLegacyUserByUsernameAsync(string username)
     {
-        var user = await DbCentre.GetCollection<LegacyUser>()
+        return await DbCentre.GetCollection<LegacyUser>()
                                  .Find(u => u.Username == username)
                                  .FirstOrDefaultAsync();
-        return user;
     }
 
     /// <summary>
@@ -39,10 +37,9 @@ public class LegacyUserRepository : DataRepository
     /// </summary>
     public async Task<LegacyUser> GetLegacyUserByEmailOrUsernameAsync(string emailOrUsername)
     {
-        var user = await DbCentre.GetCollection<LegacyUser>()
+        return await DbCentre.GetCollection<LegacyUser>()
                                  .Find(u => u.Email == emailOrUsername || u.Username == emailOrUsername)
                                  .FirstOrDefaultAsync();
-        return user;
     }
 
     #endregion
