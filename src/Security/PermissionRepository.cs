@@ -269,7 +269,7 @@ public class PermissionRepository : DataRepository
     /// </summary>
     private async Task<Permission> SaveAsync(Permission permission)
     {
-        var result = await DbCentre.GetCollection<Permission>()
+        await DbCentre.GetCollection<Permission>()
             .ReplaceOneAsync(
                 global::MongoDB.Driver.Builders<Permission>.Filter.Eq(p => p.Id, permission.Id),
                 permission,

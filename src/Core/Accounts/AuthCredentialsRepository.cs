@@ -62,7 +62,7 @@ public class AuthCredentialsRepository : DataRepository
         var collection = DbCentre.GetCollection<AuthCredentials>();
         // With the upsert, an unknown or new Id inserts a document instead of failing; the write
         // result is not checked.
-        var result = await collection.ReplaceOneAsync(
+        await collection.ReplaceOneAsync(
             filter: global::MongoDB.Driver.Builders<AuthCredentials>.Filter.Eq(ac => ac.Id, authCredentials.Id),
             replacement: authCredentials,
             new global::MongoDB.Driver.ReplaceOptions { IsUpsert = true }
