@@ -234,7 +234,7 @@ public class PermissionRepository : DataRepository
         // Protected when flagged, or when the level is Full or any higher value, since the check
         // compares the underlying integers; the exception aborts before anything is written or
         // evicted.
-        if (permission.IsSystemProtected || (int)permission.ProtectionLevel >= (int)ProtectionLevel.Full)
+        if (permission.IsSystemProtected || permission.ProtectionLevel >= ProtectionLevel.Full)
             throw new InvalidOperationException($"Permission '{permission.Code}' is system-protected and cannot be deleted.");
 
         permission.IsActive = false;

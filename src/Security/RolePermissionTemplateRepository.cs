@@ -23,7 +23,7 @@ public class RolePermissionTemplateRepository(OeCore oeCore, IMemoryCache cache)
             // Absolute expiry caps staleness at fifteen minutes even when the entry is read often.
             entry.AbsoluteExpirationRelativeToNow = CacheDuration;
             return await DbCentre.RolePermissionTemplates
-                .Where(rt => (int)rt.Role == (int)role && rt.IsActive)
+                .Where(rt => rt.Role == role && rt.IsActive)
                 .FirstOrDefaultAsync();
         });
     }

@@ -19,13 +19,13 @@ public class MerchantRepository : DataRepository
     {
         // Returns the merchant only while its status is Active; other statuses are filtered out
         // like a missing Id.
-        return await DbCentre.Merchants.Where(m => m.Id == merchantId && (int)m.Status == (int)EntityStatus.Active)
+        return await DbCentre.Merchants.Where(m => m.Id == merchantId && m.Status == EntityStatus.Active)
                              .FetchAsync();
     }
 
     public async Task<List<Merchant>> GetAllActiveMerchantsAsync()
     {
-        return await DbCentre.Merchants.Where(m => (int)m.Status == (int)EntityStatus.Active).ToListAsync();
+        return await DbCentre.Merchants.Where(m => m.Status == EntityStatus.Active).ToListAsync();
     }
 
     public async Task<Merchant> CreateMerchantAsync(Merchant merchant)
@@ -95,22 +95,22 @@ public class MerchantRepository : DataRepository
             mongoQuery = mongoQuery.Where(m => m.Email != null && m.Email.Contains(query.Email));
 
         if (query.MerchantType.HasValue)
-            mongoQuery = mongoQuery.Where(m => (int)m.MerchantType == (int)query.MerchantType.Value);
+            mongoQuery = mongoQuery.Where(m => m.MerchantType == query.MerchantType.Value);
 
         if (query.BusinessType.HasValue)
-            mongoQuery = mongoQuery.Where(m => (int?)m.BusinessType == (int?)query.BusinessType.Value);
+            mongoQuery = mongoQuery.Where(m => m.BusinessType == query.BusinessType.Value);
 
         if (!string.IsNullOrWhiteSpace(query.Industry))
             mongoQuery = mongoQuery.Where(m => m.Industry != null && m.Industry.Contains(query.Industry));
 
         if (query.Tier.HasValue)
-            mongoQuery = mongoQuery.Where(m => (int)m.Tier == (int)query.Tier.Value);
+            mongoQuery = mongoQuery.Where(m => m.Tier == query.Tier.Value);
 
         if (!string.IsNullOrWhiteSpace(query.SubscriptionPlan))
             mongoQuery = mongoQuery.Where(m => m.SubscriptionPlan != null && m.SubscriptionPlan.Contains(query.SubscriptionPlan));
 
         if (query.Status.HasValue)
-            mongoQuery = mongoQuery.Where(m => (int)m.Status == (int)query.Status.Value);
+            mongoQuery = mongoQuery.Where(m => m.Status == query.Status.Value);
 
         // Both date bounds are inclusive; either one may be given alone.
         if (query.CreatedOnUtcFrom.HasValue)
