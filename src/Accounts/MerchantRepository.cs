@@ -18,7 +18,7 @@ public class MerchantRepository: DataRepository
         var query = new Dictionary<string, object>
         {
             { "id", merchantId },
-            { "status", 10 }
+            { "status", (int)EntityStatus.Active }
         };
 
         return await DbCentre.Accounts.Query(query)
