@@ -1,6 +1,6 @@
 namespace TorroZo.Common.Accounts;
 
-/// <summary>A token issued to an app client of the older account model (long client ids).</summary>
+/// <summary>A token issued to an app client of the account model with long ids.</summary>
 public class AppToken : BaseEntity
 {
     public long AppClientId { get; set; }

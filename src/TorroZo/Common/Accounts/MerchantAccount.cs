@@ -1,6 +1,6 @@
 namespace TorroZo.Common.Accounts;
 
-/// <summary>A merchant account of the older account model (long ids); Status 10 is active.</summary>
+/// <summary>A merchant account of the account model with long ids; Status 10 is active.</summary>
 public class MerchantAccount
 {
     public long Id { get; set; }

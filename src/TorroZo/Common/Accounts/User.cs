@@ -1,6 +1,6 @@
 namespace TorroZo.Common.Accounts;
 
-/// <summary>A user of the older account model (long ids), read through dictionary filters.</summary>
+/// <summary>A user of the account model with long ids, read through dictionary filters.</summary>
 public class User
 {
     public long Id { get; set; }

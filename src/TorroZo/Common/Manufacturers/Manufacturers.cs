@@ -1,3 +1,3 @@
-// Manufacturers/ManufacturerRepository (old version) imports this namespace but uses no type from
-// it; it only has to exist.
+// Manufacturers/ManufacturerRepository imports this namespace but uses no type from it; it only has
+// to exist.
 namespace TorroZo.Common.Manufacturers;

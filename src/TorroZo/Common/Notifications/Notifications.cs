@@ -1,4 +1,4 @@
-// CRM/NotificationRepository imports this namespace; none of its types are used yet.
+// CRM/NotificationRepository imports this namespace; none of its types are used.
 namespace TorroZo.Common.Notifications
 {
 }

@@ -1,4 +1,4 @@
-// Platform/HealthChecks imports this namespace; none of its types are used yet.
+// Platform/HealthChecks imports this namespace; none of its types are used.
 namespace TorroZo.Common.Platform.Merchants
 {
 }

@@ -3,12 +3,12 @@ using TorroZo.Common.Directory;
 
 namespace TorroZo.Common.Tags;
 
-/// <summary>Query of Tags/TagRepository (old version); it reads no member.</summary>
+/// <summary>Query of Tags/TagRepository; it reads no member.</summary>
 public class ProductTagQuery : EntityQuery
 {
 }
 
-/// <summary>Product tags of the main model (Tag&lt;ProductTagData&gt;) under the old version's name.</summary>
+/// <summary>Product tags (Tag&lt;ProductTagData&gt;) as Tags/TagRepository returns them.</summary>
 public class ProductTagCollection : TagCollection<ProductTagData>
 {
 }

@@ -15,7 +15,7 @@ namespace TorroZo.Restme.MongoDb.DB;
 /// <summary>Queries of the accounts, platform, security, communications, payments and system areas.</summary>
 public partial class DbCentre
 {
-    // Older account model (long ids).
+    // Account model with long ids.
     public IMongoQuery<MerchantAccount> Accounts => Query<MerchantAccount>();
     public IMongoQuery<User> Users => Query<User>();
     public IMongoQuery<AppToken> AppTokens => Query<AppToken>();
