@@ -59,7 +59,7 @@ public class AddressRepository : DataRepository
 
 		var query = DbCentre.Addresses.Where(a =>
 			a.OwnerMerchantId == merchantId &&
-			(int)a.AddressPurpose == (int)purpose);
+			a.AddressPurpose == purpose);
 
 		// Matches the owner id against either the contact or the customer field, so one id finds
 		// addresses whichever kind of owner holds them; the merchant and purpose filters still

@@ -46,10 +46,10 @@ public class FileItemRepository : DataRepository
                 fi => fi.OwnerMerchantId == query.OwnerMerchantId
             )
             .Where(query.StorageType == null, // without a storage type, files of every type
-                fi => (int?)fi.StorageType == (int?)query.StorageType
+                fi => fi.StorageType == query.StorageType
             )
             .Where(
-                fi => (int)fi.Status != (int)EntityStatus.Deleted
+                fi => fi.Status != EntityStatus.Deleted
             )
             .OrderByDescending(
                 fi => fi.CreatedOnUtc
@@ -67,9 +67,9 @@ public class FileItemRepository : DataRepository
     {
         if(merchantId.IsNullOrEmpty() || string.IsNullOrEmpty(directAccessPath)) return null;
         return await DbCentre.FileItems.Where(fi => fi.OwnerMerchantId == merchantId)
-            .Where(fi => (int)fi.StorageType == (int)storageType)
+            .Where(fi => fi.StorageType == storageType)
             .Where(fi => fi.DirectAccessPath == directAccessPath)
-            .Where(fi => (int)fi.Status != (int)EntityStatus.Deleted)
+            .Where(fi => fi.Status != EntityStatus.Deleted)
             .FetchAsync();
     }
 
