@@ -20,9 +20,8 @@ public class AddressRepository : DataRepository
 		if (addressId.IsNullOrEmpty())
 			return null;
 
-		var address = await DbCentre.Addresses.Where(a => a.Id == addressId)
+		return await DbCentre.Addresses.Where(a => a.Id == addressId)
 			.FetchAsync();
-		return address;
 	}
 
 	public async Task<List<Address>> GetByContactIdAsync(DbObjectId contactId, DbObjectId merchantId)

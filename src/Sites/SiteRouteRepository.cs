@@ -18,9 +18,8 @@ namespace TorroZo.Data.Repositories.Sites
                 ["urlExpression"] = query.UrlExpression
             };
 
-            var siteRoute = await this.DbCentre.SiteRoutes.Query(dbQuery)
+            return await this.DbCentre.SiteRoutes.Query(dbQuery)
                 .FirstOrDefaultAsync();
-            return siteRoute;
         }
 
         public async Task<SiteRouteCollection> GetSiteRoutesAsync(SiteRouteQuery query)

@@ -20,9 +20,8 @@ namespace TorroZo.Data.Repositories.Sites
                 ["id"] = themeId,
                 ["status"] = (int)EntityStatus.Active
             };
-            var theme = await this.DbCentre.SiteThemes.Query(dbQuery)
+            return await this.DbCentre.SiteThemes.Query(dbQuery)
                 .FirstOrDefaultAsync();
-            return theme;
         }
     }
 }

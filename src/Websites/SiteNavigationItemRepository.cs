@@ -36,11 +36,7 @@ public class SiteNavigationItemRepository : DataRepository
             .ThenBy(x => x.DisplayOrder2)
             .ThenBy(x => x.DisplayOrder3)
             .FetchAsync();
-        var pCategories = new CategoryCollection<SiteNavigationData>(result.ConvertAll(source =>
-        {
-            var navigationItem = new Category<SiteNavigationData>(source);
-            return navigationItem;
-        }));
-        return pCategories;
+        return new CategoryCollection<SiteNavigationData>(result.ConvertAll(source =>
+            new Category<SiteNavigationData>(source)));
     }
 }
