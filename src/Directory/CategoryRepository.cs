@@ -19,7 +19,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
     /// </summary>
     public async Task<List<Category<T>>> GetAllAsync(DbObjectId merchantId, string? purpose = null)
     {
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         var filter = Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, merchantId);
         
         // An empty purpose is treated the same as null, meaning no filter on purpose.
@@ -31,7 +31,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
             );
         }
 
-        return await ctr.Find(filter)
+        return await collection.Find(filter)
             .SortBy(c => c.SortOrder)
             .ToListAsync();
     }
@@ -41,7 +41,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
     /// </summary>
     public async Task<List<Category<T>>> GetRootCategoriesAsync(DbObjectId merchantId, string? purpose = null)
     {
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         var filter = Builders<Category<T>>.Filter.And(
             Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, merchantId),
             Builders<Category<T>>.Filter.Or(
@@ -58,7 +58,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
             );
         }
 
-        return await ctr.Find(filter)
+        return await collection.Find(filter)
             .SortBy(c => c.SortOrder)
             .ToListAsync();
     }
@@ -68,7 +68,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
     /// </summary>
     public async Task<List<Category<T>>> GetByParentIdAsync(DbObjectId merchantId, DbObjectId? parentId, string? purpose = null)
     {
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         FilterDefinition<Category<T>> filter;
         // A null or empty parent id means top-level categories, using the same filter as
         // GetRootCategoriesAsync.
@@ -98,7 +98,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
             );
         }
 
-        return await ctr.Find(filter)
+        return await collection.Find(filter)
             .SortBy(c => c.SortOrder)
             .ToListAsync();
     }
@@ -112,13 +112,13 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
         if (categoryId.IsNullOrEmpty())
             return null;
 
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         var filter = Builders<Category<T>>.Filter.And(
             Builders<Category<T>>.Filter.Eq(c => c.Id, categoryId),
             Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, merchantId)
         );
 
-        return await ctr.Find(filter).FirstOrDefaultAsync();
+        return await collection.Find(filter).FirstOrDefaultAsync();
     }
 
     /// <summary>
@@ -130,13 +130,13 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
         if (categoryIds == null || !categoryIds.Any())
             return new List<Category<T>>();
 
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         var filter = Builders<Category<T>>.Filter.And(
             Builders<Category<T>>.Filter.In(c => c.Id, categoryIds),
             Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, merchantId)
         );
 
-        return await ctr.Find(filter).ToListAsync();
+        return await collection.Find(filter).ToListAsync();
     }
 
     /// <summary>
@@ -167,13 +167,13 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
     /// </summary>
     public async Task<List<Category<T>>> GetDescendantsAsync(DbObjectId categoryId, DbObjectId merchantId)
     {
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         var filter = Builders<Category<T>>.Filter.And(
             Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, merchantId),
             Builders<Category<T>>.Filter.AnyEq(c => c.Ancestors, categoryId)
         );
 
-        return await ctr.Find(filter).ToListAsync();
+        return await collection.Find(filter).ToListAsync();
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
             await RecalculateAncestorsAsync(category);
         }
 
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         // The replace matches on id and owner, as the earlier lookup does, so another merchant's
         // category is never overwritten.
         var filter = Builders<Category<T>>.Filter.And(
@@ -241,7 +241,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
         // Without upsert, replacing an id that does not exist writes nothing.
         var options = new ReplaceOptions { IsUpsert = false };
 
-        await ctr.ReplaceOneAsync(filter, category, options);
+        await collection.ReplaceOneAsync(filter, category, options);
         
         // Update descendants' ancestors if this category's path changed
         if (existing != null && existing.ParentId != category.ParentId)
@@ -259,7 +259,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
     /// </summary>
     public async Task<bool> DeleteAsync(DbObjectId categoryId, DbObjectId merchantId)
     {
-        var ctr = this.DbCentre.GetCollection<Category<T>>();
+        var collection = this.DbCentre.GetCollection<Category<T>>();
         var filter = Builders<Category<T>>.Filter.And(
             Builders<Category<T>>.Filter.Eq(c => c.Id, categoryId),
             Builders<Category<T>>.Filter.Eq(c => c.OwnerMerchantId, merchantId)
@@ -267,7 +267,7 @@ public class CategoryRepository<T> : DataRepository where T: CategoryData
 
         // Only this one document is removed; descendants keep this id in their ancestor lists and
         // their parent ids.
-        var result = await ctr.DeleteOneAsync(filter);
+        var result = await collection.DeleteOneAsync(filter);
         return result.DeletedCount > 0;
     }
 

@@ -21,10 +21,10 @@ public class FileItemRepository : DataRepository
     public async Task<DbObjectId?> GetFileItemIdAsync(long fileItemId)
     {
         if(fileItemId <= 0) return null;
-        var id = await DbCentre.LegacyFileItems.Where(fi => fi.LegacyId == fileItemId)
+        var ids = await DbCentre.LegacyFileItems.Where(fi => fi.LegacyId == fileItemId)
             .Select(fi => fi.Id)
             .FetchAsync();
-        return id.Count > 0 ? id[0] : (DbObjectId?)null;
+        return ids.Count > 0 ? ids[0] : (DbObjectId?)null;
     }
 
     public async Task<FileItem> GetFileItemAsync(DbObjectId id)
