@@ -3,7 +3,7 @@ using TorroZo.Common.Websites;
 
 namespace TorroZo.Restme.MongoDb.DB;
 
-/// <summary>Websites, and the old-version Sites and Products repositories that join the build.</summary>
+/// <summary>Websites and Sites, and the tier prices and product variants of the Products repositories.</summary>
 public partial class DbCentre
 {
     public IMongoQuery<Banner> Banners => Query<Banner>();
