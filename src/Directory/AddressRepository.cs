@@ -20,9 +20,8 @@ public class AddressRepository : DataRepository
 		if (addressId.IsNullOrEmpty())
 			return null;
 
-		var address = await DbCentre.Addresses.Where(a => a.Id == addressId)
+		return await DbCentre.Addresses.Where(a => a.Id == addressId)
 			.FetchAsync();
-		return address;
 	}
 
 	public async Task<List<Address>> GetByContactIdAsync(DbObjectId contactId, DbObjectId merchantId)
@@ -59,7 +58,7 @@ public class AddressRepository : DataRepository
 
 		var query = DbCentre.Addresses.Where(a =>
 			a.OwnerMerchantId == merchantId &&
-			(int)a.AddressPurpose == (int)purpose);
+			a.AddressPurpose == purpose);
 
 		// Matches the owner id against either the contact or the customer field, so one id finds
 		// addresses whichever kind of owner holds them; the merchant and purpose filters still
