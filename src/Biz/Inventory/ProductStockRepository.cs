@@ -28,8 +28,7 @@ namespace TorroZo.Data.Repositories.Biz.Inventory
                 query = query.Where(ps => ps.ProductVariantId == productVariantId.Value);
             if (locationId is not null && !locationId.Value.IsNullOrEmpty())
                 query = query.Where(ps => ps.LocationId == locationId.Value);
-            var resp = await query.FirstOrDefaultAsync();
-            return resp;
+            return await query.FirstOrDefaultAsync();
         }
 
         public async Task<ProductStock> SaveAsync(ProductStock productStock)

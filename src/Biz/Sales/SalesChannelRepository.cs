@@ -14,10 +14,9 @@ public class SalesChannelRepository : DataRepository
 
     public async Task<SalesChannel> GetSalesChannelAsync(DbObjectId salesChannelId)
     {
-        var salesChannel = await DbCentre.SalesChannels
+        return await DbCentre.SalesChannels
            .Where(sc => sc.Id == salesChannelId)
            .FetchAsync();
-        return salesChannel;
     }
 
     public async Task<SalesChannelCollection> GetSalesChannelsAsync(SalesChannelQuery salesChannelQuery)

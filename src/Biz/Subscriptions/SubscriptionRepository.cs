@@ -57,11 +57,9 @@ public class SubscriptionRepository : DataRepository
     /// <returns>The subscription or null if not found</returns>
     public async Task<Subscription?> GetByIdAsync(DbObjectId subscriptionId, DbObjectId merchantId)
     {
-        var subscription = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => s.Id == subscriptionId && s.OwnerMerchantId == merchantId)
             .FirstOrDefaultAsync();
-
-        return subscription;
     }
 
     /// <summary>
@@ -72,11 +70,9 @@ public class SubscriptionRepository : DataRepository
     /// <returns>The subscription or null if not found</returns>
     public async Task<Subscription?> GetBySubscriptionNumberAsync(string subscriptionNumber, DbObjectId merchantId)
     {
-        var subscription = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => s.SubscriptionNumber == subscriptionNumber && s.OwnerMerchantId == merchantId)
             .FirstOrDefaultAsync();
-
-        return subscription;
     }
 
     
@@ -107,12 +103,10 @@ public class SubscriptionRepository : DataRepository
     /// <returns>List of customer's subscriptions</returns>
     public async Task<List<Subscription>> GetByCustomerIdAsync(DbObjectId customerId, DbObjectId merchantId)
     {
-        var subscriptions = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => s.CustomerId == customerId && s.OwnerMerchantId == merchantId)
             .OrderByDescending(s => s.CreatedOnUtc)
             .ToListAsync();
-
-        return subscriptions;
     }
 
     
@@ -124,12 +118,10 @@ public class SubscriptionRepository : DataRepository
     /// <returns>List of subscriptions for the product</returns>
     public async Task<List<Subscription>> GetByProductIdAsync(DbObjectId productId, DbObjectId merchantId)
     {
-        var subscriptions = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => s.ProductId == productId && s.OwnerMerchantId == merchantId)
             .OrderByDescending(s => s.CreatedOnUtc)
             .ToListAsync();
-
-        return subscriptions;
     }
 
     /// <summary>
@@ -144,13 +136,11 @@ public class SubscriptionRepository : DataRepository
         // Status is compared as an int on both sides, so the filter matches on the stored numeric
         // value. With the default limit of 100, a merchant with more rows in this status gets only
         // the 100 most recently updated ones.
-        var subscriptions = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => (int)s.Status == (int)status && s.OwnerMerchantId == merchantId)
             .OrderByDescending(s => s.UpdatedOnUtc)
             .Take(limit)
             .ToListAsync();
-
-        return subscriptions;
     }
 
     /// <summary>
@@ -163,13 +153,11 @@ public class SubscriptionRepository : DataRepository
     {
         // Has no merchant filter, so the results can mix rows from every merchant. The default
         // limit of 1000 keeps only the most recently updated matches.
-        var subscriptions = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => (int)s.Status == (int)status)
             .OrderByDescending(s => s.UpdatedOnUtc)
             .Take(limit)
             .ToListAsync();
-
-        return subscriptions;
     }
 
     /// <summary>
@@ -183,15 +171,13 @@ public class SubscriptionRepository : DataRepository
         // Both ends of the range are inclusive, so a trial ending exactly at fromUtc or at toUtc
         // is returned. There is no merchant filter. If fromUtc is later than toUtc, the list comes
         // back empty.
-        var subscriptions = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => (int)s.Status == (int)SubscriptionStatus.Trialing &&
                         s.TrialEndUtc != null &&
                         s.TrialEndUtc >= fromUtc &&
                         s.TrialEndUtc <= toUtc)
             .OrderBy(s => s.TrialEndUtc)
             .ToListAsync();
-
-        return subscriptions;
     }
 
     /// <summary>
@@ -207,15 +193,13 @@ public class SubscriptionRepository : DataRepository
         // and yields an empty list.
         var now = DateTime.UtcNow;
         var futureDate = now.AddDays(warningDays);
-        var subscriptions = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => (int)s.Status == (int)SubscriptionStatus.Trialing &&
                         s.TrialEndUtc != null &&
                         s.TrialEndUtc >= now &&
                         s.TrialEndUtc <= futureDate)
             .OrderBy(s => s.TrialEndUtc)
             .ToListAsync();
-
-        return subscriptions;
     }
 
     /// <summary>
@@ -263,13 +247,11 @@ public class SubscriptionRepository : DataRepository
     {
         // Trialing subscriptions are counted as active here. GetStatisticsAsync, by contrast,
         // reports them in a separate figure.
-        var count = await DbCentre.Subscriptions
+        return await DbCentre.Subscriptions
             .Where(s => s.OwnerMerchantId == merchantId && 
                        (s.Status == SubscriptionStatusEnum.Active || 
                         s.Status == SubscriptionStatusEnum.Trialing))
             .CountAsync();
-
-        return count;
     }
 
     /// <summary>
@@ -287,7 +269,7 @@ public class SubscriptionRepository : DataRepository
 
         // The status counts only cover Active, Trialing, PastDue and Cancelled, so they need not
         // add up to TotalSubscriptions.
-        var stats = new SubscriptionStatistics
+        return new SubscriptionStatistics
         {
             TotalSubscriptions = allSubscriptions.Count,
             ActiveSubscriptions = allSubscriptions.Count(s => s.Status == SubscriptionStatusEnum.Active),
@@ -299,8 +281,6 @@ public class SubscriptionRepository : DataRepository
                            s.BillingPeriod == BillingCyclePeriod.Monthly)
                 .Sum(s => s.RecurringAmount)
         };
-
-        return stats;
     }
 
     /// <summary>
