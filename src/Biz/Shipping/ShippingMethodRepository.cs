@@ -15,7 +15,7 @@ public class ShippingMethodRepository : DataRepository
         var shippingMethodCollectionQuery = DbCentre.ShippingMethods;
         if (shippingMethodQuery.OwnerMerchantId.IsNotNullOrEmpty())
             shippingMethodCollectionQuery = shippingMethodCollectionQuery.Where(sm =>
-                (DbObjectId?)sm.OwnerMerchantId == shippingMethodQuery.OwnerMerchantId);
+                sm.OwnerMerchantId == shippingMethodQuery.OwnerMerchantId);
         var sorting = shippingMethodQuery.Sort.IsNullOrEmpty() ? "name asc" : shippingMethodQuery.Sort;
         var sortColumn = sorting?.Split(' ')[0];
         // Any sort text containing "desc" counts as descending, so "name desc" and "name
