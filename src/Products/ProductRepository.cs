@@ -138,8 +138,8 @@ public class ProductRepository : DataRepository
         Dictionary<string, object> filters = new Dictionary<string, object>
         {
             { "status", (int)EntityStatus.Active },
-            { "productStatus", new Dictionary<string, object> { { "$in", new object[] { 10, null } } } },
-            { "productVariantStatus", new Dictionary<string, object> { { "$in", new object[] { 10, null } } } },
+            { "productStatus", new Dictionary<string, object> { { "$in", new object[] { (int)EntityStatus.Active, null } } } },
+            { "productVariantStatus", new Dictionary<string, object> { { "$in", new object[] { (int)EntityStatus.Active, null } } } },
             { "productId", productAttributeValueQuery.ProductId }
         };
         using var db = new DbCentre(OeCore);
