@@ -175,12 +175,12 @@ public class ProductRepository : DataRepository
         }
 
         using var db = new DbCentre(OeCore);
-        var productVariant = await db.ProductVariants.Query(filters)
+        var productVariants = await db.ProductVariants.Query(filters)
             .Skip(productVariantQuery.PageIndex * productVariantQuery.PageSize)
             .Limit(productVariantQuery.PageSize)
             .ToListAsync();
         var productVariantCollection = new ProductVariantCollection();
-        productVariantCollection.AddRange(productVariant);
+        productVariantCollection.AddRange(productVariants);
         return productVariantCollection;
     }
 
