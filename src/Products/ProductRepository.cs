@@ -138,8 +138,8 @@ public class ProductRepository : DataRepository
         Dictionary<string, object> filters = new Dictionary<string, object>
         {
             { "status", (int)EntityStatus.Active },
-            { "productStatus", new Dictionary<string, object> { { "$in", new object[] { 10, null } } } },
-            { "productVariantStatus", new Dictionary<string, object> { { "$in", new object[] { 10, null } } } },
+            { "productStatus", new Dictionary<string, object> { { "$in", new object[] { (int)EntityStatus.Active, null } } } },
+            { "productVariantStatus", new Dictionary<string, object> { { "$in", new object[] { (int)EntityStatus.Active, null } } } },
             { "productId", productAttributeValueQuery.ProductId }
         };
         using var db = new DbCentre(OeCore);
@@ -175,12 +175,12 @@ public class ProductRepository : DataRepository
         }
 
         using var db = new DbCentre(OeCore);
-        var productVariant = await db.ProductVariants.Query(filters)
+        var productVariants = await db.ProductVariants.Query(filters)
             .Skip(productVariantQuery.PageIndex * productVariantQuery.PageSize)
             .Limit(productVariantQuery.PageSize)
             .ToListAsync();
         var productVariantCollection = new ProductVariantCollection();
-        productVariantCollection.AddRange(productVariant);
+        productVariantCollection.AddRange(productVariants);
         return productVariantCollection;
     }
 
