@@ -18,7 +18,7 @@ public class ProxyRepository : DataRepository, IOEliteDataRepository
         var query = new Dictionary<string, object>
         {
             { "domain", domain },
-            { "status", 10 } // Assuming 10 is Active
+            { "status", (int)EntityStatus.Active }
         };
         var configurations = await DbCentre.KortexProxyConfigurations.Query(query).ToListAsync();
         
@@ -46,7 +46,7 @@ public class ProxyRepository : DataRepository, IOEliteDataRepository
     {
         var query = new Dictionary<string, object>
         {
-            { "status", 10 } // Assuming 10 is Active
+            { "status", (int)EntityStatus.Active }
         };
 
         return await DbCentre.KortexProxyConfigurations.Query(query)
