@@ -16,8 +16,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         // Returns null when no key has this KeyId; if several match, which one comes back is not
         // fixed without a sort.
-        var apiKey = await collection.Find(filter).FirstOrDefaultAsync();
-        return apiKey;
+        return await collection.Find(filter).FirstOrDefaultAsync();
     }
 
     public async Task<ApiKey> GetApiKeyByIdAsync(DbObjectId id)
@@ -26,8 +25,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         var filter = Builders<ApiKey>.Filter.Eq(k => k.Id, id);
 
-        var apiKey = await collection.Find(filter).FirstOrDefaultAsync();
-        return apiKey;
+        return await collection.Find(filter).FirstOrDefaultAsync();
     }
 
     public async Task<List<ApiKey>> GetApiKeysByUserIdAsync(DbObjectId userId)
@@ -36,8 +34,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         var filter = Builders<ApiKey>.Filter.Eq(k => k.UserId, userId);
 
-        var apiKeys = await collection.Find(filter).ToListAsync();
-        return apiKeys;
+        return await collection.Find(filter).ToListAsync();
     }
 
     public async Task<List<ApiKey>> GetApiKeysByAccountIdAsync(DbObjectId accountId)
@@ -46,8 +43,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         var filter = Builders<ApiKey>.Filter.Eq(k => k.AccountId, accountId);
 
-        var apiKeys = await collection.Find(filter).ToListAsync();
-        return apiKeys;
+        return await collection.Find(filter).ToListAsync();
     }
 
     public async Task<ApiKey> SaveApiKeyAsync(ApiKey apiKey)
@@ -114,8 +110,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         var filter = Builders<JwtToken>.Filter.Eq(t => t.TokenId, tokenId);
 
-        var token = await collection.Find(filter).FirstOrDefaultAsync();
-        return token;
+        return await collection.Find(filter).FirstOrDefaultAsync();
     }
 
     public async Task<List<JwtToken>> GetJwtTokensByUserIdAsync(DbObjectId userId)
@@ -124,8 +119,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         var filter = Builders<JwtToken>.Filter.Eq(t => t.UserId, userId);
 
-        var tokens = await collection.Find(filter).ToListAsync();
-        return tokens;
+        return await collection.Find(filter).ToListAsync();
     }
 
     public async Task<JwtToken> SaveJwtTokenAsync(JwtToken token)
@@ -197,8 +191,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
 
         var filter = Builders<UserSession>.Filter.Eq(s => s.SessionId, sessionId);
 
-        var session = await collection.Find(filter).FirstOrDefaultAsync();
-        return session;
+        return await collection.Find(filter).FirstOrDefaultAsync();
     }
 
     public async Task<List<UserSession>> GetActiveSessionsByUserIdAsync(DbObjectId userId)
@@ -210,8 +203,7 @@ public class AuthenticationRepository(OeCore oeCore) : DataRepository(oeCore), I
             Builders<UserSession>.Filter.Eq(s => s.Status, SessionStatus.Active)
         );
 
-        var sessions = await collection.Find(filter).ToListAsync();
-        return sessions;
+        return await collection.Find(filter).ToListAsync();
     }
 
     public async Task<UserSession> SaveSessionAsync(UserSession session)
