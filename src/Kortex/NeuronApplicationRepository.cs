@@ -21,8 +21,7 @@ public class NeuronApplicationRepository : DataRepository, IOEliteDataRepository
         };
         // Both filters must match, so an inactive application looks the same to callers as one
         // that does not exist.
-        var cursor = this.DbCentre.KortexNeuronApplications.Query(filters);
-        return await cursor.FirstOrDefaultAsync();
+        return await this.DbCentre.KortexNeuronApplications.Query(filters).FirstOrDefaultAsync();
     }
 
     public async Task<NeuronApplication?> GetNeuronByClientIdAsync(string clientId)
@@ -32,15 +31,14 @@ public class NeuronApplicationRepository : DataRepository, IOEliteDataRepository
             {"clientId", clientId},
             {"isActive", true}
         };
-        var cursor = this.DbCentre.KortexNeuronApplications.Query(filters);
-        return await cursor.FirstOrDefaultAsync();
+        return await this.DbCentre.KortexNeuronApplications.Query(filters).FirstOrDefaultAsync();
     }    public async Task<List<NeuronApplication>> GetAllActiveNeuronsAsync()
     {
         var filters = new Dictionary<string, object>
         {
             { "isActive", true }
-        };        var cursor = this.DbCentre.KortexNeuronApplications.Query(filters);
-        return await cursor.ToListAsync();
+        };
+        return await this.DbCentre.KortexNeuronApplications.Query(filters).ToListAsync();
     }
 
     public async Task UpdateLastAccessedAsync(string neuronId)
