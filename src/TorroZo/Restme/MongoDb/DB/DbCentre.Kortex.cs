@@ -7,7 +7,7 @@ using TorroZo.Common.Kortex.Security;
 
 namespace TorroZo.Restme.MongoDb.DB;
 
-/// <summary>Kortex queries. The Kortex* names (older callers) return the same queries as the plain names.</summary>
+/// <summary>Kortex queries. The Kortex* names return the same queries as the plain names.</summary>
 public partial class DbCentre
 {
     public IMongoQuery<CdnConfiguration> CdnConfigurations => Query<CdnConfiguration>();
