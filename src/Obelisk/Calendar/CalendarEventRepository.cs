@@ -30,11 +30,9 @@ public class CalendarEventRepository : DataRepository
         {
             // The id is compared as a string against Id.ToString(), so it must be in the same
             // textual form the Id produces.
-            var calendarEvent = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                       .Query(e => e.Id.ToString() == id)
                                       .FirstOrDefaultAsync();
-
-            return calendarEvent;
         }
         catch (Exception)
         {
@@ -49,11 +47,9 @@ public class CalendarEventRepository : DataRepository
     {
         try
         {
-            var calendarEvent = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                       .Query(e => e.Uid == uid && e.CalendarId.ToString() == calendarId)
                                       .FirstOrDefaultAsync();
-
-            return calendarEvent;
         }
         catch (Exception)
         {
@@ -68,12 +64,10 @@ public class CalendarEventRepository : DataRepository
     {
         try
         {
-            var calendarEvents = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                        .Query(e => e.CalendarId.ToString() == calendarId && 
                                                    !e.DeletedOnUtc.HasValue)
                                        .ToListAsync();
-
-            return calendarEvents;
         }
         catch (Exception)
         {
@@ -93,15 +87,13 @@ public class CalendarEventRepository : DataRepository
     {
         try
         {
-            var calendarEvents = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                        .Query(e => e.CalendarId.ToString() == calendarId && 
                                                    !e.DeletedOnUtc.HasValue &&
                                                    ((e.StartDate >= startDate && e.StartDate <= endDate) ||
                                                     (e.EndDate >= startDate && e.EndDate <= endDate) ||
                                                     (e.StartDate <= startDate && e.EndDate >= endDate)))
                                        .ToListAsync();
-
-            return calendarEvents;
         }
         catch (Exception)
         {
@@ -135,15 +127,13 @@ public class CalendarEventRepository : DataRepository
                 return new List<CalendarEvent>();
             }
 
-            var calendarEvents = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                        .Query(e => calendarIds.Contains(e.CalendarId.ToString()) && 
                                                    !e.DeletedOnUtc.HasValue &&
                                                    ((e.StartDate >= startDate && e.StartDate <= endDate) ||
                                                     (e.EndDate >= startDate && e.EndDate <= endDate) ||
                                                     (e.StartDate <= startDate && e.EndDate >= endDate)))
                                        .ToListAsync();
-
-            return calendarEvents;
         }
         catch (Exception)
         {
@@ -279,11 +269,9 @@ public class CalendarEventRepository : DataRepository
     {
         try
         {
-            var exists = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                .Query(e => e.Id.ToString() == id && !e.DeletedOnUtc.HasValue)
                                .AnyAsync();
-
-            return exists;
         }
         catch (Exception)
         {
@@ -299,13 +287,11 @@ public class CalendarEventRepository : DataRepository
     {
         try
         {
-            var exists = await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
+            return await new MongoQuery<CalendarEvent>(DbCentre.GetCollection<CalendarEvent>())
                                .Query(e => e.Uid == uid && 
                                            e.CalendarId.ToString() == calendarId && 
                                            !e.DeletedOnUtc.HasValue)
                                .AnyAsync();
-
-            return exists;
         }
         catch (Exception)
         {

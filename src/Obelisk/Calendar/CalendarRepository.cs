@@ -22,11 +22,9 @@ public class CalendarRepository : DataRepository
     {
         try
         {
-            var calendar = await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
+            return await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
                                  .Query(c => c.Id.ToString() == id)
                                  .FirstOrDefaultAsync();
-
-            return calendar;
         }
         catch (Exception)
         {
@@ -38,11 +36,9 @@ public class CalendarRepository : DataRepository
     {
         try
         {
-            var calendars = await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
+            return await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
                                   .Query(c => c.UserId.ToString() == userId)
                                   .ToListAsync();
-
-            return calendars;
         }
         catch (Exception)
         {
@@ -58,11 +54,9 @@ public class CalendarRepository : DataRepository
     {
         try
         {
-            var calendar = await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
+            return await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
                                  .Query(c => c.UserId.ToString() == userId && c.IsDefault)
                                  .FirstOrDefaultAsync();
-
-            return calendar;
         }
         catch (Exception)
         {
@@ -158,11 +152,9 @@ public class CalendarRepository : DataRepository
     {
         try
         {
-            var exists = await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
+            return await new MongoQuery<Common.Obelisk.Calendar.Calendar>(DbCentre.GetCollection<Common.Obelisk.Calendar.Calendar>())
                                .Query(c => c.Id.ToString() == id)
                                .AnyAsync();
-
-            return exists;
         }
         catch (Exception)
         {

@@ -23,8 +23,7 @@ public class EmailMessageRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
-            var emailMessage = await mongoQuery.Query(m => m.Id.ToString() == id).FirstOrDefaultAsync();
-            return emailMessage;
+            return await mongoQuery.Query(m => m.Id.ToString() == id).FirstOrDefaultAsync();
         }
         catch (Exception e)
         {
@@ -41,8 +40,7 @@ public class EmailMessageRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
-            var emailMessage = await mongoQuery.Query(m => m.MessageId == messageId).FirstOrDefaultAsync();
-            return emailMessage;
+            return await mongoQuery.Query(m => m.MessageId == messageId).FirstOrDefaultAsync();
         }
         catch (Exception e)
         {
@@ -56,9 +54,8 @@ public class EmailMessageRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
-            var emailMessages = await mongoQuery.Query(m => m.MailboxId.ToString() == mailboxId)
+            return await mongoQuery.Query(m => m.MailboxId.ToString() == mailboxId)
                 .ToListAsync();
-            return emailMessages;
         }
         catch (Exception e)
         {
@@ -137,13 +134,12 @@ public class EmailMessageRepository : DataRepository
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
             // Any error here, including from null query text, returns an empty sequence.
-            var emailMessages = await mongoQuery.Query(m =>
+            return await mongoQuery.Query(m =>
                     m.Subject.Contains(query) ||
                     m.FromAddress.Contains(query) ||
                     m.FromName.Contains(query) ||
                     m.BodyText.Contains(query))
                 .ToListAsync();
-            return emailMessages;
         }
         catch (Exception e)
         {

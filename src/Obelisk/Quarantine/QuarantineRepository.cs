@@ -26,8 +26,7 @@ public class QuarantineRepository : DataRepository
             var mongoQuery = new MongoQuery<QuarantineMessage>(DbCentre.GetCollection<QuarantineMessage>());
             // The id is compared as text, so a malformed or unknown id yields null rather than a
             // parse error.
-            var quarantineMessage = await mongoQuery.Query(q => q.Id.ToString() == id).FirstOrDefaultAsync();
-            return quarantineMessage;
+            return await mongoQuery.Query(q => q.Id.ToString() == id).FirstOrDefaultAsync();
         }
         catch (Exception e)
         {
@@ -43,9 +42,8 @@ public class QuarantineRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<QuarantineMessage>(DbCentre.GetCollection<QuarantineMessage>());
-            var quarantineMessages = await mongoQuery.Query(q => q.UserId.ToString() == userId)
+            return await mongoQuery.Query(q => q.UserId.ToString() == userId)
                 .ToListAsync();
-            return quarantineMessages;
         }
         catch (Exception e)
         {
@@ -61,9 +59,8 @@ public class QuarantineRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<QuarantineMessage>(DbCentre.GetCollection<QuarantineMessage>());
-            var quarantineMessages = await mongoQuery.Query(q => q.Reason == reason)
+            return await mongoQuery.Query(q => q.Reason == reason)
                 .ToListAsync();
-            return quarantineMessages;
         }
         catch (Exception e)
         {

@@ -56,9 +56,8 @@ public class AuditLogRepository
 
     public async Task<SecurityAuditLog?> GetAuditLogByIdAsync(DbObjectId id)
     {
-        var log = await _db.SecurityAuditLogs.Where(l => l.Id == id)
+        return await _db.SecurityAuditLogs.Where(l => l.Id == id)
                            .FetchAsync<SecurityAuditLog>();
-        return log;
     }
 
 
