@@ -24,8 +24,8 @@ public class MailUserRepository : DataRepository
 	{
 		try
 		{
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.Id.ToString() == id)
 				.FirstOrDefaultAsync();
 		}
@@ -43,8 +43,8 @@ public class MailUserRepository : DataRepository
 	{
 		try
 		{
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.Username == username)
 				.FirstOrDefaultAsync();
 		}
@@ -61,8 +61,8 @@ public class MailUserRepository : DataRepository
 	{
 		try
 		{
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.EmailAddress == email)
 				.FirstOrDefaultAsync();
 		}
@@ -79,8 +79,8 @@ public class MailUserRepository : DataRepository
 	{
 		try
 		{
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => true)
 				.ToListAsync();
 		}
@@ -102,8 +102,8 @@ public class MailUserRepository : DataRepository
 			// The creation time is overwritten here, so any value the caller sets is discarded.
 			user.CreatedDate = DateTime.UtcNow;
 
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var insertResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db).InsertOneAsync(user);
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			var insertResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection).InsertOneAsync(user);
 			return insertResult.Id.ToString();
 		}
 		catch (Exception)
@@ -134,8 +134,8 @@ public class MailUserRepository : DataRepository
 				["last_login_date"] = user.LastLoginDate
 			};
 
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.Id == user.Id)
 				.UpdateOneAsync(updateData);
 
@@ -165,8 +165,8 @@ public class MailUserRepository : DataRepository
 				["account_locked_until"] = null
 			};
 
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.Id.ToString() == userId)
 				.UpdateOneAsync(updateData);
 
@@ -222,8 +222,8 @@ public class MailUserRepository : DataRepository
 				}
 			}
 
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.Id.ToString() == userId)
 				.UpdateOneAsync(updateData);
 
@@ -244,8 +244,8 @@ public class MailUserRepository : DataRepository
 	{
 		try
 		{
-			var db = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var result = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(db)
+			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
+			var result = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
 				.Query(u => u.Id.ToString() == id)
 				.DeleteOneAsync();
 
