@@ -20,12 +20,12 @@ public class MailUserRepository : DataRepository
 	/// <summary>
 	/// Gets a mail user by ID
 	/// </summary>
-	public async Task<TorroZo.Common.Obelisk.Email.MailUser> GetByIdAsync(string id, CancellationToken cancellationToken = default)
+	public async Task<MailUser> GetByIdAsync(string id, CancellationToken cancellationToken = default)
 	{
 		try
 		{
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			return await new MongoQuery<MailUser>(collection)
 				.Query(u => u.Id.ToString() == id)
 				.FirstOrDefaultAsync();
 		}
@@ -39,12 +39,12 @@ public class MailUserRepository : DataRepository
 	/// <summary>
 	/// Gets a mail user by username
 	/// </summary>
-	public async Task<TorroZo.Common.Obelisk.Email.MailUser> GetByUsernameAsync(string username, CancellationToken cancellationToken = default)
+	public async Task<MailUser> GetByUsernameAsync(string username, CancellationToken cancellationToken = default)
 	{
 		try
 		{
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			return await new MongoQuery<MailUser>(collection)
 				.Query(u => u.Username == username)
 				.FirstOrDefaultAsync();
 		}
@@ -57,12 +57,12 @@ public class MailUserRepository : DataRepository
 	/// <summary>
 	/// Gets a mail user by email address
 	/// </summary>
-	public async Task<TorroZo.Common.Obelisk.Email.MailUser> GetByEmailAsync(string email, CancellationToken cancellationToken = default)
+	public async Task<MailUser> GetByEmailAsync(string email, CancellationToken cancellationToken = default)
 	{
 		try
 		{
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			return await new MongoQuery<MailUser>(collection)
 				.Query(u => u.EmailAddress == email)
 				.FirstOrDefaultAsync();
 		}
@@ -75,12 +75,12 @@ public class MailUserRepository : DataRepository
 	/// <summary>
 	/// Gets all mail users
 	/// </summary>
-	public async Task<IEnumerable<TorroZo.Common.Obelisk.Email.MailUser>> GetAllAsync(CancellationToken cancellationToken = default)
+	public async Task<IEnumerable<MailUser>> GetAllAsync(CancellationToken cancellationToken = default)
 	{
 		try
 		{
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			return await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			return await new MongoQuery<MailUser>(collection)
 				.Query(u => true)
 				.ToListAsync();
 		}
@@ -88,22 +88,22 @@ public class MailUserRepository : DataRepository
 		{
 			// Errors produce an empty list, which cannot be told apart from a collection with no
 			// users.
-			return Enumerable.Empty<TorroZo.Common.Obelisk.Email.MailUser>();
+			return Enumerable.Empty<MailUser>();
 		}
 	}
 
 	/// <summary>
 	/// Creates a new mail user
 	/// </summary>
-	public async Task<string> CreateAsync(TorroZo.Common.Obelisk.Email.MailUser user, CancellationToken cancellationToken = default)
+	public async Task<string> CreateAsync(MailUser user, CancellationToken cancellationToken = default)
 	{
 		try
 		{
 			// The creation time is overwritten here, so any value the caller sets is discarded.
 			user.CreatedDate = DateTime.UtcNow;
 
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var insertResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection).InsertOneAsync(user);
+			var collection = DbCentre.GetCollection<MailUser>();
+			var insertResult = await new MongoQuery<MailUser>(collection).InsertOneAsync(user);
 			return insertResult.Id.ToString();
 		}
 		catch (Exception)
@@ -117,7 +117,7 @@ public class MailUserRepository : DataRepository
 	/// <summary>
 	/// Updates an existing mail user
 	/// </summary>
-	public async Task<bool> UpdateAsync(TorroZo.Common.Obelisk.Email.MailUser user, CancellationToken cancellationToken = default)
+	public async Task<bool> UpdateAsync(MailUser user, CancellationToken cancellationToken = default)
 	{
 		try
 		{
@@ -134,8 +134,8 @@ public class MailUserRepository : DataRepository
 				["last_login_date"] = user.LastLoginDate
 			};
 
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			var updateResult = await new MongoQuery<MailUser>(collection)
 				.Query(u => u.Id == user.Id)
 				.UpdateOneAsync(updateData);
 
@@ -165,8 +165,8 @@ public class MailUserRepository : DataRepository
 				["account_locked_until"] = null
 			};
 
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			var updateResult = await new MongoQuery<MailUser>(collection)
 				.Query(u => u.Id.ToString() == userId)
 				.UpdateOneAsync(updateData);
 
@@ -204,10 +204,10 @@ public class MailUserRepository : DataRepository
 			{
 				// The count is raised in the database and read back, so failures recorded at the
 				// same time each add one.
-				var counted = await DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>().FindOneAndUpdateAsync(
+				var counted = await DbCentre.GetCollection<MailUser>().FindOneAndUpdateAsync(
 					u => u.Id == user.Id,
-					Builders<TorroZo.Common.Obelisk.Email.MailUser>.Update.Inc(u => u.FailedLoginAttempts, 1),
-					new FindOneAndUpdateOptions<TorroZo.Common.Obelisk.Email.MailUser> { ReturnDocument = ReturnDocument.After },
+					Builders<MailUser>.Update.Inc(u => u.FailedLoginAttempts, 1),
+					new FindOneAndUpdateOptions<MailUser> { ReturnDocument = ReturnDocument.After },
 					cancellationToken);
 				var failedAttempts = counted.FailedLoginAttempts;
 
@@ -222,8 +222,8 @@ public class MailUserRepository : DataRepository
 				}
 			}
 
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var updateResult = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			var updateResult = await new MongoQuery<MailUser>(collection)
 				.Query(u => u.Id.ToString() == userId)
 				.UpdateOneAsync(updateData);
 
@@ -244,8 +244,8 @@ public class MailUserRepository : DataRepository
 	{
 		try
 		{
-			var collection = DbCentre.GetCollection<TorroZo.Common.Obelisk.Email.MailUser>();
-			var result = await new MongoQuery<TorroZo.Common.Obelisk.Email.MailUser>(collection)
+			var collection = DbCentre.GetCollection<MailUser>();
+			var result = await new MongoQuery<MailUser>(collection)
 				.Query(u => u.Id.ToString() == id)
 				.DeleteOneAsync();
 
