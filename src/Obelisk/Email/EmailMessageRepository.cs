@@ -25,7 +25,7 @@ public class EmailMessageRepository : DataRepository
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
             return await mongoQuery.Query(m => m.Id.ToString() == id).FirstOrDefaultAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }
@@ -42,7 +42,7 @@ public class EmailMessageRepository : DataRepository
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
             return await mongoQuery.Query(m => m.MessageId == messageId).FirstOrDefaultAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }
@@ -57,7 +57,7 @@ public class EmailMessageRepository : DataRepository
             return await mongoQuery.Query(m => m.MailboxId.ToString() == mailboxId)
                 .ToListAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Errors return an empty sequence, so a failed query looks like an empty mailbox.
             return Enumerable.Empty<EmailMessage>();
@@ -73,7 +73,7 @@ public class EmailMessageRepository : DataRepository
             var result = await mongoQuery.InsertOneAsync(emailMessage);
             return result.Id.ToString();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Insert failures propagate to the caller instead of returning a default.
             throw;
@@ -103,7 +103,7 @@ public class EmailMessageRepository : DataRepository
             // False both when no document matches and when every written value already matched.
             return result.ModifiedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -117,7 +117,7 @@ public class EmailMessageRepository : DataRepository
             var result = await mongoQuery.Query(m => m.Id.ToString() == id).DeleteOneAsync();
             return result.DeletedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -141,7 +141,7 @@ public class EmailMessageRepository : DataRepository
                     m.BodyText.Contains(query))
                 .ToListAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return Enumerable.Empty<EmailMessage>();
         }

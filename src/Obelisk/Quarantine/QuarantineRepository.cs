@@ -28,7 +28,7 @@ public class QuarantineRepository : DataRepository
             // parse error.
             return await mongoQuery.Query(q => q.Id.ToString() == id).FirstOrDefaultAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Lookup failures are swallowed, so callers cannot tell a database error from a
             // missing message.
@@ -45,7 +45,7 @@ public class QuarantineRepository : DataRepository
             return await mongoQuery.Query(q => q.UserId.ToString() == userId)
                 .ToListAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Errors return an empty sequence, indistinguishable from a user with no held
             // messages.
@@ -62,7 +62,7 @@ public class QuarantineRepository : DataRepository
             return await mongoQuery.Query(q => q.Reason == reason)
                 .ToListAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return Enumerable.Empty<QuarantineMessage>();
         }
@@ -79,7 +79,7 @@ public class QuarantineRepository : DataRepository
             var result = await mongoQuery.InsertOneAsync(quarantineMessage);
             return result.Id.ToString();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             throw;
         }
@@ -105,7 +105,7 @@ public class QuarantineRepository : DataRepository
             // reports false.
             return result.ModifiedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -120,7 +120,7 @@ public class QuarantineRepository : DataRepository
             var result = await mongoQuery.Query(q => q.Id.ToString() == id).DeleteOneAsync();
             return result.DeletedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -154,7 +154,7 @@ public class QuarantineRepository : DataRepository
             // timestamps move.
             return result.ModifiedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
