@@ -12,7 +12,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
         {
             // Id is compared as a string, so an id that does not parse to the stored form simply
             // finds nothing. Any failure returns null, the same as not found.
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null))
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>())
                 .Query(c => c.Id.ToString() == id && !c.IsDeleted).FirstOrDefaultAsync();
         }
         catch (Exception)
@@ -27,7 +27,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
     {
         try
         {
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null))
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>())
                 .Query(c => c.Uid == uid && c.AddressBookId.ToString() == addressBookId && !c.IsDeleted)
                 .FirstOrDefaultAsync();
         }
@@ -43,7 +43,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
     {
         try
         {
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null)).Query(
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>()).Query(
                 c => c.AddressBookId.ToString() == addressBookId && !c.IsDeleted).ToListAsync();
         }
         catch (Exception)
@@ -57,7 +57,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
     {
         try
         {
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null))
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>())
                 .Query(c => c.UserId.ToString() == userId && !c.IsDeleted)
                 .ToListAsync();
         }
@@ -79,7 +79,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
             // A contact whose FirstName, LastName, Email or Company is null may fail translation
             // or evaluation, so the whole search can come back empty rather than skip that
             // contact.
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null)).Query(c =>
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>()).Query(c =>
                     c.AddressBookId.ToString() == addressBookId && !c.IsDeleted &&
                     (c.FirstName.ToLower().Contains(lowerSearchTerm) ||
                      c.LastName.ToLower().Contains(lowerSearchTerm) ||
@@ -99,7 +99,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
         try
         {
             // Email is compared exactly, with no case folding, unlike the search above.
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null)).Query(c =>
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>()).Query(c =>
                     c.Email == email && c.UserId.ToString() == userId && !c.IsDeleted).ToListAsync();
         }
         catch (Exception)
@@ -128,7 +128,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
                 contact.Uid = Guid.NewGuid().ToString();
             }
 
-            await DbCentre.GetCollection<Contact>(null).InsertOneAsync(contact, cancellationToken: cancellationToken);
+            await DbCentre.GetCollection<Contact>().InsertOneAsync(contact, cancellationToken: cancellationToken);
             return true;
         }
         catch (Exception)
@@ -149,7 +149,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
 
             // Matches on Id alone with no is-deleted filter, unlike the reads, so a soft-deleted
             // contact can still be updated.
-            var updateResult = await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null))
+            var updateResult = await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>())
                 .Query(c => c.Id == contact.Id)
                 .UpdateOneAsync(new Dictionary<string, object>
                 {
@@ -214,7 +214,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
     {
         try
         {
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null))
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>())
                 .Query(c => c.Id.ToString() == id && !c.IsDeleted).AnyAsync();
         }
         catch (Exception)
@@ -228,7 +228,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
     {
         try
         {
-            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null)).Query(c =>
+            return await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>()).Query(c =>
                 c.Uid == uid && c.AddressBookId.ToString() == addressBookId && !c.IsDeleted).AnyAsync();
         }
         catch (Exception)
@@ -243,7 +243,7 @@ public class ContactRepository(OeCore oeCore) : DataRepository(oeCore)
         try
         {
             // The count is cast to int; above int.MaxValue it would wrap.
-            return (int)await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>(null)).Query(c =>
+            return (int)await new MongoQuery<Contact>(DbCentre.GetCollection<Contact>()).Query(c =>
                 c.AddressBookId.ToString() == addressBookId && !c.IsDeleted).CountAsync();
         }
         catch (Exception)
