@@ -23,10 +23,9 @@ public class EmailMessageRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
-            var emailMessage = await mongoQuery.Query(m => m.Id.ToString() == id).FirstOrDefaultAsync();
-            return emailMessage;
+            return await mongoQuery.Query(m => m.Id.ToString() == id).FirstOrDefaultAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }
@@ -41,10 +40,9 @@ public class EmailMessageRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
-            var emailMessage = await mongoQuery.Query(m => m.MessageId == messageId).FirstOrDefaultAsync();
-            return emailMessage;
+            return await mongoQuery.Query(m => m.MessageId == messageId).FirstOrDefaultAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }
@@ -56,11 +54,10 @@ public class EmailMessageRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
-            var emailMessages = await mongoQuery.Query(m => m.MailboxId.ToString() == mailboxId)
+            return await mongoQuery.Query(m => m.MailboxId.ToString() == mailboxId)
                 .ToListAsync();
-            return emailMessages;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Errors return an empty sequence, so a failed query looks like an empty mailbox.
             return Enumerable.Empty<EmailMessage>();
@@ -76,7 +73,7 @@ public class EmailMessageRepository : DataRepository
             var result = await mongoQuery.InsertOneAsync(emailMessage);
             return result.Id.ToString();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Insert failures propagate to the caller instead of returning a default.
             throw;
@@ -106,7 +103,7 @@ public class EmailMessageRepository : DataRepository
             // False both when no document matches and when every written value already matched.
             return result.ModifiedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -120,7 +117,7 @@ public class EmailMessageRepository : DataRepository
             var result = await mongoQuery.Query(m => m.Id.ToString() == id).DeleteOneAsync();
             return result.DeletedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -137,15 +134,14 @@ public class EmailMessageRepository : DataRepository
         {
             var mongoQuery = new MongoQuery<EmailMessage>(DbCentre.GetCollection<EmailMessage>());
             // Any error here, including from null query text, returns an empty sequence.
-            var emailMessages = await mongoQuery.Query(m =>
+            return await mongoQuery.Query(m =>
                     m.Subject.Contains(query) ||
                     m.FromAddress.Contains(query) ||
                     m.FromName.Contains(query) ||
                     m.BodyText.Contains(query))
                 .ToListAsync();
-            return emailMessages;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return Enumerable.Empty<EmailMessage>();
         }

@@ -26,10 +26,9 @@ public class QuarantineRepository : DataRepository
             var mongoQuery = new MongoQuery<QuarantineMessage>(DbCentre.GetCollection<QuarantineMessage>());
             // The id is compared as text, so a malformed or unknown id yields null rather than a
             // parse error.
-            var quarantineMessage = await mongoQuery.Query(q => q.Id.ToString() == id).FirstOrDefaultAsync();
-            return quarantineMessage;
+            return await mongoQuery.Query(q => q.Id.ToString() == id).FirstOrDefaultAsync();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Lookup failures are swallowed, so callers cannot tell a database error from a
             // missing message.
@@ -43,11 +42,10 @@ public class QuarantineRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<QuarantineMessage>(DbCentre.GetCollection<QuarantineMessage>());
-            var quarantineMessages = await mongoQuery.Query(q => q.UserId.ToString() == userId)
+            return await mongoQuery.Query(q => q.UserId.ToString() == userId)
                 .ToListAsync();
-            return quarantineMessages;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Errors return an empty sequence, indistinguishable from a user with no held
             // messages.
@@ -61,11 +59,10 @@ public class QuarantineRepository : DataRepository
         try
         {
             var mongoQuery = new MongoQuery<QuarantineMessage>(DbCentre.GetCollection<QuarantineMessage>());
-            var quarantineMessages = await mongoQuery.Query(q => q.Reason == reason)
+            return await mongoQuery.Query(q => q.Reason == reason)
                 .ToListAsync();
-            return quarantineMessages;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return Enumerable.Empty<QuarantineMessage>();
         }
@@ -82,7 +79,7 @@ public class QuarantineRepository : DataRepository
             var result = await mongoQuery.InsertOneAsync(quarantineMessage);
             return result.Id.ToString();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             throw;
         }
@@ -108,7 +105,7 @@ public class QuarantineRepository : DataRepository
             // reports false.
             return result.ModifiedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -123,7 +120,7 @@ public class QuarantineRepository : DataRepository
             var result = await mongoQuery.Query(q => q.Id.ToString() == id).DeleteOneAsync();
             return result.DeletedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
@@ -157,7 +154,7 @@ public class QuarantineRepository : DataRepository
             // timestamps move.
             return result.ModifiedCount > 0;
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return false;
         }
