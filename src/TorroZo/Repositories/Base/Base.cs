@@ -1,4 +1,4 @@
-// Communications/EmailMessageRepository imports this namespace; none of its types are used yet.
+// Communications/EmailMessageRepository imports this namespace; none of its types are used.
 namespace TorroZo.Repositories.Base
 {
 }

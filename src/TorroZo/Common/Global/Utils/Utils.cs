@@ -1,4 +1,4 @@
-// Core/Accounts/ContactRepository imports this namespace; none of its types are used yet.
+// Core/Accounts/ContactRepository imports this namespace; none of its types are used.
 namespace TorroZo.Common.Global.Utils
 {
 }
